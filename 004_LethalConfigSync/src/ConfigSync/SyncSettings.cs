@@ -20,6 +20,8 @@ namespace LethalConfigSync.ConfigSync
         private static ConfigEntry<string>? _hostSyncedEntries;
 
         internal static ConfigEntry<string> HostSyncedEntriesEntry => _hostSyncedEntries!;
+        internal static ConfigEntry<bool> SyncNowEntry => _syncNow!;
+        internal static ConfigEntry<bool> SyncHeadBobbingEntry => _syncHeadBobbing!;
         internal static bool SyncHeadBobbing => _syncHeadBobbing!.Value;
 
         internal static string SyncedEntries => _syncedEntries!.Value ?? string.Empty;
