@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -87,12 +88,9 @@ namespace Unity.Netcode
 
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
-            int size = Marshal.SizeOf<T>();
-            if (typeof(T) == typeof(bool)) size = 1;
+            int size = Unsafe.SizeOf<T>();
             Ensure(size);
-            var span = new Span<byte>(buffer.Data, buffer.Length, size);
-            if (typeof(T) == typeof(bool)) span[0] = (bool)(object)value ? (byte)1 : (byte)0;
-            else MemoryMarshal.Write(span, in value);
+            MemoryMarshal.Write(new Span<byte>(buffer.Data, buffer.Length, size), in value);
             buffer.Length += size;
         }
 
@@ -182,10 +180,9 @@ namespace Unity.Netcode
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
-            int size = typeof(T) == typeof(bool) ? 1 : Marshal.SizeOf<T>();
+            int size = Unsafe.SizeOf<T>();
             Check(size);
-            var span = new ReadOnlySpan<byte>(cursor.Data, cursor.Position, size);
-            value = typeof(T) == typeof(bool) ? (T)(object)(span[0] != 0) : MemoryMarshal.Read<T>(span);
+            value = MemoryMarshal.Read<T>(new ReadOnlySpan<byte>(cursor.Data, cursor.Position, size));
             cursor.Position += size;
         }
 
@@ -637,5 +634,33 @@ namespace Unity.Netcode
         public virtual void OnNetworkSpawn() { }
 
         public virtual void OnNetworkDespawn() { }
+    }
+
+    /// <summary>Names a network behaviour by its object's id and its index among the object's behaviours.</summary>
+    public struct NetworkBehaviourReference
+    {
+        private ulong networkObjectId;
+        private ushort behaviourIndex;
+
+        public NetworkBehaviourReference(NetworkBehaviour networkBehaviour)
+        {
+            if (networkBehaviour == null) throw new ArgumentNullException(nameof(networkBehaviour));
+            var obj = networkBehaviour.NetworkObject;
+            if (obj == null || !obj.IsSpawned) throw new ArgumentException("The behaviour's object is not spawned", nameof(networkBehaviour));
+            networkObjectId = obj.NetworkObjectId;
+            behaviourIndex = (ushort)Array.IndexOf(obj.GetComponentsInChildren<NetworkBehaviour>(true), networkBehaviour);
+        }
+
+        public bool TryGet<T>(out T networkBehaviour, NetworkManager networkManager = null) where T : NetworkBehaviour
+        {
+            networkBehaviour = null;
+            var manager = networkManager ?? NetworkManager.Singleton;
+            if (manager == null || !manager.SpawnManager.SpawnedObjects.TryGetValue(networkObjectId, out var obj) || obj == null) return false;
+            var behaviours = obj.GetComponentsInChildren<NetworkBehaviour>(true);
+            networkBehaviour = behaviourIndex < behaviours.Length ? behaviours[behaviourIndex] as T : null;
+            return networkBehaviour != null;
+        }
+
+        public static implicit operator NetworkBehaviourReference(NetworkBehaviour networkBehaviour) => new NetworkBehaviourReference(networkBehaviour);
     }
 }

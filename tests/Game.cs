@@ -104,12 +104,17 @@ public sealed class Example : IDisposable
     public int Port { get; }
 
     /// <summary>Writes each given config file (name, text) into the instance's config folder first.</summary>
-    public Example(bool join, int port, params (string File, string Text)[] configs)
+    public Example(bool join, int port, params (string File, string Text)[] configs) : this(join, port, AppContext.BaseDirectory, configs)
+    {
+    }
+
+    /// <summary>Runs the example from the given folder of built assemblies.</summary>
+    public Example(bool join, int port, string folder, params (string File, string Text)[] configs)
     {
         Port = port;
         Directory.CreateDirectory(ConfigPath(""));
         foreach (var (file, text) in configs) File.WriteAllText(ConfigPath(file), text);
-        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" {(join ? "--join" : "--port")} {port}")
+        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(folder, "Example.dll")}\" {(join ? "--join" : "--port")} {port}")
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,

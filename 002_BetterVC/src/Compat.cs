@@ -22,7 +22,7 @@ namespace BetterVC
                 // change the collection under it.
                 foreach (MethodBase method in Harmony.GetAllPatchedMethods().ToList())
                 {
-                    Patches info = Harmony.GetPatchInfo(method);
+                    HarmonyLib.Patches info = Harmony.GetPatchInfo(method);
                     if (info == null)
                     {
                         continue;

@@ -1,10 +1,10 @@
 namespace BetterVC
 {
-    public static class MyPluginInfo
+    public static class PluginInfo
     {
-        public const string PLUGIN_GUID = "galvaNo.BetterVC";
-        public const string PLUGIN_NAME = "BetterVC";
-        public const string PLUGIN_VERSION = "1.0.2";
+        public const string GUID = "galvaNo.BetterVC";
+        public const string NAME = "BetterVC";
+        public const string VERSION = "1.0.2";
     }
 
     /// <summary>
@@ -18,21 +18,19 @@ namespace BetterVC
         Walkie,
     }
 
-    /// <summary>
-    /// Which path a voice is heard through: in person, over the walkie, or both.
-    /// </summary>
-    internal enum VoiceBand
-    {
-        InPerson,
-        Mixed,
-        Walkie,
-    }
-
     public enum HudVisibilityMode
     {
         Always,
         Never,
         WhenHavingWalkie,
         WhenHoldingWalkie,
+    }
+
+    public enum OutOfFocusAudio
+    {
+        Off,
+        MuteAll,
+        MuteAllButPlayers,
+        MuteAllButSpectators,
     }
 }

@@ -622,7 +622,7 @@ internal static class NearbySounds
         for (int i = 0; i < names.Length; i++)
         {
             System.Reflection.MethodBase original = AccessTools.Method(typeof(WalkieTalkie), names[i]);
-            Patches info = original != null ? Harmony.GetPatchInfo(original) : null;
+            HarmonyLib.Patches info = original != null ? Harmony.GetPatchInfo(original) : null;
             if (info != null)
             {
                 Plugin.Logger.LogInfo($"[nearby] {names[i]}: prefixes [{Owners(info.Prefixes)}], postfixes [{Owners(info.Postfixes)}], transpilers [{Owners(info.Transpilers)}]");

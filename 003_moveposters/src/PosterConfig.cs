@@ -13,7 +13,7 @@ namespace moveposters
     /// hands its change to the host. Managed posters obtain their base size from their source images rather
     /// than the shell's authored mesh bounds.
     /// </summary>
-    internal static class PosterConfig
+    internal static partial class PosterConfig
     {
         /// <summary>
         /// For example, a 1920 × 1080 image at scale 1 becomes 1.92 × 1.08 units.
@@ -90,6 +90,8 @@ namespace moveposters
             {
                 return;
             }
+
+            BindLogging(config);
 
             _transform = new ConfigEntry<string>[4];
             _scaleValue = new float[4];

@@ -9,7 +9,7 @@ namespace moveposters;
 /// Tracks CustomPosters-owned poster GameObjects instead of creating posters itself.
 /// Pool index order matches CP's createdPosters list (Poster1..Poster4).
 /// </summary>
-internal static class PosterFeature
+internal static partial class PosterFeature
 {
     private const int MovablePosterCount = 4;
 

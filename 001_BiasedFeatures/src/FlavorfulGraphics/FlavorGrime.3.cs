@@ -540,4 +540,17 @@ internal sealed partial class FlavorGrime
         }
     }
 
+    /// <summary>Rubble and litter scattered around a broken floor piece, from the floor's own
+    /// supplies, half the plan's clutter per joint at most.</summary>
+    private void Debris(FloorKind kind, Collider source, Vector3 centre, System.Random random, in QualityPlan plan)
+    {
+        if (!FlavorFeatures.Has(FlavorFeature.BrokenFloors) || _pile == null) return;
+        var supplies = Supply(source);
+        if (!supplies.Any) return;
+        // A 1.2m run through the piece at a random heading, littered to one side.
+        var axis = Quaternion.Euler(0f, Range(random, 0f, 360f), 0f) * Vector3.forward;
+        var count = Mathf.Max(1, random.Next(plan.ClutterPerJoint / 4, plan.ClutterPerJoint / 2 + 1));
+        Litter(centre - axis * 0.6f, axis, 1.2f, Vector3.Cross(Vector3.up, axis), Vector3.up, count, in supplies, random);
+    }
+
 }

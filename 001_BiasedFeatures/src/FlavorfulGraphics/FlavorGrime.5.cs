@@ -94,7 +94,7 @@ namespace BiasedFeatures.FlavorfulGraphics
             FlavorGrime.Frame(normal, out right, out up);
             float u = rx * 1.05f;
             float v = ry * 1.05f;
-            if (!FlavorGrime.Flush(ref centre, right, up, u, v, normal, 0.12f) || !FlavorGrime.WallTexture(centre, right, up, normal, out Material material, out Vector2 texel, out Vector2 texelRight, out Vector2 texelUp) || material == null)
+            if (!this.Flush(ref centre, right, up, u, v, normal, 0.12f) || !this.WallTexture(centre, right, up, normal, out Material material, out Vector2 texel, out Vector2 texelRight, out Vector2 texelUp) || material == null)
                 return false;
             int columns = Mathf.Clamp(Mathf.CeilToInt(u * 2f / 0.05f), 8, 44);
             int rows = Mathf.Clamp(Mathf.CeilToInt(v * 2f / 0.05f), 8, 44);
@@ -129,7 +129,7 @@ namespace BiasedFeatures.FlavorfulGraphics
             FlavorGrime.Frame(normal, out right, out up);
             float halfWidth = FlavorGrime.Range(random, 0.25f, 0.45f);
             float halfHeight = FlavorGrime.Range(random, 0.2f, DecalThinning);
-            if (!FlavorGrime.Flush(ref centre, right, up, halfWidth, halfHeight, normal, 0.12f))
+            if (!this.Flush(ref centre, right, up, halfWidth, halfHeight, normal, 0.12f))
                 return false;
             float step = moss ? 0.025f : 0.02f;
             int columns = Mathf.Clamp(Mathf.CeilToInt(halfWidth * 2f / step), 8, 40);
@@ -236,7 +236,7 @@ namespace BiasedFeatures.FlavorfulGraphics
                 RaycastHit hit;
                 if (pick < 0.6)
                 {
-                    if (Physics.CheckSphere(sample, 0.2f, SurfaceMask, QueryTriggerInteraction.Ignore) || !this.HitWall(sample, random, out hit))
+                    if (Physics.CheckSphere(sample, 0.2f, SurfaceMask, QueryTriggerInteraction.Ignore) || !FlavorGrime.HitWall(sample, random, out hit))
                         continue;
                     direction = FlavorGrime.Horizontal(hit.normal);
                 }
@@ -252,7 +252,7 @@ namespace BiasedFeatures.FlavorfulGraphics
                         continue;
                     direction = Vector3.down;
                 }
-                if (FlavorGrime.Fixed(hit, this._tile) && !FlavorGrime.Crowded(this._veinSpots, hit.point, tries < attempts / 2 ? gap : gap * 0.55f) && this.Vein(hit.point, direction, FlavorGrime.Supply(hit.collider), random))
+                if (FlavorGrime.Fixed(hit, this._tile) && !FlavorGrime.Crowded(this._veinSpots, hit.point, tries < attempts / 2 ? gap : gap * 0.55f) && this.Vein(hit.point, direction, this.Supply(hit.collider), random))
                 {
                     this._veinSpots.Add(hit.point);
                     ++placed;
@@ -288,7 +288,7 @@ namespace BiasedFeatures.FlavorfulGraphics
             for (int index = 0; index < count; ++index)
             {
                 points[index] = centre + along * ((index + 0.5f) * step - length * 0.5f);
-                flush[index] = FlavorGrime.Flush(ref points[index], along, across, step * 0.5f + 0.02f, halfBand, normal, 0.2f);
+                flush[index] = this.Flush(ref points[index], along, across, step * 0.5f + 0.02f, halfBand, normal, 0.2f);
             }
             int runStart = 0;
             int run = 0;
@@ -352,7 +352,7 @@ namespace BiasedFeatures.FlavorfulGraphics
                 }
                 Vector3 at = points[segment];
                 Vector3 origin = at - along * (step * 0.5f) - across * halfBand;
-                if (FlavorGrime.WallTexture(at, along, across, normal, out Material material, out Vector2 texel, out Vector2 texelRight, out Vector2 texelUp) && material != null)
+                if (this.WallTexture(at, along, across, normal, out Material material, out Vector2 texel, out Vector2 texelRight, out Vector2 texelUp) && material != null)
                     this._pile.For(material).AddHeightfield(origin, along, across, normal, columns, rows, cellX, cellY, heights, 1f, false, texel - texelRight * (step * 0.5f) - texelUp * halfBand, texelRight, texelUp);
             }
             return true;
@@ -373,8 +373,8 @@ namespace BiasedFeatures.FlavorfulGraphics
                     yield return null;
                 if (Physics.Raycast(FlavorGrime.SamplePoint(bounds, random), Vector3.up, out RaycastHit hanging, 8f, SurfaceMask, QueryTriggerInteraction.Ignore) && hanging.normal.y <= -0.8f && FlavorGrime.Fixed(hanging, this._tile) && !FlavorGrime.Crowded(this._tendrilSpots, hanging.point, tries < attempts / 2 ? gap : gap * 0.8f))
                 {
-                    FlavorGrime.Supplies supplies = FlavorGrime.Supply(hanging.collider);
-                    if (supplies.Growth != null && this.Grows(hanging, false))
+                    FlavorGrime.Supplies supplies = this.Supply(hanging.collider);
+                    if (supplies.Growth != null && FlavorGrime.Grows(hanging, false))
                     {
                         float room;
                         if (Physics.Raycast(hanging.point - Vector3.up * 0.05f, Vector3.down, out RaycastHit below, CellSize, SurfaceMask, QueryTriggerInteraction.Ignore))
@@ -458,9 +458,9 @@ namespace BiasedFeatures.FlavorfulGraphics
                 Vector2 direction = new Vector2(tilt, 1f).normalized;
                 float enter;
                 float leave;
-                if (this.Enter(from, direction, reachY, out enter, out leave))
+                if (Enter(from, direction, reachY, out enter, out leave))
                 {
-                    this.Steel(from, direction, enter, leave, FlavorGrime.Range(random, -0.012f, 0.012f));
+                    Steel(from, direction, enter, leave, FlavorGrime.Range(random, -0.012f, 0.012f));
                     laid = true;
                 }
                 x += FlavorGrime.Range(random, 0.12f, 0.34f);
@@ -472,7 +472,7 @@ namespace BiasedFeatures.FlavorfulGraphics
                 Vector2 direction = new Vector2(1f, FlavorGrime.Range(random, -0.08f, 0.08f)).normalized;
                 float enter;
                 float leave;
-                if (this.Enter(from, direction, reachX, out enter, out leave))
+                if (Enter(from, direction, reachX, out enter, out leave))
                 {
                     if (random.NextDouble() < 0.6)
                     {
@@ -483,11 +483,42 @@ namespace BiasedFeatures.FlavorfulGraphics
                         else
                             leave -= cut;
                     }
-                    this.Steel(from, direction, enter, leave, FlavorGrime.Range(random, -0.012f, 0.012f));
+                    Steel(from, direction, enter, leave, FlavorGrime.Range(random, -0.012f, 0.012f));
                     laid = true;
                 }
             }
             return laid;
+
+            // Where a line through the hole, in the wall's plane, is inside the broken outline.
+            bool Enter(Vector2 start, Vector2 along, float reach, out float first, out float last)
+            {
+                first = float.MaxValue;
+                last = float.MinValue;
+                for (float t = -reach; t <= reach; t += 0.02f)
+                {
+                    Vector2 at = start + along * t;
+                    float angle = Mathf.Atan2(at.y / ry, at.x / rx);
+                    if (Mathf.Sqrt(at.x * at.x / (rx * rx) + at.y * at.y / (ry * ry)) / outline.At(angle) < 0.95f)
+                    {
+                        first = Mathf.Min(first, t);
+                        last = Mathf.Max(last, t);
+                    }
+                }
+                return last - first > 0.1f;
+            }
+
+            // One bar across the hole, just proud of its floor.
+            void Steel(Vector2 start, Vector2 along, float first, float last, float wobble)
+            {
+                Vector2 a = start + along * first;
+                Vector2 b = start + along * last;
+                AddBar(steel, new[]
+                {
+                    hole + right * a.x + up * a.y + normal * level,
+                    hole + right * (a.x + b.x) * 0.5f + up * (a.y + b.y) * 0.5f + normal * (level + wobble),
+                    hole + right * b.x + up * b.y + normal * level,
+                }, radius);
+            }
         }
         private bool Crater(Vector3 centre, Vector3 normal, FlavorGrime.Supplies supplies, Random random)
         {

@@ -29,7 +29,7 @@ internal sealed partial class FlavorGrime
     private readonly Dictionary<(int, int, int), float> _coverage = new();
     private string _stage = "";
     private readonly Dictionary<Tile, GameObject> _geometry = new();
-    private readonly List<(Vector3, Vector3, float)> _claims = new();
+    private readonly List<(Vector3 Start, Vector3 Axis, float Length)> _claims = new();
     private readonly List<Vector3> _moldSpots = new();
     private readonly List<float> _moldRadii = new();
     private readonly List<Bounds> _doors = new();
