@@ -619,6 +619,8 @@ namespace Unity.Netcode
         }
     }
 
+    public enum __RpcExecStage { None, Send, Execute }
+
     public class NetworkBehaviour : MonoBehaviour
     {
         public NetworkManager NetworkManager => NetworkManager.Singleton;
@@ -634,6 +636,9 @@ namespace Unity.Netcode
         public virtual void OnNetworkSpawn() { }
 
         public virtual void OnNetworkDespawn() { }
+
+        /// <summary>The stage of the RPC being run: Send where it was called, Execute where it arrives.</summary>
+        public __RpcExecStage __rpc_exec_stage;
     }
 
     /// <summary>Names a network behaviour by its object's id and its index among the object's behaviours.</summary>

@@ -17,6 +17,24 @@ namespace UnityEngine.InputSystem
             this.binding = binding;
         }
 
+        public InputAction(string name, InputActionType type, string binding = null, string interactions = null, string processors = null, string expectedControlType = null)
+            : this(name, binding)
+        {
+            this.type = type;
+        }
+
+        private object currentValue;
+
+        public InputActionType type { get; } = InputActionType.Value;
+
+        /// <summary>The control's current value (for a stick or the mouse delta, a Vector2).</summary>
+        public TValue ReadValue<TValue>() where TValue : struct => currentValue is TValue v ? v : default;
+
+        /// <summary>The host's part: the control now reads this value.</summary>
+        public void SetValue<TValue>(TValue value) where TValue : struct => currentValue = value;
+
+        public void Dispose() => enabled = false;
+
         public string name { get; }
         public string binding { get; set; }
         public bool enabled { get; private set; } = true;
@@ -64,6 +82,8 @@ namespace UnityEngine.InputSystem
             public bool ReadValueAsButton() => performed;
         }
     }
+
+    public enum InputActionType { Value, Button, PassThrough }
 
     public class InputActionAsset
     {

@@ -23,10 +23,10 @@ namespace BiasedFeatures;
 /// The mod entry point : early-loads every 3D model patch, then applies the Harmony patches.
 /// </summary>
 [BepInPlugin("galvaNo.BiasedFeatures", "BiasedFeatures", "1.1.2")]
-[BepInDependency("com.sigurd.csync", DependencyFlags.HardDependency)]
-[BepInDependency("com.rune580.LethalCompanyInputUtils", DependencyFlags.HardDependency)]
-[BepInDependency("FlipMods.HotbarPlus", DependencyFlags.SoftDependency)]
-[BepInDependency("FlipMods.ReservedItemSlotCore", DependencyFlags.SoftDependency)]
+[BepInDependency("com.sigurd.csync", BepInDependency.DependencyFlags.HardDependency)]
+[BepInDependency("com.rune580.LethalCompanyInputUtils", BepInDependency.DependencyFlags.HardDependency)]
+[BepInDependency("FlipMods.HotbarPlus", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency("FlipMods.ReservedItemSlotCore", BepInDependency.DependencyFlags.SoftDependency)]
 public class BiasedFeatures : BaseUnityPlugin
 {
     /// <summary>Reload only after changes stop arriving for this long.</summary>

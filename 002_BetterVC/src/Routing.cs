@@ -123,7 +123,7 @@ namespace BetterVC
             {
                 return;
             }
-            bool seenBefore = knownRound != null;
+            bool seenBefore = (object)knownRound != null;
             knownRound = current;
             if (!seenBefore)
             {
@@ -133,6 +133,7 @@ namespace BetterVC
             HighPassDefaults.Clear();
             PartsCache.Clear();
             RefreshNext.Clear();
+            RefreshTries.Clear();
             // Unscaled time keeps running, so zero lets the first mismatch in the new lobby
             // rebuild at once.
             nextVoiceRefreshAllowed = 0f;

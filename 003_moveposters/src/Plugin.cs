@@ -33,9 +33,18 @@ namespace moveposters
             PosterConfig
                 .Initialize(Config);
 
+            PosterEffects
+                .Initialize(Config);
+
             LogInfo("Plugin Awake.");
 
             Patch();
+
+            PosterControls
+                .InstallPatches(Harmony);
+
+            PosterStorage
+                .InstallHooks();
 
             LogInfo(
                 "galvaNo.MovePosters " +

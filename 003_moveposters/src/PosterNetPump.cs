@@ -12,6 +12,7 @@ namespace moveposters
 
             PosterNet.Tick(delta);
             PosterContent.Tick(delta);
+            PosterStorage.Poll();
         }
     }
 }

@@ -22,5 +22,16 @@ namespace moveposters
         /// </summary>
         public int SourceWidth;
         public int SourceHeight;
+
+        /// <summary>
+        /// Up/down tilt and lean of the poster in degrees.
+        /// </summary>
+        public float TiltX;
+        public float TiltZ;
+
+        /// <summary>
+        /// The poster is in the ship's storage.
+        /// </summary>
+        public bool IsStored;
     }
 }

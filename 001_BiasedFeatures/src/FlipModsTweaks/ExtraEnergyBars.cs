@@ -99,7 +99,7 @@ namespace BiasedFeatures.FlipModsTweaks
 
         private static void ShowBarsInner(HUDManager hud)
         {
-            if (!Settings.ExtraEnergyBars.Value)
+            if (!BiasedFeatures.Settings.ExtraEnergyBars.Value)
                 return;
 
             PlayerControllerB player = StartOfRound.Instance != null ? StartOfRound.Instance.localPlayerController : null;
@@ -203,7 +203,7 @@ namespace BiasedFeatures.FlipModsTweaks
                 return;
 
             // Any value other than "Lowest", in any case, lets the highest priority win.
-            bool lowestWins = string.Equals(Settings.PrioritySelection.Value, "Lowest", StringComparison.OrdinalIgnoreCase);
+            bool lowestWins = string.Equals(BiasedFeatures.Settings.PrioritySelection.Value, "Lowest", StringComparison.OrdinalIgnoreCase);
             int slotIndex = data.reservedHotbarStartIndex;
             // Keeps items[slotIndex + i] in range for every unlocked slot.
             if (slotIndex < 0 || slotIndex + unlocked > items.Length)

@@ -23,7 +23,7 @@ namespace BiasedFeatures.InfiniteBattery
         /// </summary>
         private static HashSet<string> Names()
         {
-            string config = Settings.InfiniteBatteryItems.Value ?? "";
+            string config = BiasedFeatures.Settings.InfiniteBatteryItems.Value ?? "";
             if (config == _builtFrom)
                 return _names;
 

@@ -17,7 +17,7 @@ namespace BiasedFeatures.LockableDoors
         public const string LockRequestMessage = "BiasedFeatures.LockableDoors.LockRequest.v2";
         public const string LockMessage = "BiasedFeatures.LockableDoors.Lock.v2";
 
-        public static bool Enabled => Settings.LockableDoorsEnabled.Value;
+        public static bool Enabled => BiasedFeatures.Settings.LockableDoorsEnabled.Value;
 
         private static (int door, string reason)? _lastLogged;
 
@@ -103,7 +103,7 @@ namespace BiasedFeatures.LockableDoors
             // presses on one blocked door log once.
             if (_lastLogged == key) return;
             _lastLogged = key;
-            Logger.LogDebug($"Lockable Doors: can't lock '{door.name}' (in '{door.transform.root.name}'): {reason}.");
+            BiasedFeatures.Logger.LogDebug($"Lockable Doors: can't lock '{door.name}' (in '{door.transform.root.name}'): {reason}.");
         }
 
         // --- sending it to the host ---

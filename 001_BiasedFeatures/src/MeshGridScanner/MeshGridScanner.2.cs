@@ -20,17 +20,17 @@ namespace BiasedFeatures.MeshGridScanner
         }
     }
 
-    // Starts a scan whenever the game's ping scan is performed.
+    // Starts the scanner when the game's ping scan is performed; the scanner counts the presses itself.
     [HarmonyPatch(typeof(HUDManager), "PingScan_performed")]
     internal static class MeshGridScannerPatch
     {
         /// <summary>
-        /// A prefix, so the scan starts before the game's own ping scan handler runs.
+        /// A prefix, so the scanner is running before the game's own ping scan handler runs.
         /// </summary>
         [HarmonyPrefix]
         private static void Before(HUDManager __instance)
         {
-            MeshGridScanner.OnScanPressed(__instance);
+            MeshGridScanner.EnsureStarted();
         }
     }
 }

@@ -149,8 +149,8 @@ namespace BiasedFeatures.PlayerBodies
             GrabbableObject held = body.grabBodyObject;
             GameNetworkManager network = GameNetworkManager.Instance;
             // The first-person spectate target, when there is one, counts as the local player.
-            GameNetcodeStuff.PlayerControllerB local = global::BiasedFeatures.Spectate.FirstPersonSpectate.Target
-                ?? (network != null ? network.localPlayerController : null);
+            GameNetcodeStuff.PlayerControllerB local = global::BiasedFeatures.Spectate.FirstPersonSpectate.Target;
+            if (local == null) local = network != null ? network.localPlayerController : null;
             // All four must hold: a grab object exists, it is held, there is a local player, and
             // that player holds it.
             return held != null && held.isHeld && local != null && held.playerHeldBy == local;

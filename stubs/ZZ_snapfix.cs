@@ -1,0 +1,1 @@
+public class ScanNodeProperties : UnityEngine.MonoBehaviour { public int nodeType; }
