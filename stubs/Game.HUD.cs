@@ -99,3 +99,9 @@ public class DialogueSegment
     public string bodyText;
     public float waitTime = 4f;
 }
+
+/// <summary>What the scan shows of an object: its kind of node (scrap, creature, point of interest).</summary>
+public class ScanNodeProperties : UnityEngine.MonoBehaviour
+{
+    public int nodeType;
+}

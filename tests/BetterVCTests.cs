@@ -587,6 +587,9 @@ public class BetterVCTests
         Assert.InRange(sent[2], 61f, 63f);
         Assert.InRange(sent[3], 151f, 154f);
         Assert.True(Logged("[walkies] sent the power state of 2 walkie(s) to Player1 (#" + seat.actualClientId + ")"));
+        for (int i = 0; i < 300; i++) { Game.Frames(1); System.Threading.Thread.Sleep(10); }
+        foreach (var l in joiner.Log) System.Console.WriteLine("DBG " + l);
+        foreach (var l in Game.Log.Skip(logMark)) System.Console.WriteLine("DBH " + l);
         Game.Until(() => joiner.Log.Count(l => l.Contains("[walkies] received the host's walkie power state (2 walkie(s))")) == 4, what: "the joiner's four receipts");
     }
 

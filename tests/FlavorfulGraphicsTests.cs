@@ -38,8 +38,9 @@ public class FlavorfulGraphicsTests
             var plaster = Lit("PlasterCeiling", Color.white);
             CreatureSkin = Lit("Skin", new Color(0.4f, 0.3f, 0.3f));
 
-            First = Room("Room A", Vector3.zero, BrickWall, concrete, plaster);
-            Second = Room("Room B", new Vector3(10.4f, 0f, 0f), BrickWall, metal, plaster);
+            First = Room("Room A", Vector3.zero, new Vector3(10f, 4f, 10f), BrickWall, concrete, plaster, 8);
+            // A tall hall whose only solid wall is the north one, so its mould packs densely.
+            Second = Room("Hall B", new Vector3(24f, 0f, 0f), new Vector3(24f, 12f, 6f), BrickWall, metal, plaster, 0);
             Wall = First.transform.Find("Wall North").GetComponent<MeshRenderer>();
             var toSecond = First.gameObject.AddComponent<Doorway>();
             var toFirst = Second.gameObject.AddComponent<Doorway>();
@@ -89,18 +90,20 @@ public class FlavorfulGraphicsTests
             player.slimeOnFaceDecals[0].material = slime;
         }
 
-        private Tile Room(string name, Vector3 centre, Material wall, Material floor, Material ceiling)
+        /// <summary>A room on the floor at centre; the walls other than the north one are on the given layer.</summary>
+        private Tile Room(string name, Vector3 centre, Vector3 size, Material wall, Material floor, Material ceiling, int sideLayer)
         {
             var room = new GameObject(name) { layer = 8 };
             roots.Add(room);
             room.transform.position = centre;
             var t = room.transform;
-            Piece("Floor", t, new Vector3(0f, -0.1f, 0f), new Vector3(10f, 0.2f, 10f), floor);
-            Piece("Ceiling", t, new Vector3(0f, 4.1f, 0f), new Vector3(10f, 0.2f, 10f), ceiling);
-            Piece("Wall North", t, new Vector3(0f, 2f, 5.1f), new Vector3(10.4f, 4f, 0.2f), wall);
-            Piece("Wall South", t, new Vector3(0f, 2f, -5.1f), new Vector3(10.4f, 4f, 0.2f), wall);
-            Piece("Wall East", t, new Vector3(5.1f, 2f, 0f), new Vector3(0.2f, 4f, 10.4f), wall);
-            Piece("Wall West", t, new Vector3(-5.1f, 2f, 0f), new Vector3(0.2f, 4f, 10.4f), wall);
+            Vector3 half = size * 0.5f;
+            Piece("Floor", t, new Vector3(0f, -0.1f, 0f), new Vector3(size.x, 0.2f, size.z), floor);
+            Piece("Ceiling", t, new Vector3(0f, size.y + 0.1f, 0f), new Vector3(size.x, 0.2f, size.z), ceiling);
+            Piece("Wall North", t, new Vector3(0f, half.y, half.z + 0.1f), new Vector3(size.x + 0.4f, size.y, 0.2f), wall);
+            Piece("Wall South", t, new Vector3(0f, half.y, -half.z - 0.1f), new Vector3(size.x + 0.4f, size.y, 0.2f), wall).gameObject.layer = sideLayer;
+            Piece("Wall East", t, new Vector3(half.x + 0.1f, half.y, 0f), new Vector3(0.2f, size.y, size.z + 0.4f), wall).gameObject.layer = sideLayer;
+            Piece("Wall West", t, new Vector3(-half.x - 0.1f, half.y, 0f), new Vector3(0.2f, size.y, size.z + 0.4f), wall).gameObject.layer = sideLayer;
             return room.AddComponent<Tile>();
         }
 

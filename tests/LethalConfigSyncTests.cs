@@ -25,7 +25,7 @@ public class LethalConfigSyncTests
     {
         using var example = new Example(false, Game.FreePort(),
             (Guid + ".cfg", "[Sync]\nSyncNow = true\n[Host]\nHostSyncedEntries = stale\n"));
-        Game.Until(() => example.Logged("has loaded!"), what: "the example's start");
+        Game.Until(() => example.Logged("galvaNo.LethalConfigSync v0.0.2 has loaded!"), what: "the example's start");
         string cfg = File.ReadAllText(example.ConfigPath(Guid + ".cfg"));
         Assert.Contains("SyncedEntries = \n", cfg);
         Assert.Contains("SyncNow = false", cfg);

@@ -1,1 +1,0 @@
-public class ScanNodeProperties : UnityEngine.MonoBehaviour { public int nodeType; }
