@@ -2,6 +2,9 @@
 // machine (127.0.0.1, port from NetworkManager.Port, default the LOBBY_PORT setting or 7777),
 // named messages, FastBufferWriter/Reader that really serialize, and network objects whose ids
 // are handed out in spawn order, so peers that spawn the same objects in the same order agree.
+// Objects the host spawns from a prefab are spawned on every client too (also for one who joins
+// later), from the client's object of the prefab's name, under the host's id; the server time
+// is the host's clock on every peer.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -325,6 +328,8 @@ namespace Unity.Netcode
             Connected = 2,
             Disconnected = 3,
             Named = 4,
+            Spawn = 5,
+            Despawn = 6,
         }
 
         private sealed class Peer
@@ -359,7 +364,8 @@ namespace Unity.Netcode
         public IReadOnlyList<NetworkClient> ConnectedClientsList => connected.Select(id => new NetworkClient { ClientId = id }).ToList();
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public NetworkSpawnManager SpawnManager { get; private set; }
-        public NetworkTime ServerTime => new NetworkTime(Time.timeAsDouble);
+        public NetworkTime ServerTime => new NetworkTime(Time.timeAsDouble + serverTimeOffset);
+        private double serverTimeOffset;
         public NetworkTime LocalTime => ServerTime;
 
         public event Action<ulong> OnClientConnectedCallback;
@@ -412,7 +418,13 @@ namespace Unity.Netcode
             server = null;
             connected.Clear();
             IsServer = IsClient = IsListening = IsConnectedClient = false;
+            serverTimeOffset = 0;
             while (inbox.TryDequeue(out _)) { }
+            if (wasClientOnly)
+            {
+                foreach (var obj in SpawnManager.SpawnedObjects.Values.Where(o => o != null && o.replicated).ToList()) Destroy(obj.gameObject);
+                foreach (var id in SpawnManager.SpawnedObjects.Where(o => o.Value == null || o.Value.replicated).Select(o => o.Key).ToList()) SpawnManager.SpawnedObjects.Remove(id);
+            }
             if (wasClientOnly) OnClientDisconnectCallback?.Invoke(self);
             ShutdownInProgress = false;
         }
@@ -469,7 +481,9 @@ namespace Unity.Netcode
                 w.Write(peer.Id);
                 w.Write(connected.Count);
                 foreach (var id in connected) w.Write(id);
+                w.Write(Time.timeAsDouble);
             });
+            foreach (var obj in SpawnManager.SpawnedObjects.OrderBy(o => o.Key).Select(o => o.Value).Where(o => o != null && o.IsSpawned)) SendSpawn(peer, obj);
             foreach (var other in peers.Values.Where(x => x != peer)) Send(other, Kind.Connected, w => w.Write(peer.Id));
             new Thread(() => ReadLoop(peer)) { IsBackground = true, Name = "Lobby peer " + peer.Id }.Start();
             OnClientConnectedCallback?.Invoke(peer.Id);
@@ -520,6 +534,7 @@ namespace Unity.Netcode
                     connected.Clear();
                     int count = r.ReadInt32();
                     for (int i = 0; i < count; i++) connected.Add(r.ReadUInt64());
+                    serverTimeOffset = r.ReadDouble() - Time.timeAsDouble;
                     IsConnectedClient = true;
                     OnClientConnectedCallback?.Invoke(LocalClientId);
                     break;
@@ -533,6 +548,13 @@ namespace Unity.Netcode
                     string name = r.ReadString();
                     var payload = r.ReadBytes(r.ReadInt32());
                     CustomMessagingManager.Dispatch(name, IsServer ? peer.Id : ServerClientId, payload);
+                    break;
+                case Kind.Spawn:
+                    SpawnReplica(r.ReadUInt64(), r.ReadString(), new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()),
+                        new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()));
+                    break;
+                case Kind.Despawn:
+                    if (SpawnManager.SpawnedObjects.TryGetValue(r.ReadUInt64(), out var gone) && gone != null) gone.Despawn();
                     break;
             }
         }
@@ -556,6 +578,47 @@ namespace Unity.Netcode
                 w.Write(payload.Length);
                 w.Write(payload);
             });
+        }
+
+        /// <summary>Host: tells the clients (or one joining client) that an object was spawned.</summary>
+        internal void SendSpawn(NetworkObject obj) => SendSpawn(null, obj);
+
+        private void SendSpawn(Peer only, NetworkObject obj)
+        {
+            if (!IsServer) return;
+            var pos = obj.transform.position;
+            var rot = obj.transform.rotation;
+            foreach (var peer in only != null ? new[] { only } : peers.Values.ToArray())
+            {
+                Send(peer, Kind.Spawn, w =>
+                {
+                    w.Write(obj.NetworkObjectId);
+                    w.Write(obj.prefabName ?? obj.gameObject.name);
+                    w.Write(pos.x); w.Write(pos.y); w.Write(pos.z);
+                    w.Write(rot.x); w.Write(rot.y); w.Write(rot.z); w.Write(rot.w);
+                });
+            }
+        }
+
+        internal void SendDespawn(ulong id)
+        {
+            if (!IsServer) return;
+            foreach (var peer in peers.Values.ToArray()) Send(peer, Kind.Despawn, w => w.Write(id));
+        }
+
+        /// <summary>Client: instantiates this peer's object of the host's prefab name under the host's id.</summary>
+        private void SpawnReplica(ulong id, string prefab, Vector3 position, Quaternion rotation)
+        {
+            var source = FindObjectsOfType<NetworkObject>(true).FirstOrDefault(o => o.prefabName == null && !o.IsSpawned && o.gameObject.name == prefab);
+            if (source == null)
+            {
+                Debug.LogWarning($"No prefab \"{prefab}\" to spawn network object {id} from");
+                return;
+            }
+            var copy = Instantiate(source.gameObject, position, rotation).GetComponent<NetworkObject>();
+            copy.gameObject.SetActive(true);
+            copy.replicated = true;
+            copy.Register(SpawnManager, id);
         }
 
         private static void Send(Peer peer, Kind kind, Action<BinaryWriter> body)
@@ -600,13 +663,34 @@ namespace Unity.Netcode
         public bool IsSpawned { get; private set; }
         public ulong OwnerClientId { get; set; }
 
+        /// <summary>The name of the prefab this object was instantiated from (null for the prefab itself).</summary>
+        internal string prefabName;
+        /// <summary>Spawned on this client because the host spawned it.</summary>
+        internal bool replicated;
+
         public void Spawn(bool destroyWithScene = false)
         {
-            var spawn = NetworkManager.Singleton.SpawnManager;
-            NetworkObjectId = spawn.nextId++;
+            var manager = NetworkManager.Singleton;
+            Register(manager.SpawnManager, manager.SpawnManager.nextId++);
+            manager.SendSpawn(this);
+        }
+
+        internal void Register(NetworkSpawnManager spawn, ulong id)
+        {
+            NetworkObjectId = id;
             spawn.SpawnedObjects[NetworkObjectId] = this;
             IsSpawned = true;
             foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.CallMessage("OnNetworkSpawn");
+        }
+
+        internal override UnityEngine.Object CloneObject()
+        {
+            var copy = (NetworkObject)base.CloneObject();
+            copy.prefabName = prefabName ?? gameObject.name;
+            copy.IsSpawned = false;
+            copy.NetworkObjectId = 0;
+            copy.replicated = false;
+            return copy;
         }
 
         public void Despawn(bool destroy = true)
@@ -614,6 +698,7 @@ namespace Unity.Netcode
             if (!IsSpawned) return;
             foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.CallMessage("OnNetworkDespawn");
             NetworkManager.Singleton?.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
+            NetworkManager.Singleton?.SendDespawn(NetworkObjectId);
             IsSpawned = false;
             if (destroy) Destroy(gameObject);
         }

@@ -50,7 +50,11 @@ namespace UnityEngine.InputSystem
 
         public bool WasPressedThisFrame() => triggered;
 
-        public void Enable() => enabled = true;
+        public void Enable()
+        {
+            enabled = true;
+            InputSystem.enabledActions.Add(this);
+        }
 
         public void Disable() => enabled = false;
 
@@ -108,6 +112,11 @@ namespace UnityEngine.InputSystem
     {
         /// <summary>The project-wide actions, with the game's "PingScan".</summary>
         public static InputActionAsset actions { get; set; } = CreateActions();
+
+        internal static readonly HashSet<InputAction> enabledActions = new HashSet<InputAction>();
+
+        /// <summary>The actions enabled through Enable that are still enabled.</summary>
+        public static List<InputAction> ListEnabledActions() => enabledActions.Where(a => a.enabled).ToList();
 
         private static InputActionAsset CreateActions()
         {

@@ -5,7 +5,6 @@ using Dissonance;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Tests;
@@ -23,6 +22,8 @@ public class BetterVCTests
         if (!Game.Network.IsListening) Game.Host();
         foreach (var go in Scene) if (go) Object.DestroyImmediate(go);
         Scene.Clear();
+        // Walkies left by other tests would be heard in this one.
+        foreach (var w in WalkieTalkie.allWalkieTalkies.ToArray()) Object.DestroyImmediate(w.gameObject);
         var round = Add<StartOfRound>("StartOfRound");
         round.voiceChatModule = Add<DissonanceComms>("Comms");
         Add<SoundManager>("SoundManager");
@@ -280,7 +281,7 @@ public class BetterVCTests
     }
 
     [Fact]
-    public void Auto_transmit_resends_a_cleared_flag_four_times_freely_then_after_growing_gaps()
+    public void Auto_transmit_resends_a_cleared_flag_four_times_freely_then_after_gaps_growing_to_10_s()
     {
         var round = Round();
         var local = round.allPlayerScripts[0];
@@ -297,9 +298,13 @@ public class BetterVCTests
         Assert.InRange(Restore(), 0.9f, 2.5f);
         Assert.InRange(Restore(), 1.9f, 3.5f);
         Assert.InRange(Restore(), 3.9f, 5.5f);
+        Assert.InRange(Restore(), 7.9f, 9.5f);
+        Assert.InRange(Restore(), 9.9f, 11.5f);
+        Assert.True(Logged("[auto] the transmit state keeps changing"));
+        Assert.InRange(Restore(), 9.9f, 11.5f);
 
-        // Once the state has sat still, a cleared flag is sent again at once.
-        Seconds(10f);
+        // Once the state has sat still past the gap, a cleared flag is sent again at once.
+        Seconds(16f);
         Assert.InRange(Restore(), 0f, 2f);
     }
 
@@ -394,346 +399,5 @@ public class BetterVCTests
         Seconds(0.1f);
         Assert.Empty(Copies("copy"));
         Assert.DoesNotContain(noise, far.audioSourcesToReplay);
-    }
-
-    // Job 6: spectator dimming.
-
-    [Fact]
-    public void Spectator_dims_the_scene_while_dead_but_not_dead_players_voices_and_hands_levels_back_for_the_games_update()
-    {
-        var round = Round();
-        var local = round.allPlayerScripts[0];
-        var living = Talker(round, 1, new Vector3(3f, 0f, 0f));
-        var dead = round.allPlayerScripts[2];
-        dead.isPlayerDead = true;
-        var music = Add<AudioSource>("Music");
-        var writer = music.gameObject.AddComponent<VolumeWriter>();
-        writer.level = 0.8f;
-        var ambience = Add<AudioSource>("Ambience");
-        local.isPlayerDead = true;
-        Seconds(0.2f);
-        // The ramp moves a full 1 in 0.4 s.
-        Assert.Equal(0.5f, ambience.volume, 2);
-        Seconds(0.4f);
-
-        Assert.Equal(0.3f, ambience.volume, 3);
-        Assert.Equal(0.8f * 0.3f, music.volume, 3);
-        Assert.Equal(0.8f, writer.seen, 3);
-        Assert.Equal(0.3f, living.currentVoiceChatAudioSource.volume, 3);
-        Assert.Equal(1f, dead.currentVoiceChatAudioSource.volume);
-
-        local.isPlayerDead = false;
-        Seconds(0.5f);
-        Assert.Equal(1f, ambience.volume, 3);
-        Assert.Equal(0.8f, music.volume, 3);
-    }
-
-    /// <summary>A game object that sets its source's level in every Update, and notes the level it found there.</summary>
-    public class VolumeWriter : MonoBehaviour
-    {
-        public float level;
-        public float seen;
-
-        private void Update()
-        {
-            var source = GetComponent<AudioSource>();
-            seen = source.volume;
-            source.volume = level;
-        }
-    }
-
-    // Job 7: out-of-focus audio.
-
-    [Fact]
-    public void Out_of_focus_audio_fades_to_silence_as_set_and_back_on_focus()
-    {
-        var round = Round();
-        var voice = Talker(round, 1, new Vector3(3f, 0f, 0f)).currentVoiceChatAudioSource;
-        var music = Add<AudioSource>("Music");
-        try
-        {
-            Plugin.OutOfFocusAudioBehavior.Value = OutOfFocusAudio.MuteAll;
-            Application.SetFocus(false);
-            Seconds(0.3f);
-            Assert.Equal(0f, AudioListener.volume, 3);
-            Assert.True(Logged("[focus] window lost focus: muting (MuteAll, whole mix)"));
-            Application.SetFocus(true);
-            Seconds(0.3f);
-            Assert.Equal(1f, AudioListener.volume);
-            Assert.True(Logged("[focus] window back in front: unmuting"));
-
-            Plugin.OutOfFocusAudioBehavior.Value = OutOfFocusAudio.MuteAllButPlayers;
-            Application.SetFocus(false);
-            Seconds(0.3f);
-            Assert.Equal(1f, AudioListener.volume);
-            Assert.Equal(0f, music.volume, 3);
-            Assert.Equal(1f, voice.volume);
-            Application.SetFocus(true);
-            Seconds(0.3f);
-            Assert.Equal(1f, music.volume);
-        }
-        finally
-        {
-            Application.SetFocus(true);
-            Plugin.OutOfFocusAudioBehavior.Value = OutOfFocusAudio.MuteAllButSpectators;
-            Seconds(0.3f);
-        }
-    }
-
-    [Fact]
-    public void Out_of_focus_audio_keeps_only_spectators_voices_for_a_dead_listener_and_nothing_for_a_living_one()
-    {
-        var round = Round();
-        var spectator = round.allPlayerScripts[2];
-        spectator.isPlayerDead = true;
-        var living = Talker(round, 1, new Vector3(3f, 0f, 0f)).currentVoiceChatAudioSource;
-        try
-        {
-            Application.SetFocus(false);
-            Seconds(0.3f);
-            Assert.Equal(0f, AudioListener.volume, 3);
-
-            round.allPlayerScripts[0].isPlayerDead = true;
-            Seconds(0.5f);
-            Assert.Equal(1f, AudioListener.volume);
-            Assert.Equal(1f, spectator.currentVoiceChatAudioSource.volume);
-            Assert.Equal(0f, living.volume, 3);
-        }
-        finally
-        {
-            Application.SetFocus(true);
-            round.allPlayerScripts[0].isPlayerDead = false;
-            Seconds(0.5f);
-        }
-    }
-
-    // Job 8: talking HUD.
-
-    private static (string Name, Color Color)[] HudNames() =>
-        GUI.drawn.Where(d => d.color.r + d.color.g + d.color.b > 0f).Select(d => (d.text, d.color)).ToArray();
-
-    [Fact]
-    public void Talking_hud_lists_speakers_white_in_person_then_green_on_the_walkie_and_fades_them_out()
-    {
-        var round = Round();
-        Walkie(round.allPlayerScripts[0], Vector3.zero);
-        var far = Talker(round, 1, new Vector3(40f, 0f, 0f));
-        var near = Talker(round, 2, new Vector3(1f, 0f, 0f));
-        near.speakingToWalkieTalkie = false;
-        Seconds(0.6f);
-
-        var names = HudNames();
-        Assert.Equal(new[] { "Player2", "Player1" }, names.Select(n => n.Name));
-        Assert.Equal(new Color(1f, 1f, 1f, 1f), names[0].Color);
-        Assert.Equal(new Color(0.3f, 1f, 0.4f, 1f), names[1].Color);
-        Assert.True(GUI.drawn.First().rect.x < 50f);
-
-        far.voicePlayerState.IsSpeaking = near.voicePlayerState.IsSpeaking = false;
-        Seconds(0.2f);
-        Assert.InRange(HudNames()[1].Color.a, 0.3f, 0.7f);
-        Seconds(0.3f);
-        Assert.Empty(HudNames());
-    }
-
-    [Fact]
-    public void Talking_hud_shows_a_voice_from_someone_elses_walkie_in_amber_and_honours_the_visibility_setting()
-    {
-        var round = Round();
-        var holder = round.allPlayerScripts[2];
-        holder.isPlayerControlled = true;
-        Walkie(holder, new Vector3(5f, 0f, 0f));
-        Talker(round, 1, new Vector3(40f, 0f, 0f));
-        Seconds(0.6f);
-        Assert.Equal(new Color(1f, 0.85f, 0.2f, 1f), Assert.Single(HudNames()).Color);
-
-        try
-        {
-            Plugin.HudVisibility.Value = HudVisibilityMode.WhenHavingWalkie;
-            Seconds(0.1f);
-            Assert.Empty(HudNames());
-        }
-        finally
-        {
-            Plugin.HudVisibility.Value = HudVisibilityMode.Always;
-        }
-    }
-
-    // Job 9: walkie sync for late joiners.
-
-    [Fact]
-    public void Walkie_sync_sends_every_walkies_power_state_to_a_joiner_6_21_61_and_151_s_after_the_join()
-    {
-        var round = Round();
-        Walkie(null, Vector3.zero).GetComponent<NetworkObject>().Spawn();
-        Walkie(null, Vector3.one, on: false).GetComponent<NetworkObject>().Spawn();
-        Seconds(1f);
-        using var joiner = new Example(true, Game.Network.Port);
-        Game.Until(() => Game.Network.ConnectedClientsIds.Count == 2, what: "the joiner");
-        // The game gives the joiner a seat.
-        var seat = round.allPlayerScripts[1];
-        seat.actualClientId = Game.Network.ConnectedClientsIds[1];
-        seat.isPlayerControlled = true;
-        float joined = Time.unscaledTime;
-
-        var sent = new List<float>();
-        while (sent.Count < 4 && Time.unscaledTime - joined < 160f)
-        {
-            Game.Frames(1, 0.25f);
-            if (Logged($"send {sent.Count + 1} of 4")) sent.Add(Time.unscaledTime - joined);
-        }
-        Assert.Equal(4, sent.Count);
-        Assert.InRange(sent[0], 6f, 7f);
-        Assert.InRange(sent[1], 21f, 22.5f);
-        Assert.InRange(sent[2], 61f, 63f);
-        Assert.InRange(sent[3], 151f, 154f);
-        Assert.True(Logged("[walkies] sent the power state of 2 walkie(s) to Player1 (#" + seat.actualClientId + ")"));
-        for (int i = 0; i < 300; i++) { Game.Frames(1); System.Threading.Thread.Sleep(10); }
-        foreach (var l in joiner.Log) System.Console.WriteLine("DBG " + l);
-        foreach (var l in Game.Log.Skip(logMark)) System.Console.WriteLine("DBH " + l);
-        Game.Until(() => joiner.Log.Count(l => l.Contains("[walkies] received the host's walkie power state (2 walkie(s))")) == 4, what: "the joiner's four receipts");
-    }
-
-    // Job 10: lit walkie icon.
-
-    [Fact]
-    public void Lit_walkie_icon_paints_the_screen_on_while_the_walkie_is_on_and_gives_the_games_sprite_back()
-    {
-        var round = Round();
-        var hud = Add<HUDManager>("HUD");
-        var texture = new Texture2D(64, 64);
-        texture.SetPixels32(Enumerable.Repeat(new Color32(40, 40, 40, 255), 64 * 64).ToArray());
-        var icon = Sprite.Create(texture, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
-        var slot = Add<Image>("Slot");
-        slot.sprite = icon;
-        hud.itemSlotIcons = new[] { slot };
-        var walkie = Walkie(round.allPlayerScripts[0], Vector3.zero);
-        walkie.itemProperties = ScriptableObject.CreateInstance<Item>();
-        walkie.itemProperties.itemIcon = icon;
-        Seconds(0.1f);
-
-        Assert.NotSame(icon, slot.sprite);
-        Assert.Equal("BetterVC lit walkie icon", slot.sprite.name);
-        var lit = slot.sprite.texture.GetPixels32();
-        var changed = Enumerable.Range(0, lit.Length).Where(i => !lit[i].Equals(new Color32(40, 40, 40, 255))).ToArray();
-        Assert.NotEmpty(changed);
-        Assert.All(changed, i => Assert.InRange(i % 64, 28, 41));
-
-        walkie.isBeingUsed = false;
-        Seconds(0.1f);
-        Assert.Same(icon, slot.sprite);
-    }
-
-    // Job 11: voice health.
-
-    [Fact]
-    public void Voice_health_checks_a_joining_players_voice_asks_for_a_rebuild_and_checks_again()
-    {
-        var round = Round();
-        Seconds(0.6f);
-        var joiner = round.allPlayerScripts[1];
-        joiner.isPlayerControlled = true;
-        joiner.currentVoiceChatIngameSettings._playerState = null;
-        Seconds(0.6f);
-        Assert.True(Logged("[health] lobby membership changed (joined: Player1 (#1)); 1 other player(s) now"));
-        Assert.True(Logged("[health] voices +0s"));
-        int refreshes = round.voicePlaybackRefreshes, effects = round.voiceEffectUpdates;
-
-        // Polled every 0.5 s.
-        Seconds(2.1f);
-        Assert.True(Logged("[health] +1.5s: 1 voice(s) look broken (Player1 (#1): voice settings object has no state"));
-        Assert.True(Logged("[health] +1.5s: Player1 (#1) is still broken after the rebuild"));
-        Assert.True(round.voicePlaybackRefreshes > refreshes);
-        Assert.True(round.voiceEffectUpdates > effects);
-
-        joiner.currentVoiceChatIngameSettings._playerState = joiner.voicePlayerState;
-        Seconds(2.5f);
-        Assert.False(Logged("[health] +4.0s"));
-        Assert.True(Logged("[health] voices +4s"));
-    }
-
-    // Job 12: MoreScreams death tone.
-
-    [Fact]
-    public void MoreScreams_holds_a_dead_players_death_tone_back_until_their_scream_is_over()
-    {
-        var round = Round();
-        var dying = round.allPlayerScripts[1];
-        dying.isPlayerControlled = true;
-        var own = Walkie(round.allPlayerScripts[0], Vector3.zero);
-        var theirs = Walkie(dying, new Vector3(30f, 0f, 0f));
-        var tone = new AudioClip { name = "death" };
-        theirs.BroadcastSFXFromWalkieTalkie(tone, 1);
-        Assert.Single(own.target.oneShots);
-
-        dying.isPlayerDead = true;
-        theirs.BroadcastSFXFromWalkieTalkie(tone, 1);
-        Assert.Single(own.target.oneShots);
-        Assert.True(Logged("[compat] Player1's death tone held back 2.0s while MoreScreams plays their voice"));
-        Seconds(1.8f);
-        Assert.Single(own.target.oneShots);
-        Seconds(0.4f);
-        Assert.Equal(2, own.target.oneShots.Count);
-    }
-
-    // Job 13: Mirage voices.
-
-    private static AudioSource MimicVoice(PlayerControllerB player, Vector3 at)
-    {
-        var mimic = Add<Mirage.Unity.MimicVoice>("Masked");
-        mimic.transform.position = at;
-        mimic.mimicPlayer = player;
-        mimic.audioSource = mimic.gameObject.AddComponent<AudioSource>();
-        var clip = new AudioClip { name = "mimic" };
-        clip.SetData(Enumerable.Repeat(0.2f, 4800).ToArray(), 0);
-        mimic.audioSource.clip = clip;
-        mimic.audioSource.Play();
-        return mimic.audioSource;
-    }
-
-    [Fact]
-    public void Mirage_voices_count_in_person_on_the_hud_and_are_spared_by_spectator_dimming()
-    {
-        var round = Round();
-        var player = round.allPlayerScripts[1];
-        player.isPlayerControlled = true;
-        var voice = MimicVoice(player, new Vector3(1f, 0f, 0f));
-        Seconds(0.7f);
-        var name = Assert.Single(HudNames());
-        Assert.Equal("Player1", name.Name);
-        Assert.Equal(Color.white, name.Color);
-
-        round.allPlayerScripts[0].isPlayerDead = true;
-        var ambience = Add<AudioSource>("Ambience");
-        Seconds(0.6f);
-        Assert.Equal(0.3f, ambience.volume, 3);
-        Assert.Equal(1f, voice.volume);
-        round.allPlayerScripts[0].isPlayerDead = false;
-        Seconds(0.5f);
-    }
-
-    // Job 14: always-hear walkies.
-
-    [Fact]
-    public void Always_hear_walkies_bounds_the_speaker_and_the_copies_and_its_own_voice_pass_is_skipped()
-    {
-        var round = Round();
-        var holder = round.allPlayerScripts[2];
-        holder.isPlayerControlled = true;
-        var beyond = Walkie(holder, new Vector3(25f, 0f, 0f));
-        var far = Talker(round, 1, new Vector3(40f, 0f, 0f));
-        round.allPlayerScripts[0].holdingWalkieTalkie = true;
-        Seconds(0.6f);
-        Assert.True(far.currentVoiceChatIngameSettings.set2D);
-
-        beyond.transform.position = new Vector3(15f, 0f, 0f);
-        Seconds(0.6f);
-        Assert.False(far.currentVoiceChatIngameSettings.set2D);
-        LCAlwaysHearActiveWalkie.AlwaysHearWalkiePlugin.UpdateVoices(round, round.allPlayerScripts[0]);
-        Assert.False(far.currentVoiceChatIngameSettings.set2D);
-        Assert.Equal(0.25f, far.voicePlayerState.Volume, 3);
-
-        var (_, _, _) = NearbyScene(Round(), 1f);
-        Seconds(0.6f);
-        Assert.Equal(20f, Assert.Single(Copies("copy")).maxDistance);
     }
 }

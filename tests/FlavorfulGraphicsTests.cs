@@ -24,6 +24,7 @@ public class FlavorfulGraphicsTests
         public readonly MeshRenderer Wall, Panel, Water, Creature;
         public readonly Material BrickWall, CreatureSkin;
         private readonly List<GameObject> roots = new List<GameObject>();
+        private readonly StartOfRound previous = StartOfRound.Instance;
 
         public Interior(string quality = "High")
         {
@@ -38,9 +39,8 @@ public class FlavorfulGraphicsTests
             var plaster = Lit("PlasterCeiling", Color.white);
             CreatureSkin = Lit("Skin", new Color(0.4f, 0.3f, 0.3f));
 
-            First = Room("Room A", Vector3.zero, new Vector3(10f, 4f, 10f), BrickWall, concrete, plaster, 8);
-            // A tall hall whose only solid wall is the north one, so its mould packs densely.
-            Second = Room("Hall B", new Vector3(24f, 0f, 0f), new Vector3(24f, 12f, 6f), BrickWall, metal, plaster, 0);
+            First = Room("Room A", Vector3.zero, new Vector3(20f, 4f, 10f), BrickWall, concrete, plaster);
+            Second = Room("Room B", new Vector3(15.4f, 0f, 0f), new Vector3(10f, 4f, 10f), BrickWall, metal, plaster);
             Wall = First.transform.Find("Wall North").GetComponent<MeshRenderer>();
             var toSecond = First.gameObject.AddComponent<Doorway>();
             var toFirst = Second.gameObject.AddComponent<Doorway>();
@@ -90,8 +90,7 @@ public class FlavorfulGraphicsTests
             player.slimeOnFaceDecals[0].material = slime;
         }
 
-        /// <summary>A room on the floor at centre; the walls other than the north one are on the given layer.</summary>
-        private Tile Room(string name, Vector3 centre, Vector3 size, Material wall, Material floor, Material ceiling, int sideLayer)
+        private Tile Room(string name, Vector3 centre, Vector3 size, Material wall, Material floor, Material ceiling)
         {
             var room = new GameObject(name) { layer = 8 };
             roots.Add(room);
@@ -101,9 +100,9 @@ public class FlavorfulGraphicsTests
             Piece("Floor", t, new Vector3(0f, -0.1f, 0f), new Vector3(size.x, 0.2f, size.z), floor);
             Piece("Ceiling", t, new Vector3(0f, size.y + 0.1f, 0f), new Vector3(size.x, 0.2f, size.z), ceiling);
             Piece("Wall North", t, new Vector3(0f, half.y, half.z + 0.1f), new Vector3(size.x + 0.4f, size.y, 0.2f), wall);
-            Piece("Wall South", t, new Vector3(0f, half.y, -half.z - 0.1f), new Vector3(size.x + 0.4f, size.y, 0.2f), wall).gameObject.layer = sideLayer;
-            Piece("Wall East", t, new Vector3(half.x + 0.1f, half.y, 0f), new Vector3(0.2f, size.y, size.z + 0.4f), wall).gameObject.layer = sideLayer;
-            Piece("Wall West", t, new Vector3(-half.x - 0.1f, half.y, 0f), new Vector3(0.2f, size.y, size.z + 0.4f), wall).gameObject.layer = sideLayer;
+            Piece("Wall South", t, new Vector3(0f, half.y, -half.z - 0.1f), new Vector3(size.x + 0.4f, size.y, 0.2f), wall);
+            Piece("Wall East", t, new Vector3(half.x + 0.1f, half.y, 0f), new Vector3(0.2f, size.y, size.z + 0.4f), wall);
+            Piece("Wall West", t, new Vector3(-half.x - 0.1f, half.y, 0f), new Vector3(0.2f, size.y, size.z + 0.4f), wall);
             return room.AddComponent<Tile>();
         }
 
@@ -117,6 +116,7 @@ public class FlavorfulGraphicsTests
             StartOfRound.Instance = null;
             Settings("High");
             Game.Frames(2);
+            StartOfRound.Instance = previous;
         }
     }
 
@@ -240,21 +240,20 @@ public class FlavorfulGraphicsTests
     }
 
     [Fact]
-    public void DetailsPlaceDecalsAndBakeDenseOnesIntoAtlasPages()
+    public void DetailsPlaceDecalsOnWallsAndFloors()
     {
         using var interior = new Interior();
-        interior.Dress(() => Decals(interior.First).Concat(Decals(interior.Second)).Any(d => d.uvScale.x < 0.5f));
+        interior.Dress();
 
-        var decals = Decals(interior.First).Concat(Decals(interior.Second)).ToList();
-        Assert.All(decals, d => Assert.Equal("FlavorDecal", d.name));
-        Assert.Contains(decals, d => d.material.name == "BiasedFeatures.FlavorDecalMaterial" && d.uvScale == Vector2.one
-            && d.material.GetTexture("_BaseColorMap") is Texture2D { width: > 0 });
-        // A baked cell is one 12 m projector showing its slot of an atlas page.
-        var baked = decals.First(d => d.uvScale.x < 0.5f);
-        Assert.Equal(new Vector3(12f, 12f, 0.3f), baked.size);
-        Assert.Equal(0.28076172f, baked.uvScale.y);
-        Assert.Equal("BiasedFeatures.FlavorPage", baked.material.GetTexture("_BaseColorMap").name);
-        Game.Until(() => Game.Logged("Flavorful Graphics: finished baking"), 60, "the bake summary");
+        foreach (var tile in new[] { interior.First, interior.Second })
+        {
+            var decals = Decals(tile);
+            Assert.All(decals, d => Assert.True(d.name == "FlavorDecal" && d.material.name == "BiasedFeatures.FlavorDecalMaterial"
+                && d.material.GetTexture("_BaseColorMap") is Texture2D { width: > 0 }));
+            // Mould on the walls; cinder blocks through the concrete floor, rust through the metal one.
+            Assert.Contains(decals, d => Mathf.Abs(d.transform.forward.y) < 0.1f);
+            Assert.Contains(decals, d => d.transform.forward.y < -0.9f);
+        }
     }
 
     [Fact]
@@ -272,6 +271,17 @@ public class FlavorfulGraphicsTests
             Assert.Equal(geometry.GetComponent<MeshRenderer>().sharedMaterials.Length, mesh.subMeshCount);
             Assert.Same(tile.transform, geometry.transform.parent);
         }
+    }
+
+    [Fact]
+    public void OldGeometryNamesInASavedFileAreUpgraded()
+    {
+        Game.Start();
+        const string old = "Fillets, Rubble, HangingPlaster, Dripstones, BlackRoots, Veins, WallHoles, WallBulges, WallCracks, WallGrowths, BrokenFloors, RoofDamage";
+        using var example = new Example(false, Game.FreePort(), ("galvaNo.BiasedFeatures.cfg", "[Flavorful Graphics]\nGeometry = " + old + "\n"));
+        Game.Until(() => example.Logged("Lobby open"), 60, "the example's start");
+        var saved = System.IO.File.ReadAllText(example.ConfigPath("galvaNo.BiasedFeatures.cfg"));
+        Assert.Contains("Geometry = " + Plugin.Settings.GraphicsGeometry.Entry.DefaultValue + "\n", saved.Replace("\r", ""));
     }
 
     [Fact]

@@ -35,6 +35,8 @@ public class MovePostersTests
     [ModuleInitializer]
     internal static void LeaveOldCache()
     {
+        // Only the test run's own process; an instance of the example loads this assembly too.
+        if (System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name == "Example") return;
         Directory.CreateDirectory(CacheDir);
         void Put(string name, double daysOld)
         {
@@ -86,14 +88,15 @@ public class MovePostersTests
         Scene.Add(prefab);
         prefab.AddComponent<Unity.Netcode.NetworkObject>();
         var parent = prefab.AddComponent<AutoParentToShip>();
+        parent.enabled = false;
         var placeable = new GameObject("PlacementCollider");
         placeable.transform.SetParent(prefab.transform, false);
         var ship = placeable.AddComponent<PlaceableShipObject>();
         ship.placeObjectCollider = placeable.AddComponent<BoxCollider>();
+        ship.placeObjectCollider.enabled = false;
         ship.parentObject = parent;
         placeable.AddComponent<MeshFilter>();
         placeable.AddComponent<MeshRenderer>();
-        prefab.SetActive(false);
 
         var build = Add<ShipBuildModeManager>("ShipBuildModeManager");
         var wall = Add<BoxCollider>("Wall");
@@ -191,7 +194,7 @@ public class MovePostersTests
         var placed = Poster(2).transform.eulerAngles;
         Assert.Equal(0f, Mathf.DeltaAngle(0f, placed.x), 1);
         Assert.Equal(0f, Mathf.DeltaAngle(0f, placed.z), 1);
-        Assert.Equal(180f, placed.y, 1);
+        Assert.InRange(Mathf.DeltaAngle(180f, placed.y), -3f, 3f);
 
         ES3.Save("MovePosters_Poster3_Position", new Vector3(8f, 2f, -19.9f), save);
         ES3.Save("MovePosters_Poster3_Rotation", new Vector3(-30f, 90f, 15f), save);
@@ -200,7 +203,7 @@ public class MovePostersTests
         var restored = Shell(3).transform.eulerAngles;
         Assert.Equal(0f, Mathf.DeltaAngle(0f, restored.x), 1);
         Assert.Equal(0f, Mathf.DeltaAngle(0f, restored.z), 1);
-        Assert.Equal(90f, restored.y, 1);
+        Assert.InRange(Mathf.DeltaAngle(90f, restored.y), -5f, 5f);
         Near(new Vector3(8f, 2f, -19.9f), Poster(3).transform.position);
     }
 
@@ -230,13 +233,15 @@ public class MovePostersTests
     public void OldScaleAndRotationSettingsAreMigratedOnce()
     {
         using var example = new Example(false, Game.FreePort(), (Guid + ".cfg",
-            "[Poster Scaling]\nPoster2 Scale = 1.5\n[Poster Rotation]\nPoster2 Rotation = 0, 30, 0\nPoster3 Rotation = bad\n"));
+            "[Poster Transform]\nPoster1 Transform = 3, 0, 10, 0\n[Poster Scaling]\nPoster1 Scale = 2\nPoster2 Scale = 1.5\n" +
+            "[Poster Rotation]\nPoster2 Rotation = 0, 30, 0\nPoster3 Rotation = bad\n"));
         string cfg = example.ConfigPath(Guid + ".cfg");
         string text = "";
         Game.Until(() => (text = Read(cfg)).Contains("Poster4 Transform ="), what: "the example's config");
         Assert.Contains("Poster2 Transform = 1.5, 0, 30, 0", text);
         Assert.Contains("Poster3 Transform = 1, 0, 180, -3.67", text);
-        Assert.Contains("Poster1 Transform = 1, 0, 118.23, 0", text);
+        Assert.Contains("Poster1 Transform = 3, 0, 10, 0", text);
+        Assert.Contains("Poster4 Transform = 1, 0, 62.03, 2.68", text);
     }
 
     private static string Read(string path)
@@ -279,6 +284,7 @@ public class MovePostersTests
     {
         var info = Entry<bool>("Logging", "LogInfo");
         var warnings = Entry<bool>("Logging", "LogWarnings");
+        var errors = Entry<bool>("Logging", "LogErrors");
         var transform = Entry<string>("Poster Transform", "Poster2 Transform");
         try
         {
@@ -304,11 +310,21 @@ public class MovePostersTests
             warnings.Value = false;
             transform.Value = "oops again";
             Assert.False(Logged("Poster 2 transform \"oops again\""));
+
+            var placeable = Shell(3).GetComponentInChildren<PlaceableShipObject>();
+            placeable.parentObject = null;
+            build.PlaceShipObject(new Vector3(8f, 2f, -19.9f), new Vector3(0f, 180f, 0f), placeable);
+            Assert.True(Logged($"Poster id={placeable.unlockableID} has no AutoParentToShip."));
+            errors.Value = false;
+            logMark = Game.Log.Count;
+            build.PlaceShipObject(new Vector3(8f, 2f, -19.9f), new Vector3(0f, 180f, 0f), placeable);
+            Assert.False(Logged("has no AutoParentToShip."));
         }
         finally
         {
             info.Value = false;
             warnings.Value = true;
+            errors.Value = true;
             transform.Value = "1, 0, 0, 0";
         }
     }

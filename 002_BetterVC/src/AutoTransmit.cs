@@ -202,7 +202,7 @@ internal static class AutoTransmit
 	private static bool StateSendAllowed(float now) => now - lastStateSend >= stateGap;
 
 	/// <summary>
-	/// A flag change every StateCalm seconds or slower is a real start or stop.
+	/// A flag change every StateCalm seconds or slower (past the current gap) is a real start or stop.
 	/// Faster changes are something wiping the state - each start sent then gets
 	/// wiped again, for as long as that lasts - so they are limited to one every
 	/// MaxStateGap seconds. The limit drops back once the state sits still, which
@@ -210,7 +210,7 @@ internal static class AutoTransmit
 	/// </summary>
 	private static void NoteStateSend(float now)
 	{
-		if (now - lastStateSend < StateCalm)
+		if (now - lastStateSend < StateCalm + stateGap)
 		{
 			quickStateSends++;
 			// Gap after each quick send: the first 4 get 0s, then 1, 2, 4, 8, and after that the
