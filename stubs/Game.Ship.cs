@@ -244,15 +244,26 @@ public class Terminal : MonoBehaviour
         currentText = node.clearPreviousText ? text : currentText + text;
     }
 
-    /// <summary>Shows a purchase node when the crew can pay for it.</summary>
+    /// <summary>Shows a purchase node when the crew can pay for it; a ship object in storage is returned from it.</summary>
     public void LoadNewNodeIfAffordable(TerminalNode node)
     {
         if (node.itemCost > groupCredits) return;
         groupCredits -= node.itemCost;
+        var unlockables = StartOfRound.Instance?.unlockablesList?.unlockables;
+        if (node.buyUnlockable && unlockables != null && node.shipUnlockableID >= 0 && node.shipUnlockableID < unlockables.Count
+            && unlockables[node.shipUnlockableID].inStorage)
+        {
+            StartOfRound.Instance.ReturnUnlockableFromStorageServerRpc(node.shipUnlockableID);
+        }
         LoadNewNode(node);
     }
 
-    public string TextPostProcess(string modifiedDisplayText, TerminalNode node) => modifiedDisplayText;
+    /// <summary>Fills in the page's lists: [storedUnlockablesList] names the ship objects in storage, one a line.</summary>
+    public string TextPostProcess(string modifiedDisplayText, TerminalNode node)
+    {
+        var stored = StartOfRound.Instance?.unlockablesList?.unlockables.Where(u => u.inStorage).Select(u => u.unlockableName) ?? Enumerable.Empty<string>();
+        return modifiedDisplayText.Replace("[storedUnlockablesList]", string.Join("\n", stored));
+    }
 
     /// <summary>The player types a sentence: a verb and a noun, a noun alone (its default verb), or an answer to the open question.</summary>
     public TerminalNode ParsePlayerSentence(string sentence)

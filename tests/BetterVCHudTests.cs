@@ -28,7 +28,7 @@ public class BetterVCHudTests
     private static StartOfRound Round(int seats = 4)
     {
         Game.Start();
-        if (!Game.Network.IsListening) Game.Host();
+        if (!Game.Network.IsServer) Game.Host();
         foreach (var go in Scene) if (go) Object.DestroyImmediate(go);
         Scene.Clear();
         // Walkies and Mirage voices left by other tests would be heard in this one.
@@ -440,13 +440,14 @@ public class BetterVCHudTests
         Assert.InRange(checks[1], 4f, 4.75f);
         Assert.InRange(checks[2], 30f, 30.75f);
 
+        // A leave 1 s after a join: the join's check (due by 2 s) is dropped for the leave's (from 2.5 s).
         round.allPlayerScripts[2].isPlayerControlled = true;
-        Seconds(1f);
+        Seconds(1f, 0.25f);
         round.allPlayerScripts[2].isPlayerControlled = false;
-        Seconds(2f);
+        Seconds(1.25f, 0.25f);
         Assert.True(Logged("[health] lobby membership changed (left: Player2 (#2))"));
         Assert.Equal(3, round.voicePlaybackRefreshes);
-        Seconds(0.5f);
+        Seconds(1f, 0.25f);
         Assert.Equal(4, round.voicePlaybackRefreshes);
     }
 

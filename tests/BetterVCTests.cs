@@ -308,6 +308,32 @@ public class BetterVCTests
         Assert.InRange(Restore(), 0f, 2f);
     }
 
+    [Fact]
+    public void Auto_transmit_plans_resends_after_a_join_a_landing_and_a_leave_but_not_a_death()
+    {
+        var round = Round();
+        Walkie(round.allPlayerScripts[0], Vector3.zero);
+        Seconds(1f);
+        var joiner = round.allPlayerScripts[1];
+        joiner.isPlayerControlled = true;
+        Seconds(0.3f);
+        Assert.True(Logged("[auto] player count changed (1 -> 2); transmit state will be re-sent over the next 72s"));
+        round.shipHasLanded = true;
+        Seconds(0.3f);
+        Assert.True(Logged("[auto] ship landed; transmit state will be re-sent over the next 22s"));
+        round.shipHasLanded = false;
+        Seconds(0.3f);
+        Assert.True(Logged("[auto] ship left"));
+
+        // A dead player still counts, so the next join is counted from 2.
+        joiner.isPlayerControlled = false;
+        joiner.isPlayerDead = true;
+        Seconds(0.3f);
+        round.allPlayerScripts[2].isPlayerControlled = true;
+        Seconds(0.3f);
+        Assert.True(Logged("[auto] player count changed (2 -> 3)"));
+    }
+
     // Job 4: chirp de-duplication.
 
     [Fact]

@@ -26,11 +26,14 @@ public class FlavorfulGraphicsTests
         private readonly List<GameObject> roots = new List<GameObject>();
         private readonly StartOfRound previous = StartOfRound.Instance;
 
-        public Interior(string quality = "High")
+        public Interior()
         {
             Game.Start();
             typeof(FlavorfulGraphics).GetField("_failed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
-            Settings(quality);
+            Settings("High");
+            // Whatever round was running ends first, so the feature starts afresh on this one.
+            StartOfRound.Instance = null;
+            Game.Frames(1);
             QualitySettings.anisotropicFiltering = AnisotropicFiltering.Disable;
 
             BrickWall = Lit("BrickWall", new Color(0.8f, 0.6f, 0.5f), Pattern("brick_albedo", false), Pattern("brick_normal", true));
@@ -106,7 +109,7 @@ public class FlavorfulGraphicsTests
             return room.AddComponent<Tile>();
         }
 
-        /// <summary>Runs frames until both rooms are dressed (and any bakes are in).</summary>
+        /// <summary>Runs frames until both rooms have their geometry (and whatever else is asked).</summary>
         public void Dress(Func<bool> more = null) => Game.Until(() =>
             Geometry(First) != null && Geometry(Second) != null && (more == null || more()), 120, "the rooms to be dressed");
 

@@ -44,13 +44,15 @@ public class PosterScene : BaseUnityPlugin
             built = true;
             Ship();
         }
-        var network = NetworkManager.Singleton;
-        if (!acted && video.Value != "" && network.ConnectedClientsIds.Count > 1 && PosterVideoSync.GetVideo(3) is { isPrepared: true })
-        {
-            acted = true;
-            PosterVideoSync.HostSeek(3, double.Parse(video.Value));
-            PosterVideoSync.HostTogglePause(3);
-        }
+        if (!acted && video.Value != "" && NetworkManager.Singleton.ConnectedClientsIds.Count > 1) Act();
+    }
+
+    private void Act()
+    {
+        if (PosterVideoSync.GetVideo(3) is not { isPrepared: true }) return;
+        acted = true;
+        PosterVideoSync.HostSeek(3, double.Parse(video.Value));
+        PosterVideoSync.HostTogglePause(3);
     }
 
     /// <summary>What the game has before a lobby opens: its network manager and the painting prefab.</summary>
@@ -116,20 +118,22 @@ public class MovePostersNetTests : IDisposable
 
     private static Texture Picture(int n) => Poster(n)?.GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_BaseColorMap");
 
+    public MovePostersNetTests() => Game.Start();
+
     public void Dispose()
     {
         Game.Leave();
         Game.Frames(2);
         foreach (var example in examples) example.Dispose();
         File.WriteAllLines("/tmp/h003b_game.log", Game.Log.Skip(logMark)); // DEBUG
-        File.WriteAllLines("/tmp/h003b_example.log", ((Example)examples[0]).Log); // DEBUG
+        if (examples.Count > 0) File.WriteAllLines("/tmp/h003b_example.log", ((Example)examples[0]).Log); // DEBUG
     }
 
     /// <summary>
     /// Starts an example hosting a ship with the given pack (and config, and save keys), then
     /// joins it from here with this process's own pack; the ship is built once joined.
     /// </summary>
-    private Example Join((string File, byte[] Data)[] hostPack, (string File, byte[] Data)[] ownPack, string config = "", string save = "")
+    private Example Join((string File, byte[] Data)[] hostPack, (string File, byte[] Data)[] ownPack, string config = "", string save = "", string scene = "", string folder = null)
     {
         Game.Start();
         Game.Leave();
@@ -137,7 +141,8 @@ public class MovePostersNetTests : IDisposable
         {
             UnityEngine.Object.DestroyImmediate(go);
         }
-        var example = new Example(false, Game.FreePort(), ("tests.posterscene.cfg", "[Scene]\nShip = true\n"), (Guid + ".cfg", config));
+        foreach (var poster in CustomPosters.PosterManager.CreatedPosters.Where(p => p)) UnityEngine.Object.DestroyImmediate(poster);
+        var example = new Example(false, Game.FreePort(), folder ?? AppContext.BaseDirectory, ("tests.posterscene.cfg", "[Scene]\nShip = true\n" + scene), (Guid + ".cfg", config));
         examples.Add(example);
         PutPack(Path.Combine(example.Root, "BepInEx", "plugins", "CustomPosters", "posters"), hostPack);
         if (save != "") Write(Path.Combine(example.Root, "PersistentData", "MovePostersNet"), save);
@@ -185,6 +190,263 @@ public class MovePostersNetTests : IDisposable
         Game.Frames(1300);
         Assert.False(Logged("does not have MovePosters"));
         Assert.False(Logged("different version"));
+    }
+
+    [Fact]
+    public void AHostWithoutMovePostersIsReportedAndThePlaceholdersAreGivenUp()
+    {
+        string folder = Path.Combine(Game.Root, "no-moveposters");
+        Directory.CreateDirectory(folder);
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => Path.GetFileName(f) != "MovePosters.dll"))
+        {
+            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
+        }
+        Join(Pictures((640, 480)), new (string, byte[])[0], folder: folder);
+        Assert.True(Reads(Picture(1), c => { }));
+        Game.Frames(1300);
+        Assert.True(Logged("the host has not answered, so it probably does not have MovePosters"));
+        Assert.Null(Poster(1));
+    }
+
+    [Fact]
+    public void ADifferentMessagesVersionIsWarnedOf()
+    {
+        Game.Host();
+        var w = new FastBufferWriter(4, Unity.Collections.Allocator.Temp);
+        w.WriteValueSafe((byte)2);
+        logMark = Game.Log.Count;
+        Game.Network.CustomMessagingManager.SendNamedMessage("MovePosters.Sync", NetworkManager.ServerClientId, w);
+        Game.Frames(2);
+        Assert.True(Logged("client 0 runs a different version of MovePosters (messages version 2, the host's is 3)"));
+    }
+
+    // ---- 2. A joiner's change of a poster's transform goes to the host ----
+
+    [Theory]
+    [InlineData(true, 100f)]
+    [InlineData(false, 1f)]
+    public void AJoinersTransformIsClampedStoredAndSentBackOnlyWhenTheHostAllowsIt(bool allow, float scale)
+    {
+        var pack = Pictures((1000, 1400), (800, 600), (600, 600), (500, 700));
+        var host = Join(pack, pack, "[Poster Transform]\nAllowPlayerChanges = " + allow + "\n");
+        var entry = Entry<string>("Poster Transform", "Poster1 Transform");
+        try
+        {
+            Game.Until(() => PosterConfig.GetScale(0) == 1f && Poster(1).transform.parent == null, what: "the host's state");
+            entry.Value = "250, 0, 270, 0";
+            Game.Until(() => Math.Abs(Width(Poster(1)) - scale) < 0.01f, what: "the host's answer");
+            Assert.Equal(scale, PosterConfig.GetScale(0));
+            Assert.Equal(allow, File.ReadAllText(host.ConfigPath(Guid + ".cfg")).Contains("Poster1 Transform = 100, 0, -90, 0"));
+        }
+        finally
+        {
+            Game.Leave();
+            entry.Value = "1, 0, 118.23, 0";
+        }
+    }
+
+    // ---- 3. The host's files reach the joiner ----
+
+    [Fact]
+    public void TheJoinerFetchesTheHostsFilesWithProgressResumeAndTheRateBound()
+    {
+        var video = Mp4(1280, 720, 160 * 1024);
+        var host = Pictures((640, 480), (800, 600), (600, 600)).Append(("poster4.mp4", video)).ToArray();
+        string hex = PosterNet.ToHex(System.Security.Cryptography.SHA256.HashData(video));
+        string part = Path.Combine(CacheDir, hex + ".part");
+        string done = Path.Combine(CacheDir, hex + ".mp4");
+        File.Delete(done);
+        Directory.CreateDirectory(CacheDir);
+        File.WriteAllBytes(part, video.Take(64 * 1024).ToArray());
+        string own2 = Path.Combine(CacheDir, PosterNet.ToHex(System.Security.Cryptography.SHA256.HashData(host[1].Item2)) + ".png");
+        File.Delete(own2);
+        Join(host, new[] { ("poster1.png", Png(300, 300)), host[1], host[2] }, "[Content Transfer]\nTransferKBPerSecond = 32\n");
+
+        Game.Until(() => PosterContent.GetLocalStandin(3, out _) == StandinKind.Downloading, what: "the download");
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        PosterContent.GetLocalStandin(3, out byte first);
+        Assert.InRange(first, 35, 60);
+        Assert.Equal("MovePosters.ProgressPlaceholder", Picture(4).name);
+        Game.Until(() => Poster(4).GetComponent<VideoPlayer>() is { } v && v.url == done, what: "the host's video");
+        Assert.True(clock.Elapsed.TotalSeconds > 2, $"took {clock.Elapsed.TotalSeconds} s");
+        Assert.Equal(video, File.ReadAllBytes(done));
+        Assert.False(File.Exists(part));
+        Assert.Equal((640, 480), (Picture(1).width, Picture(1).height));
+        Assert.False(File.Exists(own2));
+    }
+
+    [Fact]
+    public void AFileThatFailsItsHashShowsFailedAndIsFetchedAgainAfterAMinute()
+    {
+        var video = Mp4(1280, 720, 128 * 1024);
+        string hex = PosterNet.ToHex(System.Security.Cryptography.SHA256.HashData(video));
+        string done = Path.Combine(CacheDir, hex + ".mp4");
+        File.Delete(done);
+        File.Delete(Path.Combine(CacheDir, hex + ".part"));
+        var example = Join(new[] { ("poster4.mp4", video) }, new[] { ("poster1.png", Png(300, 300)) }, "[Content Transfer]\nTransferKBPerSecond = 32\n");
+        string file = Path.Combine(example.Root, "BepInEx", "plugins", "CustomPosters", "posters", "poster4.mp4");
+        Game.Until(() => PosterContent.GetLocalStandin(3, out _) == StandinKind.Downloading, what: "the download");
+        File.WriteAllBytes(file, video.Take(video.Length - 100).Concat(new byte[100]).ToArray());
+        Game.Until(() => PosterContent.GetLocalStandin(3, out _) == StandinKind.Failed, what: "the failure");
+        Assert.True(Logged("failed: downloaded file failed hash verification"));
+        Assert.True(Reads(Picture(4), c => c.SetFailed()));
+        File.WriteAllBytes(file, video);
+        Game.Frames(3000);
+        Assert.Equal(StandinKind.Failed, PosterContent.GetLocalStandin(3, out _));
+        Game.Frames(700);
+        Game.Until(() => Poster(4).GetComponent<VideoPlayer>() is { } v && v.url == done, what: "the second try");
+    }
+
+    // ---- 4. Videos above Max Video Poster Resolution are not played ----
+
+    [Fact]
+    public void AVideoAboveTheCapShowsVideoOffAndOneWithinDecodesAtItsPrintedSize()
+    {
+        var transform = Entry<string>("Poster Transform", "Poster2 Transform");
+        try
+        {
+            transform.Value = "0.5, 0, 0, 0";
+            Game.Start();
+            Game.Leave();
+            foreach (var poster in CustomPosters.PosterManager.CreatedPosters.Where(p => p)) UnityEngine.Object.DestroyImmediate(poster);
+            PutPack(Pack, new[] { ("poster1.mp4", Mp4(3840, 2160)), ("poster2.mp4", Mp4(1280, 720)) });
+            PosterScene.Menu("MovePostersCap");
+            Game.Host();
+            PosterScene.Ship();
+            Game.Until(() => Poster(2)?.GetComponent<VideoPlayer>() is { isPrepared: true }, what: "the video");
+            Assert.Null(Poster(1).GetComponent<VideoPlayer>());
+            Assert.True(Reads(Picture(1), c => c.SetVideoOff()));
+            Assert.Equal((640, 360), (Poster(2).GetComponent<VideoPlayer>().targetTexture.width, Poster(2).GetComponent<VideoPlayer>().targetTexture.height));
+        }
+        finally
+        {
+            transform.Value = "1, 0, 0, 0";
+        }
+    }
+
+    // ---- 5. The host's play, pause and seek reach the joiner ----
+
+    [Fact]
+    public void TheHostsPauseAndSeekReachTheJoinerWhoseDriftIsCorrected()
+    {
+        var pack = new[] { ("poster4.mp4", Mp4(1280, 720)) };
+        Join(pack, pack, scene: "Video = 30\n");
+        Game.Until(() => Poster(4).GetComponent<VideoPlayer>() is { isPrepared: true, isPlaying: false } v && Math.Abs(v.time - 30) < 0.01, what: "the host's pause at 30 s");
+        var video = Poster(4).GetComponent<VideoPlayer>();
+        video.time = 3;
+        Game.Frames(1);
+        Assert.Equal(30, video.time, 2);
+    }
+
+    // ---- 6. The board in front of a poster lists who is missing it ----
+
+    [Fact]
+    public void TheBoardListsTheDownloadingPlayerUntilHeHasThePoster()
+    {
+        var video = Mp4(1280, 720, 96 * 1024);
+        string hex = PosterNet.ToHex(System.Security.Cryptography.SHA256.HashData(video));
+        File.Delete(Path.Combine(CacheDir, hex + ".mp4"));
+        File.Delete(Path.Combine(CacheDir, hex + ".part"));
+        Join(new[] { ("poster4.mp4", video) }, new[] { ("poster1.png", Png(300, 300)) }, "[Content Transfer]\nTransferKBPerSecond = 32\n");
+        Game.Until(() => PosterStandinOverlay.IsActive(3), what: "the board");
+        PosterStandinOverlay.TryGetTexture(Poster(4), out var board);
+        for (int i = 0; i < 100; i++) { Game.Frames(3); var cv = typeof(PosterStandinOverlay).GetField("_boards", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null) as Array; var b = cv!.GetValue(3); if (b == null) continue; var canvas = b.GetType().GetField("Canvas")!.GetValue(b); var rows = (System.Collections.IList)canvas!.GetType().GetField("_rows", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(canvas)!; File.AppendAllText("/tmp/h003b_rows.log", string.Join("|", rows.Cast<object>().Select(r => r.GetType().GetField("Text")!.GetValue(r))) + "\n"); } // DEBUG
+        Game.Until(() => Enumerable.Range(1, 99).Any(p => Reads(board, c => c.SetEntries(new() { ("Player #1", StandinKind.Downloading, p) }))), what: "the list");
+        Game.Until(() => !PosterStandinOverlay.IsActive(3), what: "the board to go");
+    }
+
+    // ---- the rules ----
+
+    [Fact]
+    public void TheBoardGathersEachPlayersLatestReport()
+    {
+        Game.Host();
+        Game.Frames(1);
+        PosterStandinSync.Reset();
+        PosterStandinSync.OnReport(5, 0, (byte)StandinKind.Downloading, 150);
+        PosterStandinSync.OnReport(6, 0, (byte)StandinKind.Failed, 0);
+        PosterStandinSync.OnReport(7, 0, 9, 0);
+        PosterStandinSync.OnReport(6, 0, (byte)StandinKind.Ready, 0);
+        var entries = (List<StandinEntry>)typeof(PosterStandinSync).GetMethod("Aggregate", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { 0 })!;
+        Assert.Equal(new[] { (5UL, StandinKind.Downloading, (byte)100) }, entries.Select(e => (e.ClientId, e.Kind, e.Percent)));
+        PosterStandinSync.OnClientLeft(5);
+        Assert.Empty((List<StandinEntry>)typeof(PosterStandinSync).GetMethod("Aggregate", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { 0 })!);
+    }
+
+    [Theory]
+    [InlineData(1280, 720, 0, true, 1280, 720)]
+    [InlineData(720, 1280, 0, true, 720, 1280)]
+    [InlineData(1280, 720, -1, false, 0, 0)]
+    [InlineData(1280, 720, 1, false, 0, 0)]
+    public void TheVideoSizeIsReadFromTheFirstVideoTrackInTheMp4Header(int width, int height, int damage, bool ok, int w, int h)
+    {
+        var data = Mp4(width, height);
+        if (damage < 0) data = data.Take(data.Length - 30).ToArray();
+        if (damage > 0) data = System.Text.Encoding.ASCII.GetBytes("free").Concat(data).ToArray();
+        string path = Path.Combine(Game.Root, "header.mp4");
+        Directory.CreateDirectory(Game.Root);
+        File.WriteAllBytes(path, data);
+        Assert.Equal((ok, w, h), (PosterVideoHeader.TryReadSize(path, out int rw, out int rh), rw, rh));
+    }
+
+    [Theory]
+    [InlineData(3840, 2160, 1080, true)]
+    [InlineData(1080, 1920, 1080, false)]
+    [InlineData(640, 360, 0, true)]
+    public void OnlyVideosAboveTheCapAreOff(int width, int height, int cap, bool off)
+    {
+        var entry = Entry<int>("Game Rendering", "Max Video Poster Resolution (p)");
+        entry.Value = cap;
+        Assert.Equal(off, PosterContent.IsVideoOverMyLimit(width, height, true));
+        entry.Value = 1080;
+    }
+
+    [Fact]
+    public void ADownloadNeedsItsSizeAndTheHeadroomFree()
+    {
+        Assert.True(PosterContent.HasRoomFor(1024, out _));
+        Assert.False(PosterContent.HasRoomFor(long.MaxValue / 2, out string why));
+        Assert.StartsWith("not enough free disk space", why);
+    }
+
+    [Theory]
+    [InlineData(10000, 100000, 8192)]
+    [InlineData(100000, 100000, 98304)]
+    [InlineData(5000, 0, 0)]
+    public void AResumeStartsAtTheLastWholeBlockOfThePartAndLeavesTheLastChunk(int part, int size, long resume)
+    {
+        var entry = new PosterContentEntry { Hash = new byte[32], Size = size, Ext = 1 };
+        entry.Hash[0] = 0xAB;
+        Directory.CreateDirectory(PosterContent.CacheDir);
+        File.WriteAllBytes(Path.Combine(PosterContent.CacheDir, entry.HashHex + ".part"), new byte[part]);
+        var args = new object[] { entry, 0L };
+        typeof(PosterNet).GetMethod("GetResumePoint", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
+        File.Delete(Path.Combine(PosterContent.CacheDir, entry.HashHex + ".part"));
+        Assert.Equal(resume, (long)args[1]);
+    }
+
+    [Fact]
+    public void AManifestOfMoreThan32EntriesIsIgnored()
+    {
+        Game.Start();
+        Game.Leave();
+        var w = new FastBufferWriter(16, Unity.Collections.Allocator.Temp);
+        w.WriteValueSafe(true);
+        w.WriteValueSafe(33);
+        logMark = Game.Log.Count;
+        typeof(PosterNet).GetMethod("OnManifestMessage", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { 0UL, new FastBufferReader(w, Unity.Collections.Allocator.Temp) });
+        Assert.True(Logged("ignoring manifest with implausible entry count 33"));
+    }
+
+    /// <summary>Whether the texture shows what a progress picture of its size shows in the given state.</summary>
+    private static bool Reads(Texture texture, Action<PosterProgressCanvas> state)
+    {
+        var canvas = new PosterProgressCanvas(texture.width, texture.height);
+        state(canvas);
+        File.AppendAllText("/tmp/h003b_reads.log", $"{texture.name} {texture.width}x{texture.height} vs {canvas.Texture.width}x{canvas.Texture.height} diff={((Texture2D)texture).GetPixels32().Zip(canvas.Texture.GetPixels32()).Count(p => p.First.r != p.Second.r || p.First.g != p.Second.g)}\n"); // DEBUG
+        bool same = ((Texture2D)texture).GetPixels32().Select(c => (c.r, c.g, c.b, c.a)).SequenceEqual(canvas.Texture.GetPixels32().Select(c => (c.r, c.g, c.b, c.a)));
+        canvas.Dispose();
+        return same;
     }
 
     // ---- files made for the tests (the picture and video makers of MovePostersTests) ----

@@ -34,12 +34,14 @@ public class MovePostersViewTests
 
     /// <summary>
     /// The ship with its HUD (a root canvas holding the player's screen and the HUD beside it),
-    /// the player standing still with a visor, and CustomPosters' four posters (poster 4 a video).
+    /// the player standing still with a visor, and CustomPosters' four posters (poster 4 a video),
+    /// loaded from the given save (a new one when none is given).
     /// </summary>
-    private static PlayerControllerB Ship()
+    private static PlayerControllerB Ship(string save = null)
     {
         Game.Start();
         if (!Game.Network.IsListening) Game.Host();
+        var (oldPoster, oldShell) = (Poster(4), Shell(4));
         foreach (var go in Scene) if (go) UnityEngine.Object.DestroyImmediate(go);
         Scene.Clear();
         LayerMask.SetLayerName(26, "PlaceableObject");
@@ -53,7 +55,7 @@ public class MovePostersViewTests
         File.WriteAllBytes(Path.Combine(folder, "poster4.mp4"), Media.Mp4(1280, 720));
 
         var network = Add<GameNetworkManager>("GameNetworkManager");
-        network.currentSaveFileName = "MovePostersView";
+        network.currentSaveFileName = save ?? "MovePostersView" + System.Guid.NewGuid().ToString("N");
         var player = Add<PlayerControllerB>("Player");
         var eye = new GameObject("Camera");
         eye.transform.SetParent(player.transform, false);
@@ -94,8 +96,9 @@ public class MovePostersViewTests
         round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
         round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Orange suit" });
         round.LoadUnlockables();
-        Game.Until(() => Shell(4) != null && Poster(4) != null && PosterVideoSync.GetVideo(3) is { isPlaying: true }, what: "the posters");
-        Game.Frames(2);
+        Game.Until(() => Shell(4) != oldShell && Poster(4) != oldPoster && Poster(4)?.GetComponent<CustomPosters.PosterRenderer>() != null, what: "the posters");
+        // A stare left from an earlier ship runs out first.
+        Seconds(0.5f);
         return player;
     }
 
@@ -148,6 +151,207 @@ public class MovePostersViewTests
         Assert.Equal(0f, Overlay(1));
         Assert.Equal(1f, HudAlpha());
         Assert.True(visor.enabled);
+    }
+
+    [Fact]
+    public void AStaredVideoPlaysItsSoundAtTheChosenVolumeIn2D()
+    {
+        var player = Ship();
+        var video = PosterVideoSync.GetVideo(3);
+        var source = video.GetTargetAudioSource(0);
+        source.volume = 0.5f;
+        source.spatialBlend = 1f;
+        PosterControlsSettings.SetStareVolume(200);
+        Face(player, 4);
+        Seconds(2.6f);
+        Assert.Equal(1f, source.volume);
+        Assert.Equal(2f, source.GetComponent<StareGain>().Target, 3);
+        Assert.Equal(0f, source.spatialBlend, 3);
+        Assert.True(video.isPlaying);
+
+        player.transform.position += new Vector3(0f, 0.2f, 0f);
+        Seconds(0.5f);
+        Assert.Equal(0.5f, source.volume);
+        Assert.Equal(1f, source.GetComponent<StareGain>().Target, 3);
+        Assert.Equal(1f, source.spatialBlend);
+        Assert.True(video.isPlaying);
+        PosterControlsSettings.SetStareVolume(100);
+    }
+
+    /// <summary>The mod's own click action (left mouse).</summary>
+    private static UnityEngine.InputSystem.InputAction Click() =>
+        UnityEngine.InputSystem.InputSystem.ListEnabledActions().Single(a => a.name == "MovePostersClick");
+
+    /// <summary>The player looks at a point of the stared poster's control bar, given as fractions of its width and height.</summary>
+    private static void AimAtBar(PlayerControllerB player, float along, float up = 0.5f)
+    {
+        Assert.True(PosterOverlay.TryGetStaredPoster(out _, out var strip, out _));
+        var at = strip.Origin + strip.U * along + strip.V * up;
+        player.transform.rotation = Quaternion.LookRotation(at - player.gameplayCamera.transform.position, Vector3.up);
+        var look = player.playerActions.Movement.Look;
+        look.SetValue(new Vector2(0.2f, 0f));
+        Game.Frames(1);
+        look.SetValue(Vector2.zero);
+        Seconds(0.3f);
+    }
+
+    private static void Press(float hold = 0f)
+    {
+        Click().Press();
+        Seconds(hold + 1f / 60f);
+        Click().Release();
+        Game.Frames(1);
+    }
+
+    /// <summary>The bar's shapes as drawn: the last vertex is the crosshair's dot.</summary>
+    private static Color32 CrosshairColor() =>
+        GameObject.Find("MovePosters_OverlayControls").GetComponentInChildren<PosterStripGraphic>().builtMesh.vertices.Last().Color;
+
+    /// <summary>Poster 4's bar from the left: play, time, timeline, speaker and volume, fullscreen.</summary>
+    private const float PlayAt = 0.04f, TimelineAt = 0.245f, TimelineLength = 0.41f, VolumeAt = 0.728f, VolumeLength = 0.192f, FullscreenAt = 0.96f;
+
+    [Fact]
+    public void TheControlBarPlaysPausesSeeksAndSetsTheVolume()
+    {
+        var player = Ship();
+        var video = PosterVideoSync.GetVideo(3);
+        Face(player, 4);
+        Seconds(2.6f);
+        Assert.Equal(0f, GameObject.Find("MovePosters_OverlayControls")?.GetComponent<CanvasGroup>().alpha ?? 0f);
+
+        AimAtBar(player, PlayAt);
+        Assert.True(GameObject.Find("MovePosters_OverlayControls").GetComponent<CanvasGroup>().alpha > 0.9f);
+        Assert.Equal((Color32)PosterBody.CurrentColor(), CrosshairColor());
+        player.ActivateItem_performed(default);
+        Assert.Equal(0, player.itemActivations);
+        Press();
+        Assert.False(video.isPlaying);
+        Assert.True(PosterVideoSync.IsPaused(3));
+
+        AimAtBar(player, TimelineAt + TimelineLength * 0.5f);
+        Press();
+        Assert.Equal(5.0, video.time, 1);
+        AimAtBar(player, PlayAt);
+        Press();
+        Assert.True(video.isPlaying);
+
+        AimAtBar(player, VolumeAt + VolumeLength * 0.75f);
+        Press();
+        Assert.InRange(PosterControlsSettings.StareVolumePercent, 215, 235);
+
+        AimAtBar(player, 0.5f, 5f);
+        Assert.Equal((Color32)Color.white, CrosshairColor());
+        player.ActivateItem_performed(default);
+        Assert.Equal(1, player.itemActivations);
+        PosterControlsSettings.SetStareVolume(100);
+    }
+
+    private static GameObject Fullscreen() => GameObject.Find("MovePosters_Fullscreen");
+
+    [Fact]
+    public void TheFullscreenButtonShowsThePosterAloneUntilThePlayerMoves()
+    {
+        var player = Ship();
+        var target = PosterVideoSync.GetVideo(3).targetTexture;
+        Face(player, 4);
+        Seconds(2.6f);
+        AimAtBar(player, FullscreenAt);
+        Press();
+        Assert.Equal(32000, Fullscreen().GetComponent<Canvas>().sortingOrder);
+        Assert.Equal(Color.black, Fullscreen().GetComponentInChildren<Image>().color);
+        var picture = Fullscreen().GetComponentInChildren<RawImage>();
+        Assert.Same(target, picture.texture);
+        Assert.Equal((1280, 720), (target.width, target.height));
+        Assert.Equal(1280f / 720f, picture.GetComponent<AspectRatioFitter>().aspectRatio, 3);
+        Seconds(1f);
+        Assert.NotNull(Fullscreen());
+
+        player.transform.position += new Vector3(0f, 0f, 0.2f);
+        Game.Frames(1);
+        Assert.Null(Fullscreen());
+    }
+
+    /// <summary>The ship's terminal with the game's buy, confirm and deny words, woken up in the scene.</summary>
+    private static Terminal Terminal()
+    {
+        var go = new GameObject("Terminal");
+        Scene.Add(go);
+        go.SetActive(false);
+        var terminal = go.AddComponent<Terminal>();
+        terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
+        terminal.terminalNodes.allKeywords = new[] { "buy", "confirm", "deny", "storage" }.Select(word =>
+        {
+            var keyword = ScriptableObject.CreateInstance<TerminalKeyword>();
+            keyword.word = word;
+            keyword.isVerb = word == "buy";
+            return keyword;
+        }).ToArray();
+        terminal.terminalNodes.allKeywords[3].specialKeywordResult = ScriptableObject.CreateInstance<TerminalNode>();
+        terminal.terminalNodes.allKeywords[3].specialKeywordResult.displayText = "Stored:\n[storedUnlockablesList]";
+        go.SetActive(true);
+        return terminal;
+    }
+
+    [Fact]
+    public void AStoredPosterIsHiddenAndTheTerminalBringsItBack()
+    {
+        string save = "MovePostersStore" + System.Guid.NewGuid().ToString("N");
+        Ship(save);
+        int id = Shell(4).GetComponentInChildren<PlaceableShipObject>().unlockableID;
+        ShipBuildModeManager.Instance.StoreObjectServerRpc(id, 0);
+        Game.Frames(2);
+        Assert.True(ES3.Load("MovePosters_Poster4_Stored", save, false));
+
+        Ship(save);
+        var terminal = Terminal();
+        var poster = Poster(4);
+        var video = PosterVideoSync.GetVideo(3);
+        Assert.True(StartOfRound.Instance.unlockablesList.unlockables[id].inStorage);
+        Assert.All(poster.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
+        Assert.All(poster.GetComponentsInChildren<Collider>(true), c => Assert.False(c.enabled));
+        Assert.False(video.isPlaying);
+        terminal.OnSubmit("storage");
+        Assert.Contains("Poster 4 (type: poster4)", terminal.currentText);
+
+        terminal.OnSubmit("poster4");
+        Assert.Equal("Return Poster 4 from storage?\n\nPlease CONFIRM or DENY.\n\n", terminal.currentText);
+        terminal.OnSubmit("confirm");
+        Assert.Equal("Poster 4 was returned to the ship.\n\n", terminal.currentText);
+        Game.Frames(2);
+        Assert.False(StartOfRound.Instance.unlockablesList.unlockables[id].inStorage);
+        Assert.All(poster.GetComponentsInChildren<Renderer>(true), r => Assert.True(r.enabled));
+        Assert.All(poster.GetComponentsInChildren<Collider>(true), c => Assert.True(c.enabled));
+        Assert.True(video.isPlaying);
+        Assert.False(ES3.Load("MovePosters_Poster4_Stored", save, true));
+    }
+
+    [Fact]
+    public void ThePosterBodyTakesTheConfiguredColourLive()
+    {
+        var color = Entry<string>("Poster Body", "Color");
+        var cap = Entry<int>("Game Rendering", "Max Video Poster Resolution (p)");
+        try
+        {
+            cap.Value = 480;
+            var player = Ship();
+            var body = Poster(1).transform.Find("MovePosters_Body").GetComponent<MeshRenderer>().sharedMaterial;
+            var notice = (Texture2D)Poster(4).GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_BaseColorMap");
+            Assert.Equal((Color)new Color32(255, 20, 148, 255), body.color);
+            Assert.Equal(new Color32(255, 20, 148, 255), (Color32)notice.GetPixel(0, 0));
+
+            color.Value = "#00FF00";
+            Assert.Equal(Color.green, body.color);
+            Assert.Equal(Color.green, notice.GetPixel(0, 0));
+            Face(player, 1);
+            Seconds(2.6f);
+            AimAtBar(player, FullscreenAt);
+            Assert.Equal((Color32)Color.green, CrosshairColor());
+        }
+        finally
+        {
+            color.Value = "#FF1494";
+            cap.Value = 1080;
+        }
     }
 }
 

@@ -1251,6 +1251,18 @@ namespace moveposters
             }
         }
 
+        // A file whose download failed is tried again once its wait is over.
+        private static void RetryFailed()
+        {
+            foreach (var hex in new List<string>(FailedUntil.Keys))
+            {
+                if (Time.unscaledTime < FailedUntil[hex]) continue;
+                FailedUntil.Remove(hex);
+                foreach (var pair in new List<KeyValuePair<ulong, PosterContentEntry>>(Manifest))
+                    if (pair.Value.HashHex == hex) Reconcile(pair.Key);
+            }
+        }
+
         private static void OnDownloadDone(PosterContentEntry entry, bool ok, string info)
         {
             _downloading = false;
@@ -1655,6 +1667,7 @@ namespace moveposters
             }
             if (!PosterNet.IsRemoteClient) return;
 
+            RetryFailed();
             TickDownloads();
 
             // Placeholders waiting for a manifest that never came are given up.

@@ -224,13 +224,14 @@ namespace moveposters
             {
                 if (stored)
                 {
-                    // Only a video that is playing is paused and marked. A video already paused by
-                    // something else is left paused when the poster comes back.
+                    // Only a video that is playing is marked. A video already paused by something
+                    // else is left paused when the poster comes back; one still being prepared is
+                    // paused before it starts.
                     if (player.isPlaying)
                     {
-                        player.Pause();
                         VideoPausedByUs[index] = true;
                     }
+                    player.Pause();
                 }
                 else if (VideoPausedByUs[index])
                 {

@@ -28,7 +28,8 @@ namespace moveposters.Patches
 
             foreach (GameObject poster in posters)
             {
-                if (poster == null)
+                // A stored poster keeps its colliders off.
+                if (poster == null || PosterStorage.IsStoredPoster(poster))
                 {
                     continue;
                 }
@@ -58,8 +59,8 @@ namespace moveposters.Patches
                     }
                     else
                     {
-                        // Outside build mode this turns back on every poster collider that is off,
-                        // including any that were off before build mode began.
+                        // Outside build mode this turns back on every collider of a poster on the
+                        // wall that is off, including any that were off before build mode began.
                         if (collider.enabled)
                         {
                             continue;
