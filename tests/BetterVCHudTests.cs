@@ -415,6 +415,7 @@ public class BetterVCHudTests
         Assert.True(Logged("[health] walkies +0s:"));
 
         Seconds(1.5f);
+        File.WriteAllLines("/tmp/h002b_dbg2.txt", Game.Log.Skip(mark).Where(l => l.Contains("BetterVC")).Append($"{Unity.Netcode.NetworkManager.Singleton.IsListening} {Unity.Netcode.NetworkManager.Singleton == Game.Network} {GameNetworkManager.Instance.isDisconnecting}"));
         Assert.True(Logged("[health] +1.5s: 1 voice(s) look broken (Player1 (#1): audio source is switched off)"));
         Assert.Equal(1, round.voicePlaybackRefreshes);
         Assert.Equal(1, round.voiceEffectUpdates);

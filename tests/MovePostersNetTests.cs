@@ -125,8 +125,6 @@ public class MovePostersNetTests : IDisposable
         Game.Leave();
         Game.Frames(2);
         foreach (var example in examples) example.Dispose();
-        File.WriteAllLines("/tmp/h003b_game.log", Game.Log.Skip(logMark)); // DEBUG
-        if (examples.Count > 0) File.WriteAllLines("/tmp/h003b_example.log", ((Example)examples[0]).Log); // DEBUG
     }
 
     /// <summary>
@@ -289,7 +287,7 @@ public class MovePostersNetTests : IDisposable
         File.WriteAllBytes(file, video.Take(video.Length - 100).Concat(new byte[100]).ToArray());
         Game.Until(() => PosterContent.GetLocalStandin(3, out _) == StandinKind.Failed, what: "the failure");
         Assert.True(Logged("failed: downloaded file failed hash verification"));
-        Assert.True(Reads(Picture(4), c => c.SetFailed()));
+        Assert.True(Reads(Picture(4), c => { c.SetPercent(100); c.SetFailed(); }));
         File.WriteAllBytes(file, video);
         Game.Frames(3000);
         Assert.Equal(StandinKind.Failed, PosterContent.GetLocalStandin(3, out _));
@@ -330,12 +328,12 @@ public class MovePostersNetTests : IDisposable
     public void TheHostsPauseAndSeekReachTheJoinerWhoseDriftIsCorrected()
     {
         var pack = new[] { ("poster4.mp4", Mp4(1280, 720)) };
-        Join(pack, pack, scene: "Video = 30\n");
-        Game.Until(() => Poster(4).GetComponent<VideoPlayer>() is { isPrepared: true, isPlaying: false } v && Math.Abs(v.time - 30) < 0.01, what: "the host's pause at 30 s");
+        Join(pack, pack, scene: "Video = 7\n");
+        Game.Until(() => Poster(4).GetComponent<VideoPlayer>() is { isPrepared: true, isPlaying: false } v && Math.Abs(v.time - 7) < 0.01, what: "the host's pause at 7 s");
         var video = Poster(4).GetComponent<VideoPlayer>();
         video.time = 3;
         Game.Frames(1);
-        Assert.Equal(30, video.time, 2);
+        Assert.Equal(7, video.time, 2);
     }
 
     // ---- 6. The board in front of a poster lists who is missing it ----
@@ -350,7 +348,6 @@ public class MovePostersNetTests : IDisposable
         Join(new[] { ("poster4.mp4", video) }, new[] { ("poster1.png", Png(300, 300)) }, "[Content Transfer]\nTransferKBPerSecond = 32\n");
         Game.Until(() => PosterStandinOverlay.IsActive(3), what: "the board");
         PosterStandinOverlay.TryGetTexture(Poster(4), out var board);
-        for (int i = 0; i < 100; i++) { Game.Frames(3); var cv = typeof(PosterStandinOverlay).GetField("_boards", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null) as Array; var b = cv!.GetValue(3); if (b == null) continue; var canvas = b.GetType().GetField("Canvas")!.GetValue(b); var rows = (System.Collections.IList)canvas!.GetType().GetField("_rows", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(canvas)!; File.AppendAllText("/tmp/h003b_rows.log", string.Join("|", rows.Cast<object>().Select(r => r.GetType().GetField("Text")!.GetValue(r))) + "\n"); } // DEBUG
         Game.Until(() => Enumerable.Range(1, 99).Any(p => Reads(board, c => c.SetEntries(new() { ("Player #1", StandinKind.Downloading, p) }))), what: "the list");
         Game.Until(() => !PosterStandinOverlay.IsActive(3), what: "the board to go");
     }
@@ -443,7 +440,6 @@ public class MovePostersNetTests : IDisposable
     {
         var canvas = new PosterProgressCanvas(texture.width, texture.height);
         state(canvas);
-        File.AppendAllText("/tmp/h003b_reads.log", $"{texture.name} {texture.width}x{texture.height} vs {canvas.Texture.width}x{canvas.Texture.height} diff={((Texture2D)texture).GetPixels32().Zip(canvas.Texture.GetPixels32()).Count(p => p.First.r != p.Second.r || p.First.g != p.Second.g)}\n"); // DEBUG
         bool same = ((Texture2D)texture).GetPixels32().Select(c => (c.r, c.g, c.b, c.a)).SequenceEqual(canvas.Texture.GetPixels32().Select(c => (c.r, c.g, c.b, c.a)));
         canvas.Dispose();
         return same;

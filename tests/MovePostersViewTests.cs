@@ -353,6 +353,172 @@ public class MovePostersViewTests
             cap.Value = 1080;
         }
     }
+
+    // ---- the rules the jobs rest on ----
+
+    [Fact]
+    public void OnlyAnUnblockedPosterLookedAtIsStaredAtAndOnlyWithTheSettingOn()
+    {
+        var player = Ship();
+        Face(player, 1);
+        var crate = Add<BoxCollider>("Crate");
+        crate.transform.position = Vector3.Lerp(player.transform.position, Poster(1).transform.position, 0.5f);
+        crate.size = new Vector3(0.5f, 0.5f, 0.5f);
+        Seconds(3f);
+        Assert.Equal(0f, Overlay(1));
+
+        UnityEngine.Object.DestroyImmediate(crate.gameObject);
+        Seconds(2.6f);
+        Assert.Equal(1f, Overlay(1), 2);
+        player.transform.rotation = Quaternion.LookRotation(Vector3.up + player.transform.right, Vector3.up);
+        Seconds(0.5f);
+        Assert.Equal(0f, Overlay(1));
+
+        var stare = Entry<bool>("Game Rendering", "Full Resolution Stare");
+        try
+        {
+            stare.Value = false;
+            Face(player, 1);
+            Seconds(3f);
+            Assert.Null(GameObject.Find("MovePosters_OverlayDriver"));
+            Assert.Null(GameObject.Find("MovePosters_Overlay_1"));
+        }
+        finally
+        {
+            stare.Value = true;
+        }
+    }
+
+    [Fact]
+    public void AVideoWithoutASourceGetsItsOwnSilentOneAndKeepsPlaying()
+    {
+        var player = Ship();
+        var video = PosterVideoSync.GetVideo(3);
+        video.audioOutputMode = UnityEngine.Video.VideoAudioOutputMode.Direct;
+        PosterStareAudio.Attach(Poster(4), 3);
+        var own = video.GetTargetAudioSource(0);
+        Assert.Equal("MovePosters_StareAudio", own.name);
+        Assert.Equal(0f, own.volume);
+        Face(player, 4);
+        Seconds(2.6f);
+        Assert.Equal(1f, own.volume, 3);
+        Assert.True(video.isPlaying);
+    }
+
+    [Fact]
+    public void TheStareVolumeIsClampedAndItsGainSoftLimited()
+    {
+        PosterControlsSettings.SetStareVolume(400);
+        Assert.Equal(300, PosterControlsSettings.StareVolumePercent);
+        PosterControlsSettings.SetStareVolume(-5);
+        Assert.Equal(0, PosterControlsSettings.StareVolumePercent);
+        PosterControlsSettings.SetStareVolume(100);
+
+        var gain = Add<StareGain>("Gain");
+        var filter = typeof(StareGain).GetMethod("OnAudioFilterRead", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        gain.Target = 3f;
+        filter.Invoke(gain, new object[] { new float[256], 2 });
+        var samples = new[] { 0.1f, -0.1f, 0.5f, -0.5f, 2f, -2f };
+        filter.Invoke(gain, new object[] { samples, 2 });
+        Assert.Equal(0.3f, samples[0], 4);
+        Assert.Equal(-0.3f, samples[1], 4);
+        Assert.InRange(samples[2], 0.9f, 1f);
+        Assert.Equal(-samples[2], samples[3]);
+        Assert.InRange(samples[4], samples[2], 1f);
+    }
+
+    [Theory]
+    [InlineData("moving")]
+    [InlineData("looking around")]
+    [InlineData("walking")]
+    [InlineData("jumping")]
+    [InlineData("crouching")]
+    [InlineData("the menu")]
+    [InlineData("the terminal")]
+    [InlineData("chat")]
+    [InlineData("damage")]
+    [InlineData("death")]
+    [InlineData("build mode")]
+    public void TheFullscreenViewCloses(string on)
+    {
+        var player = Ship();
+        Face(player, 1);
+        PosterFullscreen.Enter(0, player);
+        Assert.Equal(1000f / 1400f, Fullscreen().GetComponentInChildren<AspectRatioFitter>().aspectRatio, 3);
+        var actions = UnityEngine.InputSystem.InputSystem.actions;
+        var input = on switch
+        {
+            "looking around" => player.playerActions.Movement.Look,
+            "walking" => actions.AddAction("Move"),
+            "jumping" => actions.AddAction("Jump"),
+            "crouching" => actions.AddAction("Crouch"),
+            _ => null,
+        };
+        try
+        {
+            input?.SetValue(new Vector2(0f, 1f));
+            input?.Press();
+            if (on == "moving") player.transform.position += new Vector3(0.2f, 0f, 0f);
+            if (on == "the menu") player.quickMenuManager.isMenuOpen = true;
+            if (on == "the terminal") player.inSpecialMenu = true;
+            if (on == "chat") player.isTypingChat = true;
+            if (on == "damage") player.health -= 10;
+            if (on == "death") player.isPlayerDead = true;
+            if (on == "build mode") ShipBuildModeManager.Instance.InBuildMode = true;
+            Game.Frames(1);
+            // Input counts only after the first 0.3 s.
+            if (input != null)
+            {
+                Assert.NotNull(Fullscreen());
+                Seconds(0.3f);
+            }
+            Assert.Null(Fullscreen());
+        }
+        finally
+        {
+            input?.SetValue(Vector2.zero);
+            input?.Release();
+            ShipBuildModeManager.Instance.InBuildMode = false;
+        }
+    }
+
+    [Fact]
+    public void TheTerminalSaysAPosterIsOnTheShipAndCancelsOnDeny()
+    {
+        Ship();
+        var terminal = Terminal();
+        terminal.OnSubmit("poster2");
+        terminal.OnSubmit("confirm");
+        Assert.Equal("Poster 2 is already on the ship.\n\n", terminal.currentText);
+
+        int id = Shell(2).GetComponentInChildren<PlaceableShipObject>().unlockableID;
+        ShipBuildModeManager.Instance.StoreObjectServerRpc(id, 0);
+        terminal.OnSubmit("poster2");
+        terminal.OnSubmit("deny");
+        Assert.Equal("Cancelled.\n\n", terminal.currentText);
+        Assert.True(StartOfRound.Instance.unlockablesList.unlockables[id].inStorage);
+    }
+
+    [Theory]
+    [InlineData("#00FF00", 0, 255, 0)]
+    [InlineData(" lime ", 0, 255, 0)]
+    [InlineData("#F00", 255, 0, 0)]
+    [InlineData("pinkish", 255, 20, 148)]
+    [InlineData("", 255, 20, 148)]
+    public void TheBodyColourIsReadOrFallsBackToPink(string text, byte r, byte g, byte b)
+    {
+        Game.Start();
+        var color = Entry<string>("Poster Body", "Color");
+        try
+        {
+            color.Value = text;
+            Assert.Equal(new Color32(r, g, b, 255), (Color32)PosterBody.CurrentColor());
+        }
+        finally
+        {
+            color.Value = "#FF1494";
+        }
+    }
 }
 
 /// <summary>Small picture and video files for the poster pack.</summary>

@@ -152,9 +152,11 @@ namespace moveposters
                 return;
             }
 
-            // Same state on the same object: nothing to do. This early return is what keeps the
+            // Same state on the same object: nothing to do, unless a stored poster's video has
+            // started since (its content came after). This early return is what keeps the
             // frequent calls cheap.
-            if (wantStored == Applied[index] && poster == AppliedTo[index])
+            if (wantStored == Applied[index] && poster == AppliedTo[index]
+                && !(wantStored && poster.GetComponent<VideoPlayer>() is { isPlaying: true }))
             {
                 return;
             }
@@ -224,14 +226,13 @@ namespace moveposters
             {
                 if (stored)
                 {
-                    // Only a video that is playing is marked. A video already paused by something
-                    // else is left paused when the poster comes back; one still being prepared is
-                    // paused before it starts.
+                    // Only a video that is playing is paused and marked. A video already paused by
+                    // something else is left paused when the poster comes back.
                     if (player.isPlaying)
                     {
+                        player.Pause();
                         VideoPausedByUs[index] = true;
                     }
-                    player.Pause();
                 }
                 else if (VideoPausedByUs[index])
                 {
