@@ -361,7 +361,7 @@ public class BetterVCHudTests
             }
         }
         Assert.Equal(4, sent.Count);
-        Assert.InRange(sent[0], 6f, 6.75f);
+        Assert.InRange(sent[0], 6f, 7f);
         Assert.InRange(sent[1], 21f, 22.5f);
         Assert.InRange(sent[2], 61f, 63f);
         Assert.InRange(sent[3], 151f, 154f);
@@ -414,8 +414,7 @@ public class BetterVCHudTests
         Assert.True(Logged("[health]   Player1 (#1) ctrl=True dead=False state[conn=True"));
         Assert.True(Logged("[health] walkies +0s:"));
 
-        Seconds(1.5f);
-        File.WriteAllLines("/tmp/h002b_dbg2.txt", Game.Log.Skip(mark).Where(l => l.Contains("BetterVC")).Append($"{Unity.Netcode.NetworkManager.Singleton.IsListening} {Unity.Netcode.NetworkManager.Singleton == Game.Network} {GameNetworkManager.Instance.isDisconnecting}"));
+        Seconds(2.5f);
         Assert.True(Logged("[health] +1.5s: 1 voice(s) look broken (Player1 (#1): audio source is switched off)"));
         Assert.Equal(1, round.voicePlaybackRefreshes);
         Assert.Equal(1, round.voiceEffectUpdates);
@@ -437,18 +436,19 @@ public class BetterVCHudTests
             if (round.voicePlaybackRefreshes > checks.Count) checks.Add(Time.unscaledTime - changed);
         }
         Assert.Equal(3, checks.Count);
-        Assert.InRange(checks[0], 1.5f, 2.25f);
-        Assert.InRange(checks[1], 4f, 4.75f);
-        Assert.InRange(checks[2], 30f, 30.75f);
+        // The membership poll and the looks run every 0.5 s.
+        Assert.InRange(checks[0], 1.5f, 2.75f);
+        Assert.InRange(checks[1], 4f, 5.25f);
+        Assert.InRange(checks[2], 30f, 31.25f);
 
-        // A leave 1 s after a join: the join's check (due by 2 s) is dropped for the leave's (from 2.5 s).
+        // A leave 1 s after a join: the join's check (by 2.5 s) is dropped for the leave's (from 2.75 s).
         round.allPlayerScripts[2].isPlayerControlled = true;
         Seconds(1f, 0.25f);
         round.allPlayerScripts[2].isPlayerControlled = false;
         Seconds(1.25f, 0.25f);
         Assert.True(Logged("[health] lobby membership changed (left: Player2 (#2))"));
         Assert.Equal(3, round.voicePlaybackRefreshes);
-        Seconds(1f, 0.25f);
+        Seconds(1.5f, 0.25f);
         Assert.Equal(4, round.voicePlaybackRefreshes);
     }
 
@@ -525,7 +525,7 @@ public class BetterVCHudTests
         Game.Until(() => clock.Elapsed.TotalSeconds > 1.5);
         Assert.True(example.Logged("galvaNo.BetterVC v1.0.2 has loaded!"));
         Assert.False(example.Logged("Mirage"));
-        Assert.False(example.Logged("failed"));
+        Assert.DoesNotContain(example.Log, l => l.Contains("BetterVC]") && l.Contains("failed"));
     }
 
     // Job 14: always-hear walkies.

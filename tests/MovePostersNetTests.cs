@@ -348,7 +348,8 @@ public class MovePostersNetTests : IDisposable
         Join(new[] { ("poster4.mp4", video) }, new[] { ("poster1.png", Png(300, 300)) }, "[Content Transfer]\nTransferKBPerSecond = 32\n");
         Game.Until(() => PosterStandinOverlay.IsActive(3), what: "the board");
         PosterStandinOverlay.TryGetTexture(Poster(4), out var board);
-        Game.Until(() => Enumerable.Range(1, 99).Any(p => Reads(board, c => c.SetEntries(new() { ("Player #1", StandinKind.Downloading, p) }))), what: "the list");
+        Game.Until(() => PosterContent.GetLocalStandin(3, out byte p) == StandinKind.Downloading && p > 0
+            && Reads(board, c => c.SetEntries(new() { ("Player #1", StandinKind.Downloading, p) })), what: "the list");
         Game.Until(() => !PosterStandinOverlay.IsActive(3), what: "the board to go");
     }
 
@@ -433,6 +434,36 @@ public class MovePostersNetTests : IDisposable
         logMark = Game.Log.Count;
         typeof(PosterNet).GetMethod("OnManifestMessage", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { 0UL, new FastBufferReader(w, Unity.Collections.Allocator.Temp) });
         Assert.True(Logged("ignoring manifest with implausible entry count 33"));
+    }
+
+    [Theory]
+    [InlineData(2, 100, null)]
+    [InlineData(3, 100, "received an out-of-order or oversized chunk")]
+    [InlineData(2, 40000, "received an out-of-order or oversized chunk")]
+    public void AChunkIsTakenOnlyInOrderAndWithinItsSize(int index, int length, string failure)
+    {
+        Game.Leave();
+        var type = typeof(PosterNet).GetNestedType("ClientTransfer", BindingFlags.NonPublic)!;
+        var transfer = Activator.CreateInstance(type)!;
+        string reason = null;
+        using var part = new FileStream(Path.Combine(Game.Root, "chunk.part"), FileMode.Create);
+        var values = new Dictionary<string, object>
+        {
+            ["Id"] = 7UL, ["Entry"] = new PosterContentEntry { Size = 100000 }, ["HeadReceived"] = true, ["ChunkBytes"] = 32768, ["NextIndex"] = 2,
+            ["Buffer"] = new byte[32768], ["Stream"] = part, ["OnDone"] = new Action<PosterContentEntry, bool, string>((e, ok, why) => reason = why),
+        };
+        foreach (var (field, value) in values) type.GetField(field)!.SetValue(transfer, value);
+        var current = typeof(PosterNet).GetField("_clientTransfer", BindingFlags.NonPublic | BindingFlags.Static)!;
+        current.SetValue(null, transfer);
+        var w = new FastBufferWriter(16 + length, Unity.Collections.Allocator.Temp);
+        w.WriteValueSafe(7UL);
+        w.WriteValueSafe(index);
+        w.WriteValueSafe(length);
+        w.WriteBytesSafe(new byte[length]);
+        typeof(PosterNet).GetMethod("OnChunkMessage", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { 0UL, new FastBufferReader(w, Unity.Collections.Allocator.Temp) });
+        current.SetValue(null, null);
+        Assert.Equal(failure, reason);
+        Assert.Equal(failure == null ? 100L : 0L, (long)type.GetField("Received")!.GetValue(transfer)!);
     }
 
     /// <summary>Whether the texture shows what a progress picture of its size shows in the given state.</summary>

@@ -107,19 +107,15 @@ public class MovePostersViewTests
     private static GameObject Poster(int n) => CustomPosters.PosterManager.CreatedPosters.FirstOrDefault(p => p && p.name == "Poster" + n);
 
     /// <summary>The player stands before poster n's front and looks at its middle.</summary>
-    private static void Face(PlayerControllerB player, int n, float distance = 1.5f)
+    private static void Face(PlayerControllerB player, int n)
     {
         var poster = Poster(n).transform.position;
-        var from = poster + PosterBody.FrontDirection(Poster(n)) * distance;
+        var from = poster + PosterBody.FrontDirection(Poster(n)) * 1.5f;
         player.transform.position = from;
         player.transform.rotation = Quaternion.LookRotation(poster - from, Vector3.up);
     }
 
-    private static float Seconds(float seconds)
-    {
-        Game.Frames(Mathf.RoundToInt(seconds * 60f));
-        return seconds;
-    }
+    private static void Seconds(float seconds) => Game.Frames(Mathf.RoundToInt(seconds * 60f));
 
     /// <summary>The overlay copy of poster n on the HUD's screen, and its opacity (0 when there is none).</summary>
     private static float Overlay(int n)
@@ -144,13 +140,18 @@ public class MovePostersViewTests
         Assert.Equal(1f, Overlay(1), 2);
         Assert.Equal(0f, HudAlpha(), 2);
         Assert.False(visor.enabled);
-        Assert.Same(HUDManager.Instance.playerScreenTexture.transform, GameObject.Find("MovePosters_Overlay_1").transform.parent);
+        var copy = GameObject.Find("MovePosters_Overlay_1");
+        Assert.Same(HUDManager.Instance.playerScreenTexture.transform, copy.transform.parent);
+        var picture = Poster(1).GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_BaseColorMap");
+        Assert.Same(picture, copy.GetComponent<PosterOverlayGraphic>().mainTexture);
+        Assert.Equal(FilterMode.Trilinear, picture.filterMode);
 
         player.transform.position += new Vector3(0f, 0f, 0.2f);
         Seconds(0.5f);
         Assert.Equal(0f, Overlay(1));
         Assert.Equal(1f, HudAlpha());
         Assert.True(visor.enabled);
+        Assert.NotEqual(FilterMode.Trilinear, picture.filterMode);
     }
 
     [Fact]
@@ -195,10 +196,11 @@ public class MovePostersViewTests
         Seconds(0.3f);
     }
 
-    private static void Press(float hold = 0f)
+    /// <summary>A click of the mod's own action: pressed for a frame, then released.</summary>
+    private static void Press()
     {
         Click().Press();
-        Seconds(hold + 1f / 60f);
+        Game.Frames(1);
         Click().Release();
         Game.Frames(1);
     }
