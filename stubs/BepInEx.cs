@@ -288,14 +288,14 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => $"# Acceptable value range: From {MinValue} to {MaxValue}";
     }
 
-    /// <summary>Accepts only the listed values; any other is rejected.</summary>
+    /// <summary>Accepts only the listed values; any other is replaced by the first listed one.</summary>
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) => AcceptableValues = acceptableValues;
 
         public T[] AcceptableValues { get; }
 
-        public override object Clamp(object value) => value;
+        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
 
         public override bool IsValid(object value) => value is T t && AcceptableValues.Any(v => v.Equals(t));
 
@@ -341,12 +341,10 @@ namespace BepInEx.Configuration
             }
         }
 
-        protected T ClampValue<T>(T value, T current)
+        protected T ClampValue<T>(T value)
         {
             var acceptable = Description.AcceptableValues;
-            if (acceptable == null) return value;
-            if (acceptable.GetType().GetGenericTypeDefinition() == typeof(AcceptableValueRange<>)) return (T)acceptable.Clamp(value);
-            return acceptable.IsValid(value) ? value : current;
+            return acceptable == null ? value : (T)acceptable.Clamp(value);
         }
 
         protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
@@ -378,7 +376,7 @@ namespace BepInEx.Configuration
             get => value;
             set
             {
-                value = ClampValue(value, this.value);
+                value = ClampValue(value);
                 if (Equals(this.value, value)) return;
                 this.value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);

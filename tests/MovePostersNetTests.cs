@@ -104,7 +104,7 @@ public class MovePostersNetTests : IDisposable
     private const string Guid = "galvaNo.MovePosters";
     private static readonly string Pack = Path.Combine(Paths.PluginPath, "CustomPosters", "posters");
     private static readonly string CacheDir = Path.Combine(AppContext.BaseDirectory, "transferred");
-    private readonly List<IDisposable> examples = new List<IDisposable>();
+    private readonly List<Example> examples = new List<Example>();
     private int logMark;
 
     private static ConfigEntry<T> Entry<T>(string section, string key) =>
@@ -125,6 +125,17 @@ public class MovePostersNetTests : IDisposable
         Game.Leave();
         Game.Frames(2);
         foreach (var example in examples) example.Dispose();
+        Clear();
+    }
+
+    /// <summary>Takes this process's ship and posters away.</summary>
+    private static void Clear()
+    {
+        foreach (var go in UnityEngine.Object.FindObjectsOfType<GameObject>(true).Where(g => g.transform.parent == null && g.name is "ClassicPaintingContainer" or "GameNetworkManager" or "Player" or "ShipBuildModeManager" or "Wall" or "StartOfRound"))
+        {
+            UnityEngine.Object.DestroyImmediate(go);
+        }
+        foreach (var poster in CustomPosters.PosterManager.CreatedPosters.Where(p => p)) UnityEngine.Object.DestroyImmediate(poster);
     }
 
     /// <summary>
@@ -133,13 +144,8 @@ public class MovePostersNetTests : IDisposable
     /// </summary>
     private Example Join((string File, byte[] Data)[] hostPack, (string File, byte[] Data)[] ownPack, string config = "", string save = "", string scene = "", string folder = null)
     {
-        Game.Start();
         Game.Leave();
-        foreach (var go in UnityEngine.Object.FindObjectsOfType<GameObject>(true).Where(g => g.transform.parent == null && g.name is "ClassicPaintingContainer" or "GameNetworkManager" or "Player" or "ShipBuildModeManager" or "Wall" or "StartOfRound" or "Camera"))
-        {
-            UnityEngine.Object.DestroyImmediate(go);
-        }
-        foreach (var poster in CustomPosters.PosterManager.CreatedPosters.Where(p => p)) UnityEngine.Object.DestroyImmediate(poster);
+        Clear();
         var example = new Example(false, Game.FreePort(), folder ?? AppContext.BaseDirectory, ("tests.posterscene.cfg", "[Scene]\nShip = true\n" + scene), (Guid + ".cfg", config));
         examples.Add(example);
         PutPack(Path.Combine(example.Root, "BepInEx", "plugins", "CustomPosters", "posters"), hostPack);
@@ -207,15 +213,23 @@ public class MovePostersNetTests : IDisposable
     }
 
     [Fact]
-    public void ADifferentMessagesVersionIsWarnedOf()
+    public void ADifferentMessagesVersionIsWarnedOfOnBothSides()
     {
+        PosterScene.Menu("MovePostersVersion");
+        Game.Frames(1);
         Game.Host();
-        var w = new FastBufferWriter(4, Unity.Collections.Allocator.Temp);
-        w.WriteValueSafe((byte)2);
+        var sync = new FastBufferWriter(4, Unity.Collections.Allocator.Temp);
+        sync.WriteValueSafe((byte)2);
         logMark = Game.Log.Count;
-        Game.Network.CustomMessagingManager.SendNamedMessage("MovePosters.Sync", NetworkManager.ServerClientId, w);
+        Game.Network.CustomMessagingManager.SendNamedMessage("MovePosters.Sync", NetworkManager.ServerClientId, sync);
         Game.Frames(2);
         Assert.True(Logged("client 0 runs a different version of MovePosters (messages version 2, the host's is 3)"));
+
+        Game.Leave();
+        var hello = new FastBufferWriter(4, Unity.Collections.Allocator.Temp);
+        hello.WriteValueSafe((byte)4);
+        typeof(PosterNet).GetMethod("OnHelloMessage", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { 0UL, new FastBufferReader(hello, Unity.Collections.Allocator.Temp) });
+        Assert.True(Logged("the host runs a different version of MovePosters (messages version 4, yours is 3)"));
     }
 
     // ---- 2. A joiner's change of a poster's transform goes to the host ----
@@ -260,9 +274,9 @@ public class MovePostersNetTests : IDisposable
         File.Delete(own2);
         Join(host, new[] { ("poster1.png", Png(300, 300)), host[1], host[2] }, "[Content Transfer]\nTransferKBPerSecond = 32\n");
 
-        Game.Until(() => PosterContent.GetLocalStandin(3, out _) == StandinKind.Downloading, what: "the download");
+        byte first = 0;
+        Game.Until(() => PosterContent.GetLocalStandin(3, out first) == StandinKind.Downloading && first > 0, what: "the download");
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        PosterContent.GetLocalStandin(3, out byte first);
         Assert.InRange(first, 35, 60);
         Assert.Equal("MovePosters.ProgressPlaceholder", Picture(4).name);
         Game.Until(() => Poster(4).GetComponent<VideoPlayer>() is { } v && v.url == done, what: "the host's video");
@@ -304,9 +318,8 @@ public class MovePostersNetTests : IDisposable
         try
         {
             transform.Value = "0.5, 0, 0, 0";
-            Game.Start();
             Game.Leave();
-            foreach (var poster in CustomPosters.PosterManager.CreatedPosters.Where(p => p)) UnityEngine.Object.DestroyImmediate(poster);
+            Clear();
             PutPack(Pack, new[] { ("poster1.mp4", Mp4(3840, 2160)), ("poster2.mp4", Mp4(1280, 720)) });
             PosterScene.Menu("MovePostersCap");
             Game.Host();
@@ -426,7 +439,6 @@ public class MovePostersNetTests : IDisposable
     [Fact]
     public void AManifestOfMoreThan32EntriesIsIgnored()
     {
-        Game.Start();
         Game.Leave();
         var w = new FastBufferWriter(16, Unity.Collections.Allocator.Temp);
         w.WriteValueSafe(true);

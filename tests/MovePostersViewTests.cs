@@ -17,10 +17,18 @@ namespace Tests;
 /// 003_moveposters' view of a poster, started by the loader stand-in: the stare, its sound, the
 /// control bar, the fullscreen view, storage with the terminal, and the poster body's colour.
 /// </summary>
-public class MovePostersViewTests
+public class MovePostersViewTests : IDisposable
 {
     private const string Guid = "galvaNo.MovePosters";
     private static readonly List<GameObject> Scene = new List<GameObject>();
+
+    /// <summary>The scene goes with its test, so no HUD or player of it is left for other tests.</summary>
+    public void Dispose()
+    {
+        foreach (var go in Scene) if (go) UnityEngine.Object.DestroyImmediate(go);
+        Scene.Clear();
+        Game.Frames(1);
+    }
 
     private static ConfigEntry<T> Entry<T>(string section, string key) =>
         (ConfigEntry<T>)Chainloader.PluginInfos[Guid].Instance.Config[section, key];
@@ -42,17 +50,15 @@ public class MovePostersViewTests
         Game.Start();
         if (!Game.Network.IsListening) Game.Host();
         var (oldPoster, oldShell) = (Poster(4), Shell(4));
-        foreach (var go in Scene) if (go) UnityEngine.Object.DestroyImmediate(go);
-        Scene.Clear();
         LayerMask.SetLayerName(26, "PlaceableObject");
         LayerMask.SetLayerName(8, "Room");
         string folder = Path.Combine(Paths.PluginPath, "CustomPosters", "posters");
         if (Directory.Exists(folder)) Directory.Delete(folder, true);
         Directory.CreateDirectory(folder);
-        File.WriteAllBytes(Path.Combine(folder, "poster1.png"), Media.Png(1000, 1400));
-        File.WriteAllBytes(Path.Combine(folder, "poster2.png"), Media.Png(800, 600));
-        File.WriteAllBytes(Path.Combine(folder, "poster3.png"), Media.Png(600, 600));
-        File.WriteAllBytes(Path.Combine(folder, "poster4.mp4"), Media.Mp4(1280, 720));
+        File.WriteAllBytes(Path.Combine(folder, "poster1.png"), Make("Png", 1000, 1400));
+        File.WriteAllBytes(Path.Combine(folder, "poster2.png"), Make("Png", 800, 600));
+        File.WriteAllBytes(Path.Combine(folder, "poster3.png"), Make("Png", 600, 600));
+        File.WriteAllBytes(Path.Combine(folder, "poster4.mp4"), Make("Mp4", 1280, 720));
 
         var network = Add<GameNetworkManager>("GameNetworkManager");
         network.currentSaveFileName = save ?? "MovePostersView" + System.Guid.NewGuid().ToString("N");
@@ -101,6 +107,10 @@ public class MovePostersViewTests
         Seconds(0.5f);
         return player;
     }
+
+    /// <summary>A picture or video file made by MovePostersTests' makers.</summary>
+    private static byte[] Make(string what, int width, int height) =>
+        (byte[])typeof(MovePostersTests).GetMethod(what, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, new object[] { width, height })!;
 
     private static GameObject Shell(int n) => GameObject.Find($"MovePosters_Poster{n}_Shell");
 
@@ -248,6 +258,29 @@ public class MovePostersViewTests
         PosterControlsSettings.SetStareVolume(100);
     }
 
+    [Fact]
+    public void OffTheHostThePlayButtonTakesTheClickButDoesNothing()
+    {
+        var player = Ship();
+        var video = PosterVideoSync.GetVideo(3);
+        Face(player, 4);
+        Seconds(2.6f);
+        Game.Leave();
+        try
+        {
+            AimAtBar(player, PlayAt);
+            Assert.Equal((Color32)PosterBody.CurrentColor(), CrosshairColor());
+            player.ActivateItem_performed(default);
+            Press();
+            Assert.Equal(0, player.itemActivations);
+            Assert.True(video.isPlaying);
+        }
+        finally
+        {
+            Game.Host();
+        }
+    }
+
     private static GameObject Fullscreen() => GameObject.Find("MovePosters_Fullscreen");
 
     [Fact]
@@ -311,7 +344,8 @@ public class MovePostersViewTests
         Assert.True(StartOfRound.Instance.unlockablesList.unlockables[id].inStorage);
         Assert.All(poster.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
         Assert.All(poster.GetComponentsInChildren<Collider>(true), c => Assert.False(c.enabled));
-        Assert.False(video.isPlaying);
+        // The storage check runs twice a second and catches the video once it has started.
+        Game.Until(() => !video.isPlaying, 1, "the stored poster's video to pause");
         terminal.OnSubmit("storage");
         Assert.Contains("Poster 4 (type: poster4)", terminal.currentText);
 
@@ -520,73 +554,5 @@ public class MovePostersViewTests
         {
             color.Value = "#FF1494";
         }
-    }
-}
-
-/// <summary>Small picture and video files for the poster pack.</summary>
-internal static class Media
-{
-    internal static byte[] Png(int width, int height)
-    {
-        var raw = new MemoryStream();
-        using (var z = new System.IO.Compression.ZLibStream(raw, System.IO.Compression.CompressionLevel.Fastest, true))
-        {
-            var row = new byte[1 + width * 3];
-            for (int y = 0; y < height; y++) z.Write(row, 0, row.Length);
-        }
-        var header = new byte[13];
-        BigEndian(header, 0, (uint)width);
-        BigEndian(header, 4, (uint)height);
-        header[8] = 8;
-        header[9] = 2;
-        return new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }
-            .Concat(Chunk("IHDR", header)).Concat(Chunk("IDAT", raw.ToArray())).Concat(Chunk("IEND", Array.Empty<byte>())).ToArray();
-    }
-
-    private static byte[] Chunk(string type, byte[] data)
-    {
-        var body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-        uint crc = 0xFFFFFFFF;
-        foreach (byte b in body)
-        {
-            crc ^= b;
-            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-        }
-        var chunk = new byte[body.Length + 8];
-        BigEndian(chunk, 0, (uint)data.Length);
-        body.CopyTo(chunk, 4);
-        BigEndian(chunk, chunk.Length - 4, ~crc);
-        return chunk;
-    }
-
-    private static void BigEndian(byte[] into, int at, uint value)
-    {
-        for (int i = 0; i < 4; i++) into[at + i] = (byte)(value >> (24 - 8 * i));
-    }
-
-    private static byte[] Box(string type, params byte[][] content)
-    {
-        var body = content.SelectMany(c => c).ToArray();
-        var box = new byte[8 + body.Length];
-        BigEndian(box, 0, (uint)box.Length);
-        System.Text.Encoding.ASCII.GetBytes(type).CopyTo(box, 4);
-        body.CopyTo(box, 8);
-        return box;
-    }
-
-    /// <summary>The header of an MP4 with one video track of the given size, ten seconds long.</summary>
-    internal static byte[] Mp4(int width, int height)
-    {
-        var mvhd = new byte[100];
-        BigEndian(mvhd, 12, 1000);
-        BigEndian(mvhd, 16, 10000);
-        var tkhd = new byte[84];
-        BigEndian(tkhd, 76, (uint)width << 16);
-        BigEndian(tkhd, 80, (uint)height << 16);
-        var hdlr = new byte[25];
-        System.Text.Encoding.ASCII.GetBytes("vide").CopyTo(hdlr, 8);
-        return Box("ftyp", System.Text.Encoding.ASCII.GetBytes("isom0000"))
-            .Concat(Box("moov", Box("mvhd", mvhd), Box("trak", Box("tkhd", tkhd), Box("mdia", Box("hdlr", hdlr)))))
-            .ToArray();
     }
 }
