@@ -33,6 +33,7 @@ public class PosterScene : BaseUnityPlugin
     {
         video = Config.Bind("Scene", "Video", "", "Host: seek poster 4's video to these seconds and pause it when a player joins.");
         ship = Config.Bind("Scene", "Ship", false, "Build the ship.");
+        // The game starts its network manager with the menu, before the example opens the lobby.
         if (ship.Value) Menu("MovePostersNet").Start();
     }
 
@@ -362,7 +363,7 @@ public class MovePostersNetTests : IDisposable
         Game.Until(() => PosterStandinOverlay.IsActive(3), what: "the board");
         PosterStandinOverlay.TryGetTexture(Poster(4), out var board);
         Game.Until(() => PosterContent.GetLocalStandin(3, out byte p) == StandinKind.Downloading && p > 0
-            && Reads(board, c => c.SetEntries(new() { ("Player #1", StandinKind.Downloading, p) })), what: "the list");
+            && Reads(board, c => c.SetEntries(new() { ("Player 1", StandinKind.Downloading, p) })), what: "the list");
         Game.Until(() => !PosterStandinOverlay.IsActive(3), what: "the board to go");
     }
 

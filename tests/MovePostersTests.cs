@@ -66,6 +66,7 @@ public class MovePostersTests
     {
         Game.Start();
         if (!Game.Network.IsListening) Game.Host();
+        var (oldPoster, oldShell) = (Poster(1), Shell(4));
         foreach (var go in Scene) if (go) UnityEngine.Object.DestroyImmediate(go);
         Scene.Clear();
         LayerMask.SetLayerName(26, "PlaceableObject");
@@ -111,7 +112,7 @@ public class MovePostersTests
         round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "Orange suit" });
         logMark = Game.Log.Count;
         round.LoadUnlockables();
-        Game.Until(() => Shell(4) != null && Poster(1) != null, what: "the poster shells");
+        Game.Until(() => Shell(4) != null && Shell(4) != oldShell && Poster(1) != null && Poster(1) != oldPoster, what: "the poster shells");
         Game.Frames(2);
         return (player, build);
     }

@@ -167,7 +167,7 @@ namespace moveposters
             return new List<StandinEntry>(Reports[index].Values);
         }
 
-        /// <summary>The player's in-game name, or "Player #id" when none is known.</summary>
+        /// <summary>The player's in-game name, or "Player id" when none is known (the board has no "#").</summary>
         internal static string PlayerName(ulong clientId)
         {
             StartOfRound round = StartOfRound.Instance;
@@ -181,7 +181,7 @@ namespace moveposters
                     }
                 }
             }
-            return "Player #" + clientId;
+            return "Player " + clientId;
         }
     }
 }
