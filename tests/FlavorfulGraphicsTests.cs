@@ -93,7 +93,7 @@ public class FlavorfulGraphicsTests
             player.slimeOnFaceDecals[0].material = slime;
         }
 
-        private Tile Room(string name, Vector3 centre, Vector3 size, Material wall, Material floor, Material ceiling)
+        public Tile Room(string name, Vector3 centre, Vector3 size, Material wall, Material floor, Material ceiling)
         {
             var room = new GameObject(name) { layer = 8 };
             roots.Add(room);
@@ -363,5 +363,49 @@ public class FlavorfulGraphicsTests
         Assert.False(low.SurfaceSheen);
         Assert.Equal(24, high.Scaled(1.5f).DecalsPerTile);
         Assert.Equal(high.MaxDecals, high.Scaled(3f).MaxDecals);
+    }
+    [Theory]
+    [InlineData(24f, 14f, 14f)]
+    [InlineData(24f, 20f, 14f)]
+    [InlineData(36f, 16f, 20f)]
+    [InlineData(40f, 16f, 40f)]
+    [InlineData(14f, 26f, 14f)]
+    public void ScratchCells(float x, float y, float z)
+    {
+        using var interior = new Interior();
+        var hall = interior.Room("Hall", new Vector3(0f, 0f, 60f), new Vector3(x, y, z), interior.BrickWall, Lit("C", Color.gray), Lit("P", Color.white));
+        interior.Dress(() => Geometry(hall) != null);
+        Game.Frames(30);
+        var groups = new Dictionary<(int, int, int, int), List<DecalProjector>>();
+        foreach (var d in Decals(hall))
+        {
+            var n = -d.transform.forward;
+            var c = d.transform.position - n * 0.09f;
+            if (Mathf.Abs(d.size.z - 0.3f) > 0.001f) continue;
+            var key = (Mathf.RoundToInt(n.x * 10f), Mathf.RoundToInt(n.y * 10f), Mathf.RoundToInt(n.z * 10f), Mathf.RoundToInt(Vector3.Dot(c, n) / .12f));
+            if (!groups.TryGetValue(key, out var l)) groups[key] = l = new List<DecalProjector>();
+            l.Add(d);
+        }
+        var lines = new List<string>();
+        foreach (var g in groups)
+        {
+            var normal = -g.Value[0].transform.forward;
+            var rot = Quaternion.LookRotation(-normal, Mathf.Abs(normal.y) > .9f ? Vector3.forward : Vector3.up);
+            Vector3 au = rot * Vector3.right, av = rot * Vector3.up;
+            var cells = new Dictionary<(int, int), int>();
+            foreach (var d in g.Value)
+            {
+                var c = d.transform.position - normal * 0.09f;
+                float cu = Vector3.Dot(c, au), cv = Vector3.Dot(c, av);
+                float eu = 0.5f * (Mathf.Abs(Vector3.Dot(d.transform.right, au)) * d.size.x + Mathf.Abs(Vector3.Dot(d.transform.up, au)) * d.size.y);
+                float ev = 0.5f * (Mathf.Abs(Vector3.Dot(d.transform.right, av)) * d.size.x + Mathf.Abs(Vector3.Dot(d.transform.up, av)) * d.size.y);
+                for (int i = Mathf.FloorToInt((cu - eu) / 12f); i <= Mathf.FloorToInt((cu + eu) / 12f); i++)
+                    for (int j = Mathf.FloorToInt((cv - ev) / 12f); j <= Mathf.FloorToInt((cv + ev) / 12f); j++)
+                        cells[(i, j)] = cells.TryGetValue((i, j), out var k) ? k + 1 : 1;
+            }
+            lines.Add($"{g.Key} n={g.Value.Count} max={cells.Values.Max()}");
+        }
+        var baked = Decals(hall).Count(d => d.material.name == "BiasedFeatures.FlavorDecalMaterial" && d.size.x == 12f);
+        System.IO.File.AppendAllText("/tmp/h001d_scratch.txt", $"{x}x{y}x{z}: baked={baked} " + string.Join("; ", lines) + "\n");
     }
 }
