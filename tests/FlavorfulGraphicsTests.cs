@@ -243,10 +243,15 @@ public class FlavorfulGraphicsTests
     }
 
     [Fact]
-    public void DetailsPlaceDecalsOnWallsAndFloors()
+    public void DetailsPlaceDecalsOnWallsAndFloorsAndBakeDenseCells()
     {
         using var interior = new Interior();
-        interior.Dress();
+        // A metal-floored hall holding whole 12 m cells, where rust pieces lie densely enough to be baked.
+        var hall = interior.Room("Hall", new Vector3(12f, 0f, 66f), new Vector3(30f, 4f, 18f), interior.BrickWall,
+            Lit("MetalFloor", new Color(0.5f, 0.5f, 0.55f)), Lit("PlasterCeiling", Color.white));
+        int baked = Game.Log.Count(l => l.Contains("Flavorful Graphics: finished baking 1 decal textures"));
+        interior.Dress(() => Geometry(hall) != null
+            && Game.Log.Count(l => l.Contains("Flavorful Graphics: finished baking 1 decal textures")) > baked);
 
         foreach (var tile in new[] { interior.First, interior.Second })
         {
@@ -257,6 +262,17 @@ public class FlavorfulGraphicsTests
             Assert.Contains(decals, d => Mathf.Abs(d.transform.forward.y) < 0.1f);
             Assert.Contains(decals, d => d.transform.forward.y < -0.9f);
         }
+
+        // The cell's pieces are painted into one 12 m projector on an atlas page and are not projected on their own.
+        var cell = Decals(hall).Single(d => d.size.x == 12f);
+        Assert.True(cell.transform.forward.y < -0.9f && Mathf.Abs(Mathf.Repeat(cell.transform.position.x, 12f) - 6f) < 0.01f);
+        Assert.Equal("BiasedFeatures.FlavorPage", cell.material.GetTexture("_BaseColorMap").name);
+        Assert.Equal("BiasedFeatures.FlavorPageNormal", cell.material.GetTexture("_NormalMap").name);
+        Assert.Equal(new Vector2(0.28076172f, 0.28076172f), cell.uvScale);
+        var pieces = Decals(hall).Where(d => d.size.x == 1.6f).ToArray();
+        Assert.NotEmpty(pieces);
+        Assert.DoesNotContain(pieces, d => Mathf.Abs(d.transform.position.x - cell.transform.position.x) < 6f
+            && Mathf.Abs(d.transform.position.z - cell.transform.position.z) < 6f);
     }
 
     [Fact]
@@ -363,49 +379,5 @@ public class FlavorfulGraphicsTests
         Assert.False(low.SurfaceSheen);
         Assert.Equal(24, high.Scaled(1.5f).DecalsPerTile);
         Assert.Equal(high.MaxDecals, high.Scaled(3f).MaxDecals);
-    }
-    [Theory]
-    [InlineData(24f, 14f, 14f)]
-    [InlineData(24f, 20f, 14f)]
-    [InlineData(36f, 16f, 20f)]
-    [InlineData(40f, 16f, 40f)]
-    [InlineData(14f, 26f, 14f)]
-    public void ScratchCells(float x, float y, float z)
-    {
-        using var interior = new Interior();
-        var hall = interior.Room("Hall", new Vector3(0f, 0f, 60f), new Vector3(x, y, z), interior.BrickWall, Lit("C", Color.gray), Lit("P", Color.white));
-        interior.Dress(() => Geometry(hall) != null);
-        Game.Frames(30);
-        var groups = new Dictionary<(int, int, int, int), List<DecalProjector>>();
-        foreach (var d in Decals(hall))
-        {
-            var n = -d.transform.forward;
-            var c = d.transform.position - n * 0.09f;
-            if (Mathf.Abs(d.size.z - 0.3f) > 0.001f) continue;
-            var key = (Mathf.RoundToInt(n.x * 10f), Mathf.RoundToInt(n.y * 10f), Mathf.RoundToInt(n.z * 10f), Mathf.RoundToInt(Vector3.Dot(c, n) / .12f));
-            if (!groups.TryGetValue(key, out var l)) groups[key] = l = new List<DecalProjector>();
-            l.Add(d);
-        }
-        var lines = new List<string>();
-        foreach (var g in groups)
-        {
-            var normal = -g.Value[0].transform.forward;
-            var rot = Quaternion.LookRotation(-normal, Mathf.Abs(normal.y) > .9f ? Vector3.forward : Vector3.up);
-            Vector3 au = rot * Vector3.right, av = rot * Vector3.up;
-            var cells = new Dictionary<(int, int), int>();
-            foreach (var d in g.Value)
-            {
-                var c = d.transform.position - normal * 0.09f;
-                float cu = Vector3.Dot(c, au), cv = Vector3.Dot(c, av);
-                float eu = 0.5f * (Mathf.Abs(Vector3.Dot(d.transform.right, au)) * d.size.x + Mathf.Abs(Vector3.Dot(d.transform.up, au)) * d.size.y);
-                float ev = 0.5f * (Mathf.Abs(Vector3.Dot(d.transform.right, av)) * d.size.x + Mathf.Abs(Vector3.Dot(d.transform.up, av)) * d.size.y);
-                for (int i = Mathf.FloorToInt((cu - eu) / 12f); i <= Mathf.FloorToInt((cu + eu) / 12f); i++)
-                    for (int j = Mathf.FloorToInt((cv - ev) / 12f); j <= Mathf.FloorToInt((cv + ev) / 12f); j++)
-                        cells[(i, j)] = cells.TryGetValue((i, j), out var k) ? k + 1 : 1;
-            }
-            lines.Add($"{g.Key} n={g.Value.Count} max={cells.Values.Max()}");
-        }
-        var baked = Decals(hall).Count(d => d.material.name == "BiasedFeatures.FlavorDecalMaterial" && d.size.x == 12f);
-        System.IO.File.AppendAllText("/tmp/h001d_scratch.txt", $"{x}x{y}x{z}: baked={baked} " + string.Join("; ", lines) + "\n");
     }
 }
