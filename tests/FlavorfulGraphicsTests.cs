@@ -325,10 +325,15 @@ public class FlavorfulGraphicsTests
     public void LowFrameRateWarnsOnce()
     {
         using var interior = new Interior();
-        int before = Game.Log.Count(l => l.Contains("the frame rate stayed around"));
+        // Off and on again re-arms the warning, whatever earlier tests ran.
+        Settings("Off");
+        Game.Frames(2);
+        Settings("High");
+        const string warning = "the frame rate stayed around 10 fps at High quality";
+        int before = Game.Log.Count(l => l.Contains(warning));
         // 35 s at 10 frames a second: past the 20 s grace and a 10 s window.
         Game.Frames(350, 0.1f);
-        Assert.Equal(before + 1, Game.Log.Count(l => l.Contains("the frame rate stayed around 10 fps at High quality")));
+        Assert.Equal(before + 1, Game.Log.Count(l => l.Contains(warning)));
     }
 
     [Fact]
