@@ -284,7 +284,7 @@ public class MovePostersNetTests : IDisposable
         Assert.True(clock.Elapsed.TotalSeconds > 2, $"took {clock.Elapsed.TotalSeconds} s");
         Assert.Equal(video, File.ReadAllBytes(done));
         Assert.False(File.Exists(part));
-        Assert.Equal((640, 480), (Picture(1).width, Picture(1).height));
+        Game.Until(() => (Picture(1).width, Picture(1).height) == (640, 480), what: "the host's poster 1");
         Assert.False(File.Exists(own2));
     }
 

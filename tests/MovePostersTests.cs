@@ -15,11 +15,18 @@ using Xunit;
 namespace Tests;
 
 /// <summary>003_moveposters, started by the loader stand-in; each test builds a ship of its own.</summary>
-public class MovePostersTests
+public class MovePostersTests : IDisposable
 {
     private const string Guid = "galvaNo.MovePosters";
     private static readonly List<GameObject> Scene = new List<GameObject>();
     private static int logMark;
+
+    /// <summary>The ship goes with its test, so no painting prefab of it is left for other tests' rounds.</summary>
+    public void Dispose()
+    {
+        foreach (var go in Scene) if (go) UnityEngine.Object.DestroyImmediate(go);
+        Scene.Clear();
+    }
 
     private static ConfigEntry<T> Entry<T>(string section, string key) =>
         (ConfigEntry<T>)Chainloader.PluginInfos[Guid].Instance.Config[section, key];
@@ -65,7 +72,7 @@ public class MovePostersTests
     private static (PlayerControllerB Player, ShipBuildModeManager Build) Ship(string save, params (string File, byte[] Data)[] pack)
     {
         Game.Start();
-        if (!Game.Network.IsListening) Game.Host();
+        if (!Game.Network.IsServer) Game.Host();
         var (oldPoster, oldShell) = (Poster(1), Shell(4));
         foreach (var go in Scene) if (go) UnityEngine.Object.DestroyImmediate(go);
         Scene.Clear();
@@ -117,7 +124,8 @@ public class MovePostersTests
         return (player, build);
     }
 
-    private static GameObject Shell(int n) => GameObject.Find($"MovePosters_Poster{n}_Shell");
+    /// <summary>Poster n's shell as the mod holds it (a shell left by another test's ship may share its name).</summary>
+    private static GameObject Shell(int n) => moveposters.PosterFeature.GetShell(n - 1);
 
     private static GameObject Poster(int n) => CustomPosters.PosterManager.CreatedPosters.FirstOrDefault(p => p && p.name == "Poster" + n);
 

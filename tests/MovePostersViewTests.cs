@@ -48,7 +48,7 @@ public class MovePostersViewTests : IDisposable
     private static PlayerControllerB Ship(string save = null)
     {
         Game.Start();
-        if (!Game.Network.IsListening) Game.Host();
+        if (!Game.Network.IsServer) Game.Host();
         var (oldPoster, oldShell) = (Poster(4), Shell(4));
         LayerMask.SetLayerName(26, "PlaceableObject");
         LayerMask.SetLayerName(8, "Room");
@@ -112,7 +112,8 @@ public class MovePostersViewTests : IDisposable
     private static byte[] Make(string what, int width, int height) =>
         (byte[])typeof(MovePostersTests).GetMethod(what, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, new object[] { width, height })!;
 
-    private static GameObject Shell(int n) => GameObject.Find($"MovePosters_Poster{n}_Shell");
+    /// <summary>Poster n's shell as the mod holds it (a shell left by another test's ship may share its name).</summary>
+    private static GameObject Shell(int n) => PosterFeature.GetShell(n - 1);
 
     private static GameObject Poster(int n) => CustomPosters.PosterManager.CreatedPosters.FirstOrDefault(p => p && p.name == "Poster" + n);
 
