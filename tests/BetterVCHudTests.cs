@@ -19,7 +19,7 @@ namespace Tests;
 
 /// <summary>002_BetterVC's listener-side jobs (spectating, focus, the talking list, walkie sync, the
 /// lit icon, voice health, the other mods), started by the loader stand-in; each test builds a round.</summary>
-public class BetterVCHudTests
+public class BetterVCHudTests : IDisposable
 {
     private static readonly List<GameObject> Scene = new List<GameObject>();
     private static int mark;
@@ -43,6 +43,13 @@ public class BetterVCHudTests
         Game.Frames(1);
         mark = Game.Log.Count;
         return round;
+    }
+
+    /// <summary>The round goes with its test, so none of its players or walkies is left for other tests.</summary>
+    public void Dispose()
+    {
+        foreach (var go in Scene) if (go) Object.DestroyImmediate(go);
+        Scene.Clear();
     }
 
     private static bool Logged(string text) => Game.Log.Skip(mark).Any(l => l.Contains(text));

@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>002_BetterVC, started by the loader stand-in; each test builds a round of its own.</summary>
-public class BetterVCTests
+public class BetterVCTests : System.IDisposable
 {
     private static readonly List<GameObject> Scene = new List<GameObject>();
     private static int logMark;
@@ -35,6 +35,13 @@ public class BetterVCTests
         Game.Frames(1);
         logMark = Game.Log.Count;
         return round;
+    }
+
+    /// <summary>The round goes with its test, so none of its players or walkies is left for other tests.</summary>
+    public void Dispose()
+    {
+        foreach (var go in Scene) if (go) Object.DestroyImmediate(go);
+        Scene.Clear();
     }
 
     private static bool Logged(string text) => Game.Log.Skip(logMark).Any(l => l.Contains(text));
