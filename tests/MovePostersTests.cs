@@ -21,11 +21,21 @@ public class MovePostersTests : IDisposable
     private static readonly List<GameObject> Scene = new List<GameObject>();
     private static int logMark;
 
-    /// <summary>The ship goes with its test, so no painting prefab of it is left for other tests' rounds.</summary>
+    /// <summary>The ship goes with its test, so no painting prefab or shell of it is left for other tests.</summary>
     public void Dispose()
     {
         foreach (var go in Scene) if (go) UnityEngine.Object.DestroyImmediate(go);
         Scene.Clear();
+        ClearShells();
+    }
+
+    /// <summary>Takes the mod's shells away; one left behind would be picked up in another test's build mode.</summary>
+    internal static void ClearShells()
+    {
+        for (int i = 0; i < 4; i++)
+        {
+            if (Shell(i + 1) is { } shell && shell) UnityEngine.Object.DestroyImmediate(shell);
+        }
     }
 
     private static ConfigEntry<T> Entry<T>(string section, string key) =>

@@ -22,11 +22,12 @@ public class MovePostersViewTests : IDisposable
     private const string Guid = "galvaNo.MovePosters";
     private static readonly List<GameObject> Scene = new List<GameObject>();
 
-    /// <summary>The scene goes with its test, so no HUD or player of it is left for other tests.</summary>
+    /// <summary>The scene goes with its test, so no HUD, player or shell of it is left for other tests.</summary>
     public void Dispose()
     {
         foreach (var go in Scene) if (go) UnityEngine.Object.DestroyImmediate(go);
         Scene.Clear();
+        MovePostersTests.ClearShells();
         Game.Frames(1);
     }
 
