@@ -343,7 +343,8 @@ public class BetterVCHudTests : IDisposable
         clock.Restart();
         Game.Until(() => joiner.Logged("[walkies] received"), 20, "the host's walkie state");
         Assert.True(clock.Elapsed.TotalSeconds > 5.5);
-        Assert.True(host.Logged("[walkies] sent the power state of 3 walkie(s) to Joiner (#1), send 1 of 4"));
+        // The two instances' logs are read apart, so the host's line may come in just after the joiner's.
+        Game.Until(() => host.Logged("[walkies] sent the power state of 3 walkie(s) to Joiner (#1), send 1 of 4"), 5, "the host's send");
         Assert.True(joiner.Logged("[walkies] received the host's walkie power state (3 walkie(s)); 1 differed and were switched to match"));
         Game.Until(() => joiner.Logged("[scene] walkie 0 is on"), 5, "the switched walkie");
     }
