@@ -405,7 +405,8 @@ public class BiasedFeaturesTests : IDisposable
             block.transform.position = new Vector3(0f, 1.5f, 2f);
             block.size = new Vector3(4f, 4f, 0.2f);
         }
-        Game.Frames(1);
+        // A search for the circle's sprite that failed in an earlier test waits 5 s before the next.
+        Game.Frames(6, 1f);
 
         var scan = InputSystem.actions.FindAction("PingScan");
         scan.Press();

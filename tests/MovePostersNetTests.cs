@@ -191,7 +191,7 @@ public class MovePostersNetTests : IDisposable
         Assert.Equal(1.2f, Width(Poster(3)), 2);
         Assert.Equal((2f, 5f), (PosterConfig.GetScale(2), PosterConfig.GetTiltZ(2)));
         Assert.Equal(5f, Mathf.DeltaAngle(0f, Poster(3).transform.eulerAngles.z), 1);
-        Assert.True(PosterStorage.IsStored(3));
+        Game.Until(() => PosterStorage.IsStored(3), what: "poster 4's storage");
         Game.Frames(1300);
         Assert.False(Logged("does not have MovePosters"));
         Assert.False(Logged("different version"));
