@@ -61,6 +61,15 @@ public class PosterScene : BaseUnityPlugin
     {
         LayerMask.SetLayerName(26, "PlaceableObject");
         LayerMask.SetLayerName(8, "Room");
+        PaintingPrefab();
+        var network = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+        network.currentSaveFileName = save;
+        return network;
+    }
+
+    /// <summary>The game's painting prefab, which the mod copies into each poster's shell.</summary>
+    public static GameObject PaintingPrefab()
+    {
         var prefab = new GameObject("ClassicPaintingContainer");
         prefab.AddComponent<NetworkObject>();
         var parent = prefab.AddComponent<AutoParentToShip>();
@@ -73,9 +82,7 @@ public class PosterScene : BaseUnityPlugin
         ship.parentObject = parent;
         placeable.AddComponent<MeshFilter>();
         placeable.AddComponent<MeshRenderer>();
-        var network = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
-        network.currentSaveFileName = save;
-        return network;
+        return prefab;
     }
 
     /// <summary>The ship: a player, the build mode, a wall and the round, whose start hangs CustomPosters' posters.</summary>

@@ -102,19 +102,7 @@ public class MovePostersTests : IDisposable
         player.gameplayCamera = eye.AddComponent<Camera>();
         network.localPlayerController = player;
 
-        var prefab = new GameObject("ClassicPaintingContainer");
-        Scene.Add(prefab);
-        prefab.AddComponent<Unity.Netcode.NetworkObject>();
-        var parent = prefab.AddComponent<AutoParentToShip>();
-        parent.enabled = false;
-        var placeable = new GameObject("PlacementCollider");
-        placeable.transform.SetParent(prefab.transform, false);
-        var ship = placeable.AddComponent<PlaceableShipObject>();
-        ship.placeObjectCollider = placeable.AddComponent<BoxCollider>();
-        ship.placeObjectCollider.enabled = false;
-        ship.parentObject = parent;
-        placeable.AddComponent<MeshFilter>();
-        placeable.AddComponent<MeshRenderer>();
+        Scene.Add(PosterScene.PaintingPrefab());
 
         var build = Add<ShipBuildModeManager>("ShipBuildModeManager");
         var wall = Add<BoxCollider>("Wall");

@@ -81,19 +81,7 @@ public class MovePostersViewTests : IDisposable
         ((RectTransform)hud.playerScreenTexture.transform).sizeDelta = new Vector2(1920f, 1080f);
         new GameObject("IngamePlayerHUD", typeof(RectTransform)).transform.SetParent(canvas.transform, false);
 
-        var prefab = new GameObject("ClassicPaintingContainer");
-        Scene.Add(prefab);
-        prefab.AddComponent<Unity.Netcode.NetworkObject>();
-        var parent = prefab.AddComponent<AutoParentToShip>();
-        parent.enabled = false;
-        var placeable = new GameObject("PlacementCollider");
-        placeable.transform.SetParent(prefab.transform, false);
-        var ship = placeable.AddComponent<PlaceableShipObject>();
-        ship.placeObjectCollider = placeable.AddComponent<BoxCollider>();
-        ship.placeObjectCollider.enabled = false;
-        ship.parentObject = parent;
-        placeable.AddComponent<MeshFilter>();
-        placeable.AddComponent<MeshRenderer>();
+        Scene.Add(PosterScene.PaintingPrefab());
 
         Add<ShipBuildModeManager>("ShipBuildModeManager");
         var round = Add<StartOfRound>("StartOfRound");
