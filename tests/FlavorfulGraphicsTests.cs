@@ -290,6 +290,16 @@ public class FlavorfulGraphicsTests
             Assert.Equal(geometry.GetComponent<MeshRenderer>().sharedMaterials.Length, mesh.subMeshCount);
             Assert.Same(tile.transform, geometry.transform.parent);
         }
+
+        // With Geometry emptied no rubble or litter is laid, corners included.
+        Settings("Off");
+        Game.Frames(2);
+        Settings("High", geometry: "");
+        const System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance;
+        var grime = (FlavorGrime)typeof(FlavorSurfaces).GetField("_grime", hidden)!.GetValue(typeof(FlavorfulGraphics).GetField("Surfaces", hidden)!.GetValue(null));
+        Game.Until(() => Decals(interior.First).Length > 0 && Decals(interior.Second).Length > 0 && !grime.Busy, 120, "the rooms to be dressed");
+        Assert.Null(Geometry(interior.First));
+        Assert.Null(Geometry(interior.Second));
     }
 
     [Fact]

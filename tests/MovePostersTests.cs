@@ -217,11 +217,20 @@ public class MovePostersTests : IDisposable
     [Fact]
     public void TransformSettingScalesAndTurnsThePosterLive()
     {
+        Game.Start();
         var entry = Entry<string>("Poster Transform", "Poster1 Transform");
+        var third = Entry<string>("Poster Transform", "Poster3 Transform");
+        string thirdDefault = third.Value;
         entry.Value = "1, 0, 118.23, 0";
+        third.Value = "2, 0, 90, 5";
         Ship("MovePostersTransform");
-        // The untouched default takes CustomPosters' layout rotation (90).
+        // The untouched default takes CustomPosters' layout rotation (90); a configured rotation
+        // turns the host's unmoved poster with its shell from the start.
         Assert.Equal(90f, Shell(1).transform.eulerAngles.y, 1);
+        Assert.Equal(90f, Poster(1).transform.eulerAngles.y, 1);
+        Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(0f, 90f, 5f), Shell(3).transform.rotation), 1);
+        Assert.Equal(0f, Quaternion.Angle(Shell(3).transform.rotation, Poster(3).transform.rotation), 1);
+        third.Value = thirdDefault;
 
         entry.Value = "2, 0, 45, 0";
         Game.Frames(1);

@@ -833,6 +833,7 @@ internal static partial class PosterFeature
         }
 
         RestoreSavedTransform(index);
+        SyncPosterToShell(index);
         PosterStorage.OnHostShellReady(index);
         ApplyDimensionsToShell(index);
         PublishSlotState(index);

@@ -887,8 +887,9 @@ namespace BiasedFeatures.FlavorfulGraphics
                 random,
                 in plan);
 
-            // Looks for floor below a point 0.3 m out from the corner along the bisector.
-            if (Physics.Raycast(start + (normal * 0.3f), Vector3.down, out var landing, 6f, SurfaceMask, QueryTriggerInteraction.Ignore)
+            // Rubble looks for floor below a point 0.3 m out from the corner along the bisector.
+            if (Has(FlavorFeature.Rubble)
+                && Physics.Raycast(start + (normal * 0.3f), Vector3.down, out var landing, 6f, SurfaceMask, QueryTriggerInteraction.Ignore)
                 && landing.normal.y > 0.8f
                 && Fixed(landing, tile))
             {
