@@ -151,7 +151,7 @@ public class FlavorfulGraphicsTests
         return material;
     }
 
-    /// <summary>A 64-pixel brick pattern: mortar joints as grooves in the normal map, grey in the albedo.</summary>
+    /// <summary>A 64-pixel brick pattern: mortar joints as grooves in the normal map, grey and half see-through in the albedo.</summary>
     private static Texture2D Pattern(string name, bool normal)
     {
         var texture = new Texture2D(64, 64, TextureFormat.RGBA32, true, normal) { name = name, wrapMode = TextureWrapMode.Repeat };
@@ -162,7 +162,7 @@ public class FlavorfulGraphicsTests
                 int gx = (x + y / 16 % 2 * 16) % 32, gy = y % 16;
                 bool joint = gx < 2 || gy < 2;
                 pixels[y * 64 + x] = !normal
-                    ? (joint ? new Color32(150, 150, 150, 255) : new Color32(160, 70, 50, 255))
+                    ? (joint ? new Color32(150, 150, 150, 128) : new Color32(160, 70, 50, 255))
                     : new Color32((byte)(gx == 0 ? 40 : gx == 1 ? 215 : 128), (byte)(gy == 0 ? 40 : gy == 1 ? 215 : 128), 255, 255);
             }
         texture.SetPixels32(pixels);
@@ -226,6 +226,8 @@ public class FlavorfulGraphicsTests
         Assert.StartsWith("BiasedFeatures.Crevices BrickWall", crevices.name);
         // The mortar joints are darkened, the bricks keep their colour.
         Assert.True(crevices.GetPixels32()[0].r < 150 && crevices.GetPixels32()[5 * 64 + 8].r >= 150);
+        // The joints' cut-out alpha survives.
+        Assert.Equal(128, crevices.GetPixels32()[0].a);
         Assert.StartsWith("BiasedFeatures.Crevices", wall.GetTexture("_NormalMap").name);
         Assert.Equal(8, crevices.anisoLevel);
         Assert.Equal(AnisotropicFiltering.Enable, QualitySettings.anisotropicFiltering);

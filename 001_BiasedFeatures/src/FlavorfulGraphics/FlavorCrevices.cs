@@ -173,9 +173,9 @@ namespace BiasedFeatures.FlavorfulGraphics
                         // and the gentler class gives 0.4, both raised to 0.45.
                         float factor = Mathf.Max(MinimumBrightness, 1f - depth * cavity[cavityRow * normalWidth + cavityColumn]);
                         var colour = albedoPixels[row * albedoWidth + column];
-                        // The made albedo is always fully opaque; the source alpha is dropped.
+                        // The made albedo keeps the source alpha, so cut-outs and transparency survive.
                         paintedPixels[row * albedoWidth + column] = new Color32(
-                            (byte)(colour.r * factor), (byte)(colour.g * factor), (byte)(colour.b * factor), 255);
+                            (byte)(colour.r * factor), (byte)(colour.g * factor), (byte)(colour.b * factor), colour.a);
                     }
                 }
 
