@@ -615,7 +615,7 @@ internal sealed partial class FlavorGrime
         // Unity's == treats a destroyed object as null. ReferenceEquals still lets a destroyed
         // decal leave _plain.
         if (!ReferenceEquals(item, null)) _plain.Remove(item);
-        if (item != null && _baked.TryGetValue(item, out (AtlasPage page, int slot, DunGen.Tile tile) baked))
+        if (!ReferenceEquals(item, null) && _baked.TryGetValue(item, out (AtlasPage page, int slot, DunGen.Tile tile) baked))
         {
             // A freed slot can be reused by FindPage, and a page with no used slot can be dropped
             // by TrimPages.
