@@ -416,7 +416,7 @@ namespace BiasedFeatures.LightSources
                     continue;
                 }
 
-                bool lit = power && entry.Switched() && IsDark(entry, time);
+                bool lit = IsDark(entry, time) && power && entry.Switched();
                 // The fade snaps to full, so Show releases the fixture in the same frame.
                 if (!power || !entry.Switched())
                 {
@@ -496,6 +496,7 @@ namespace BiasedFeatures.LightSources
             {
                 if (entry.CycleReady)
                 {
+                    FinishBurst(entry);
                     entry.CycleStart = entry.CycleEnd;
                 }
                 NewCycle(entry);
@@ -525,6 +526,23 @@ namespace BiasedFeatures.LightSources
                 entry.Until += Stage(entry, entry.Until, entry.Dark);
             }
             return entry.Dark;
+        }
+
+        // Draws the rest of this cycle's burst stages, so the stream enters the next cycle in the same state for everyone.
+        private static void FinishBurst(Entry entry)
+        {
+            if (!entry.Flicking)
+            {
+                entry.Flicking = true;
+                entry.Segment = 0;
+                entry.Dark = false;
+                entry.Until = entry.FlickerStart + Stage(entry, entry.FlickerStart, false);
+            }
+            for (int guard = 0; entry.Until <= entry.CycleEnd && guard < 4000; guard++)
+            {
+                entry.Dark = !entry.Dark;
+                entry.Until += Stage(entry, entry.Until, entry.Dark);
+            }
         }
 
         // A quiet stretch, then a burst of two or three slow dims and one or more fast outages in shuffled
