@@ -231,8 +231,10 @@ public class PlayerBodiesTests : BiasedScene
     public void DeadPlayerWatchesFromTheSpectatedEyesWithArmsAndHeldItemAndTheKeyTogglesIt()
     {
         var (local, watched, arms, suit, item) = Spectating();
+        Round.spectateCamera.fieldOfView = 80f;
         Game.Frames(2);
         Assert.True(Round.spectateCamera.transform.position == watched.gameplayCamera.transform.position);
+        Assert.True(Round.spectateCamera.fieldOfView < 80f);
         Assert.True(arms.enabled);
         Assert.Equal(3, arms.gameObject.layer);
         Assert.Equal(ShadowCastingMode.ShadowsOnly, suit.shadowCastingMode);
@@ -247,6 +249,7 @@ public class PlayerBodiesTests : BiasedScene
         Assert.Equal(31, arms.gameObject.layer);
         Assert.Same(watched.serverItemHolder, item.parentObject);
         Assert.Equal("OtherClients", watched.playerBodyAnimator.runtimeAnimatorController.name);
+        Assert.Equal(80f, Round.spectateCamera.fieldOfView);
 
         // Off only until the local player is alive again.
         local.isPlayerDead = false;

@@ -61,6 +61,7 @@ namespace BiasedFeatures.Spectate
         private static bool _nameCanvasWasEnabled;
         private static int _savedCullingMask;
         private static float _savedNearClip;
+        private static float _savedFov;
         private static float _yaw;
         private static float _pitch;
         private static float _fov;
@@ -248,6 +249,7 @@ namespace BiasedFeatures.Spectate
             _yaw = eye.eulerAngles.y;
             _pitch = eye.eulerAngles.x;
             _fov = camera.fieldOfView;
+            _savedFov = camera.fieldOfView;
             _savedNearClip = camera.nearClipPlane;
             // The spectate camera takes the watched player's near clip.
             camera.nearClipPlane = target.gameplayCamera.nearClipPlane;
@@ -817,10 +819,11 @@ namespace BiasedFeatures.Spectate
             if (_nameCanvas != null)
                 _nameCanvas.enabled = _nameCanvasWasEnabled;
             StartOfRound round = StartOfRound.Instance;
-            // If the round or its camera is gone, the near clip and culling mask are not put back.
+            // If the round or its camera is gone, the near clip, field of view and culling mask are not put back.
             if (round != null && round.spectateCamera != null)
             {
                 round.spectateCamera.nearClipPlane = _savedNearClip;
+                round.spectateCamera.fieldOfView = _savedFov;
                 round.spectateCamera.cullingMask = _savedCullingMask;
             }
             _arms = null;
