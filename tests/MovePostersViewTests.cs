@@ -131,6 +131,10 @@ public class MovePostersViewTests : IDisposable
     {
         var player = Ship();
         var visor = player.localVisor.GetComponent<MeshRenderer>();
+        // A HUD part with a canvas group of its own, at the alpha the game gave it.
+        var own = new GameObject("Inventory", typeof(RectTransform), typeof(CanvasGroup)).GetComponent<CanvasGroup>();
+        own.transform.SetParent(GameObject.Find("IngamePlayerHUD").transform.parent, false);
+        own.alpha = 0.8f;
         Face(player, 1);
         Seconds(1.6f);
         Assert.Equal(0f, Overlay(1));
@@ -139,6 +143,7 @@ public class MovePostersViewTests : IDisposable
         Seconds(0.5f);
         Assert.Equal(1f, Overlay(1), 2);
         Assert.Equal(0f, HudAlpha(), 2);
+        Assert.Equal(0f, own.alpha, 2);
         Assert.False(visor.enabled);
         var copy = GameObject.Find("MovePosters_Overlay_1");
         Assert.Same(HUDManager.Instance.playerScreenTexture.transform, copy.transform.parent);
@@ -150,6 +155,7 @@ public class MovePostersViewTests : IDisposable
         Seconds(0.5f);
         Assert.Equal(0f, Overlay(1));
         Assert.Equal(1f, HudAlpha());
+        Assert.Equal(0.8f, own.alpha);
         Assert.True(visor.enabled);
         Assert.NotEqual(FilterMode.Trilinear, picture.filterMode);
     }

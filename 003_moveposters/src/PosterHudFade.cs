@@ -11,7 +11,7 @@ namespace moveposters
     ///
     /// The HUD parts around the screen are faded through canvas groups, and past halfway the visor's renderers are hidden too.
     /// The HUD is found again whenever the screen changes, rather than kept.
-    /// Groups this class added are reset in full; groups that were there before are only ever turned down.
+    /// Groups this class added are reset in full; groups that were there before get back the alpha they had.
     /// </summary>
     internal static class PosterHudFade
     {
@@ -54,9 +54,9 @@ namespace moveposters
             foreach (var faded in Roots)
             {
                 if (faded.Group == null) continue;
-                // A group that was already there is only turned down, never raised, and Restore
-                // does not put back its alpha.
-                faded.Group.alpha = faded.Added ? alpha : Mathf.Min(faded.Group.alpha, alpha);
+                // A group that was already there is never raised above the alpha it had, and Restore
+                // puts that alpha back.
+                faded.Group.alpha = faded.Added ? alpha : Mathf.Min(faded.Original, alpha);
             }
 
             SetVisorHidden(player, fade >= VisorHideAt);
@@ -69,7 +69,7 @@ namespace moveposters
 
             foreach (var faded in Roots)
             {
-                if (faded.Group != null && faded.Added) faded.Group.alpha = 1f;
+                if (faded.Group != null) faded.Group.alpha = faded.Added ? 1f : faded.Original;
             }
 
             // Cleared, so the HUD is found again the next time a fade starts.
@@ -126,7 +126,7 @@ namespace moveposters
                     added = true;
                 }
 
-                Roots.Add(new Faded { Group = existing, Added = added });
+                Roots.Add(new Faded { Group = existing, Added = added, Original = existing.alpha });
                 if (names.Length > 0) names.Append(", ");
                 names.Append(parent.name).Append('/').Append(child.name);
             }
@@ -179,6 +179,7 @@ namespace moveposters
         {
             public CanvasGroup Group;
             public bool Added;
+            public float Original;
         }
     }
 }
