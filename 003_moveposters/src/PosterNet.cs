@@ -527,7 +527,8 @@ namespace moveposters
             PosterStandinSync.OnAggregate(index, entries);
         }
 
-        private static void SendToAllRemote(string name, FastBufferWriter writer)
+        private static void SendToAllRemote(string name, FastBufferWriter writer,
+            NetworkDelivery delivery = NetworkDelivery.ReliableSequenced)
         {
             NetworkManager nm = NetworkManager.Singleton;
             if (nm == null || !nm.IsServer)
@@ -539,7 +540,7 @@ namespace moveposters
             {
                 if (id != nm.LocalClientId)
                 {
-                    SendTo(id, name, writer, NetworkDelivery.ReliableSequenced);
+                    SendTo(id, name, writer, delivery);
                 }
             }
         }
@@ -681,7 +682,7 @@ namespace moveposters
             {
                 using (FastBufferWriter w = BuildManifestMessage())
                 {
-                    SendTo(sender, MsgManifest, w);
+                    SendTo(sender, MsgManifest, w, NetworkDelivery.ReliableFragmentedSequenced);
                 }
             }
             // Every video slot's current play state, so the new client doesn't wait for
@@ -721,7 +722,7 @@ namespace moveposters
             }
             using (FastBufferWriter w = BuildManifestMessage())
             {
-                SendToAllRemote(MsgManifest, w);
+                SendToAllRemote(MsgManifest, w, NetworkDelivery.ReliableFragmentedSequenced);
             }
         }
 
