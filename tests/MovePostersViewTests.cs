@@ -431,8 +431,12 @@ public class MovePostersViewTests : IDisposable
         var own = video.GetTargetAudioSource(0);
         Assert.Equal("MovePosters_StareAudio", own.name);
         Assert.Equal(0f, own.volume);
+        // Attached again, it keeps driving the source it made.
+        PosterStareAudio.Attach(Poster(4), 3);
         Face(player, 4);
         Seconds(2.6f);
+        Assert.True(own);
+        Assert.Same(own, video.GetTargetAudioSource(0));
         Assert.Equal(1f, own.volume, 3);
         Assert.True(video.isPlaying);
     }

@@ -69,10 +69,9 @@ namespace moveposters
             }
 
             PosterStareAudio existing = poster.GetComponent<PosterStareAudio>();
-            // Already driving this same shared source: keep the captured base values and only
-            // update the index, since Release would restore the source and reset them.
-            if (existing != null && shared != null && existing._source == shared
-                && !existing.OwnsSource)
+            // Already driving this same source, shared or dedicated: keep it and the captured base
+            // values and only update the index, since Release would restore or destroy the source.
+            if (existing != null && shared != null && existing._source == shared)
             {
                 existing._index = index;
                 return;
