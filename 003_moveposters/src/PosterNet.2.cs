@@ -151,7 +151,7 @@ namespace moveposters
             catch (Exception ex) { Plugin.LogWarning($"PosterNet: failed to send '{name}' to {clientId}: {ex.Message}"); }
         }
 
-        private static void SendToAllRemote(string name, FastBufferWriter writer)
+        private static void SendToAllRemote(string name, FastBufferWriter writer, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced)
         {
             var nm = NetworkManager.Singleton;
             if (nm == null || !nm.IsServer) { return; }
@@ -159,7 +159,7 @@ namespace moveposters
             {
                 // The host's own client is skipped because it already holds the authoritative
                 // state.
-                if (clientId != nm.LocalClientId) { SendTo(clientId, name, writer); }
+                if (clientId != nm.LocalClientId) { SendTo(clientId, name, writer, delivery); }
             }
         }
 
@@ -240,7 +240,7 @@ namespace moveposters
             if (_hostManifest.Count > 0)
             {
                 using var m = BuildManifestMessage();
-                SendTo(sender, MsgManifest, m);
+                SendTo(sender, MsgManifest, m, NetworkDelivery.ReliableFragmentedSequenced);
             }
         }
 
@@ -252,7 +252,7 @@ namespace moveposters
             _hostManifestComplete = complete;
             if (!IsHost) { return; }
             using var m = BuildManifestMessage();
-            SendToAllRemote(MsgManifest, m);
+            SendToAllRemote(MsgManifest, m, NetworkDelivery.ReliableFragmentedSequenced);
         }
 
         private static FastBufferWriter BuildManifestMessage()
