@@ -118,7 +118,7 @@ public class BetterVCHudTests : IDisposable
         p.isPlayerControlled = !dead;
     }
 
-    // Job 6: spectator dimming.
+    // Spectator dimming.
 
     /// <summary>Sets its source's level in every Update, as the game does, and notes the level it found.</summary>
     public class LevelWriter : MonoBehaviour
@@ -185,7 +185,7 @@ public class BetterVCHudTests : IDisposable
         }
     }
 
-    // Job 7: out-of-focus audio.
+    // Out-of-focus audio.
 
     [Fact]
     public void Out_of_focus_audio_fades_a_living_listeners_whole_mix_out_by_default_and_back_in_on_focus()
@@ -247,7 +247,7 @@ public class BetterVCHudTests : IDisposable
         }
     }
 
-    // Job 8: talking HUD.
+    // Talking HUD.
 
     [Fact]
     public void Talking_hud_lists_who_speaks_at_the_left_edge_and_fades_a_name_out_over_0_4_s()
@@ -325,7 +325,7 @@ public class BetterVCHudTests : IDisposable
         }
     }
 
-    // Job 9: walkie sync for late joiners.
+    // Walkie sync for late joiners.
 
     [Fact]
     public void Walkie_sync_switches_a_late_joiners_walkies_to_the_hosts_power_state_6_s_after_the_join()
@@ -376,7 +376,7 @@ public class BetterVCHudTests : IDisposable
         Assert.Equal(4, Game.Log.Skip(mark).Count(l => l.Contains("[walkies] sent")));
     }
 
-    // Job 10: lit walkie icon.
+    // Lit walkie icon.
 
     [Fact]
     public void Lit_walkie_icon_paints_the_lcd_on_the_slot_while_the_walkie_is_on_and_gives_the_games_sprite_back()
@@ -407,7 +407,7 @@ public class BetterVCHudTests : IDisposable
         Assert.Same(icon, hud.itemSlotIcons[1].sprite);
     }
 
-    // Job 11: voice health.
+    // Voice health.
 
     [Fact]
     public void Voice_health_finds_a_joiners_broken_voice_asks_for_a_rebuild_checks_again_and_dumps_the_voices()
@@ -460,7 +460,7 @@ public class BetterVCHudTests : IDisposable
         Assert.Equal(4, round.voicePlaybackRefreshes);
     }
 
-    // Job 12: MoreScreams death tone.
+    // MoreScreams death tone.
 
     [Fact]
     public void MoreScreams_holds_a_dead_players_death_tone_back_for_as_long_as_it_keeps_their_voice()
@@ -491,7 +491,7 @@ public class BetterVCHudTests : IDisposable
         }
     }
 
-    // Job 13: Mirage voices.
+    // Mirage voices.
 
     [Fact]
     public void Mirage_voices_of_living_players_count_in_person_on_the_list_and_are_not_dimmed_for_a_spectator()
@@ -536,7 +536,7 @@ public class BetterVCHudTests : IDisposable
         Assert.DoesNotContain(example.Log, l => l.Contains("BetterVC]") && l.Contains("failed"));
     }
 
-    // Job 14: always-hear walkies.
+    // Always-hear walkies.
 
     [Fact]
     public void Always_hear_walkies_has_its_voice_pass_skipped_and_its_audible_distance_bounds_the_speaker()

@@ -107,7 +107,7 @@ public class BetterVCTests : System.IDisposable
     private static AudioSource[] Copies(string name) =>
         Object.FindObjectsOfType<AudioSource>().Where(s => s.gameObject.name == name).ToArray();
 
-    // Job 1: walkie routing.
+    // Walkie routing.
 
     [Fact]
     public void Routing_hears_a_far_transmitting_player_through_the_walkie_and_a_near_one_in_person()
@@ -191,7 +191,7 @@ public class BetterVCTests : System.IDisposable
         Assert.True(Logged("[route] Player1 (#1): linked, starting in person"));
     }
 
-    // Job 2: voice repair.
+    // Voice repair.
 
     [Fact]
     public void Voice_repair_asks_the_game_to_rebuild_stale_voice_objects_and_clears_empty_seats()
@@ -243,7 +243,7 @@ public class BetterVCTests : System.IDisposable
         Assert.Equal(6, round.voicePlaybackRefreshes);
     }
 
-    // Job 3: auto-transmit.
+    // Auto-transmit.
 
     [Fact]
     public void Auto_transmit_transmits_while_a_powered_walkie_is_carried_and_stops_when_it_is_not()
@@ -341,7 +341,7 @@ public class BetterVCTests : System.IDisposable
         Assert.True(Logged("[auto] player count changed (2 -> 3)"));
     }
 
-    // Job 4: chirp de-duplication.
+    // Chirp de-duplication.
 
     [Fact]
     public void Chirps_that_repeat_the_last_one_and_a_dead_players_end_chirp_are_skipped()
@@ -362,7 +362,7 @@ public class BetterVCTests : System.IDisposable
         Assert.Equal(4, walkie.thisAudio.oneShots.Count);
     }
 
-    // Job 5: nearby sounds.
+    // Nearby sounds.
 
     /// <summary>A far player on the radio talking into their walkie, and a sound playing the given distance from it.</summary>
     private static (WalkieTalkie Own, WalkieTalkie Far, AudioSource Noise) NearbyScene(StartOfRound round, float noiseDistance)
