@@ -243,8 +243,8 @@ namespace BetterVC
                 // threshold would otherwise pop back and forth between the radio
                 // and positional paths. Engage far, release close.
                 bool radioRange = hadIt && previouslyRadio
-                    ? distance >= minDistance - 0.5f
-                    : distance > minDistance + 0.5f;
+                    ? distance >= minDistance - EdgeMargin
+                    : distance > minDistance + EdgeMargin;
 
                 // A linked speaker who is not transmitting stays linked but in person.
                 // ApplyInPerson then restores the game's positional voice.
