@@ -609,8 +609,7 @@ namespace BetterVC
             SetEnabled(v.LowPass, true);
             SetEnabled(v.HighPass, true);
 
-            float hpFinal = hp;
-            SetFloat(v.HighPass.cutoffFrequency, hpFinal, x => v.HighPass.cutoffFrequency = x);
+            SetFloat(v.HighPass.cutoffFrequency, hp, x => v.HighPass.cutoffFrequency = x);
 
             // On the radio the low-pass override is always on. Only its cutoff depends on enemy
             // muffling.
