@@ -297,7 +297,6 @@ internal static class AutoTransmit
 			Plugin.Logger.LogInfo(
 				$"{Clock.Stamp()} [auto] player count changed ({lastPlayers} -> {players}); transmit state will be re-sent over the next {Total(JoinSchedule):F0}s so the new player sees it");
 		}
-		float now2 = Time.unscaledTime;
 		// Re-sends are skipped while alone, since no other client would receive them.
 		bool multiplayer = players > 1;
 
@@ -317,33 +316,33 @@ internal static class AutoTransmit
 				{
 					// -1 means no grace is pending. It is set once per loss, so the wait is not
 					// pushed back every frame.
-					if (flagResendAt < 0f) flagResendAt = now2 + UnityEngine.Random.Range(0.1f, EventJitter);
-					resendGraceUp = now2 >= flagResendAt;
+					if (flagResendAt < 0f) flagResendAt = now + UnityEngine.Random.Range(0.1f, EventJitter);
+					resendGraceUp = now >= flagResendAt;
 				}
 
-				if (resendGraceUp && (flagLost || settled) && StateSendAllowed(now2))
+				if (resendGraceUp && (flagLost || settled) && StateSendAllowed(now))
 				{
 					flagResendAt = -1f;
 
 					var sent = Send(speaking: true, carrier: carried, local!, resend: on);
 					// A Skipped send does not count toward the rate limit, but a Failed one does.
-					if (sent != SendResult.Skipped) NoteStateSend(now2);
+					if (sent != SendResult.Skipped) NoteStateSend(now);
 					if (sent == SendResult.Sent)
 					{
 						// After a real change the change schedule re-sends it at about 3s and then
 						// about 8s.
 						BeginSchedule(ChangeSchedule, sendSoon: false);
-						nextAnnounce = now2 + NextDelay();
+						nextAnnounce = now + NextDelay();
 					}
 				}
 			}
 			else
 			{
 				flagResendAt = -1f;
-				if (multiplayer && now2 >= nextAnnounce)
+				if (multiplayer && now >= nextAnnounce)
 				{
 					Announce(speaking: true, carried, local!);
-					nextAnnounce = now2 + NextDelay();
+					nextAnnounce = now + NextDelay();
 				}
 			}
 		}
@@ -352,23 +351,23 @@ internal static class AutoTransmit
 			flagResendAt = -1f;
 			if (on)
 			{
-				if (settled && StateSendAllowed(now2))
+				if (settled && StateSendAllowed(now))
 				{
 					// Sent through any owned walkie, since the local player no longer carries a
 					// powered one.
 					var sent = Send(speaking: false, carrier: FindCarrier(local!), local!, resend: false);
-					if (sent != SendResult.Skipped) NoteStateSend(now2);
+					if (sent != SendResult.Skipped) NoteStateSend(now);
 					if (sent == SendResult.Sent)
 					{
 						BeginSchedule(ChangeSchedule, sendSoon: false);
-						nextAnnounce = now2 + NextDelay();
+						nextAnnounce = now + NextDelay();
 					}
 				}
 			}
-			else if (multiplayer && everTransmitted && now2 >= nextAnnounce)
+			else if (multiplayer && everTransmitted && now >= nextAnnounce)
 			{
 				Announce(speaking: false, FindCarrier(local!), local!);
-				nextAnnounce = now2 + NextDelay();
+				nextAnnounce = now + NextDelay();
 			}
 		}
 
