@@ -513,7 +513,7 @@ namespace BetterVC
         // first recorded high-pass baseline.
         internal static void RadioFilter(float strength, out float highPassHz, out float lowPassHz, out float resonanceQ)
         {
-            float strength2 = Mathf.Clamp01(strength);
+            float clamped = Mathf.Clamp01(strength);
             float baseline = 600f;
             // Whichever baseline the dictionary enumerates first. Before any is recorded, 600 Hz
             // is used.
@@ -526,11 +526,11 @@ namespace BetterVC
             const float floor = 10f;
             // With a 600 Hz baseline, strength 0 gives 10 Hz and strength 1 gives 600 Hz. Strength
             // 0.5 is lifted to 0.66 by the power curve, which gives about 149 Hz.
-            highPassHz = Mathf.Clamp(LogLerp(floor, Mathf.Max(floor, baseline), Mathf.Pow(strength2, 0.6f)), floor, ceiling);
+            highPassHz = Mathf.Clamp(LogLerp(floor, Mathf.Max(floor, baseline), Mathf.Pow(clamped, 0.6f)), floor, ceiling);
             // Strength 0.5 gives about 9.4 kHz, the geometric mean of 22 kHz and 4 kHz.
-            lowPassHz = Mathf.Clamp(LogLerp(OpenLowPass, RadioLowPass, strength2), 300f, OpenLowPass);
+            lowPassHz = Mathf.Clamp(LogLerp(OpenLowPass, RadioLowPass, clamped), 300f, OpenLowPass);
             // Cubed, so resonance rises only late. Strength 0.5 gives a Q of 1.25.
-            resonanceQ = Mathf.Clamp(Mathf.Lerp(1f, RadioQ, strength2 * strength2 * strength2), 1f, 10f);
+            resonanceQ = Mathf.Clamp(Mathf.Lerp(1f, RadioQ, clamped * clamped * clamped), 1f, 10f);
         }
 
         private static void SetEnabled(Behaviour b, bool value) { if (b.enabled != value) b.enabled = value; }
