@@ -103,14 +103,14 @@ internal sealed class MonoDenoiseStream
 
         // This is a linear crossfade. At amount 0.3 the result is 70% delayed input and 30%
         // denoised output.
-        float cleanGain = 1f - amount;
+        float dryGain = 1f - amount;
 
         for (int i = 0; i < n; i++)
         {
             float input = buf[i];
 
             // Dry path: the input delayed by one frame.
-            float cleanned = dry[dryPos];
+            float delayed = dry[dryPos];
             dry[dryPos] = input;
             dryPos = (dryPos + 1) % Frame;
 
@@ -155,7 +155,7 @@ internal sealed class MonoDenoiseStream
 
             // Both paths are one frame behind the input. At 0 the result is the
             // delayed input, at 1 it is the model's output.
-            buf[i] = cleanned * cleanGain + wet[wetRead] * amount;
+            buf[i] = delayed * dryGain + wet[wetRead] * amount;
             wetRead = (wetRead + 1) % (Frame * 2);
         }
 
