@@ -356,23 +356,23 @@ namespace BetterVC
 
                 // "none" means no voice state. Every other field is read only when the state
                 // exists.
-                string state_ = state == null ? "none" : string.Format("conn={0} speaking={1} amp={2:F3} vol={3:F2} muted={4}",
+                string stateText = state == null ? "none" : string.Format("conn={0} speaking={1} amp={2:F3} vol={3:F2} muted={4}",
                     SafeConnected(p), state.IsSpeaking, state.Amplitude, state.Volume, state.IsLocallyMuted);
                 // "no-state" and "DIFFERENT-state" correspond to two of the reasons Problem
                 // reports.
-                string set = settings == null ? "none" : settings._playerState == null ? "no-state"
+                string settingsText = settings == null ? "none" : settings._playerState == null ? "no-state"
                     : settings._playerState == state ? "same-state" : "DIFFERENT-state";
-                string s = src == null ? "none" : string.Format("playing={0} enabled={1} vol={2:F2} mute={3} blend={4:F1} pan={5:F1} mixer={6}",
+                string sourceText = src == null ? "none" : string.Format("playing={0} enabled={1} vol={2:F2} mute={3} blend={4:F1} pan={5:F1} mixer={6}",
                     src.isPlaying, src.isActiveAndEnabled, src.volume, src.mute, src.spatialBlend, src.panStereo,
                     src.outputAudioMixerGroup != null ? src.outputAudioMixerGroup.name : "none");
-                string vol = volumes != null && p.playerClientId < (ulong)volumes.Length ? volumes[p.playerClientId].ToString("F0") : "n/a";
+                string sliderText = volumes != null && p.playerClientId < (ulong)volumes.Length ? volumes[p.playerClientId].ToString("F0") : "n/a";
                 // "n/a" means there is no settings object or playback component. "null" means the
                 // component is there but carries no player name.
                 string playbackName = settings != null && settings._playbackComponent != null ? settings._playbackComponent.PlayerName ?? "null" : "n/a";
 
                 Plugin.Logger.LogInfo(string.Format("{0} [health]   {1} (#{2}) ctrl={3} dead={4} state[{5}] settings={6} playbackName={7} src[{8}]             slider={9} walkieFlag={10} holdingFlag={11}",
                     Clock.Stamp(), NameOf(p), p.playerClientId, p.isPlayerControlled, p.isPlayerDead,
-                    state_, set, playbackName, s, vol, p.speakingToWalkieTalkie, p.holdingWalkieTalkie));
+                    stateText, settingsText, playbackName, sourceText, sliderText, p.speakingToWalkieTalkie, p.holdingWalkieTalkie));
             }
             LogWalkies(label);
         }
