@@ -859,7 +859,7 @@ namespace moveposters
             reader.ReadValueSafe(out long size);
             long startByte = 0;
             int chunkBytes = DefaultChunkSize;
-            int ackEvery = 8;
+            int ackEvery = DefaultAckEvery;
             // The 16 trailing bytes are read only when present. Otherwise the defaults stand and
             // the resume offset stays 0.
             if (reader.TryBeginRead(sizeof(long) + sizeof(int) + sizeof(int)))
