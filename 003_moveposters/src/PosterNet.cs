@@ -1245,7 +1245,7 @@ namespace moveposters
 
             int chunkBytes = HostChunkBytes;
             // Example: 64 KiB / 32 KiB gives an ack every 2 chunks.
-            int ackEvery = Math.Max(1, FileBufferBytes / chunkBytes);
+            int ackEvery = Math.Max(1, AckBytes / chunkBytes);
             // Ceiling division. Example: 100000 bytes give 4 chunks of 32 KiB, and the last one
             // holds 1696 bytes. A size of 0 gives 0 chunks.
             int total = (int)((size + chunkBytes - 1) / chunkBytes);
