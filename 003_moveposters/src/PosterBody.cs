@@ -145,15 +145,15 @@ namespace moveposters
             return true;
         }
 
-        /// <summary>A closed box around the replica's picture and rail, depth deep behind it.</summary>
-        internal static Mesh BuildGhostMesh(GameObject replica, float depth, float railHeight)
+        /// <summary>A closed box around the poster's picture and rail, depth deep behind it.</summary>
+        internal static Mesh BuildGhostMesh(GameObject poster, float depth, float railHeight)
         {
-            MeshFilter filter = replica != null ? replica.GetComponent<MeshFilter>() : null;
+            MeshFilter filter = poster != null ? poster.GetComponent<MeshFilter>() : null;
             if (filter == null || filter.sharedMesh == null)
             {
                 return null;
             }
-            Mesh mesh = BuildBox(filter.sharedMesh.bounds, LocalBackSign(replica), depth, railHeight);
+            Mesh mesh = BuildBox(filter.sharedMesh.bounds, LocalBackSign(poster), depth, railHeight);
             mesh.name = "MovePosters_Ghost";
             return mesh;
         }

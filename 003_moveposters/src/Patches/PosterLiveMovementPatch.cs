@@ -44,8 +44,8 @@ namespace moveposters.Patches
         private static void UseThickGhost(ShipBuildModeManager manager, int posterIndex)
         {
             MeshFilter filter = manager.ghostObjectMesh;
-            GameObject replica = PosterFeature.GetPoster(posterIndex);
-            if (filter == null || replica == null)
+            GameObject poster = PosterFeature.GetPoster(posterIndex);
+            if (filter == null || poster == null)
             {
                 return;
             }
@@ -56,9 +56,9 @@ namespace moveposters.Patches
             float scaleZ = Mathf.Max(0.0001f, Mathf.Abs(filter.transform.localScale.z));
             float scaleY = Mathf.Max(0.0001f, Mathf.Abs(filter.transform.localScale.y));
 
-            // The body is sized from the replica's own bounds rather than from the
+            // The body is sized from the poster's own bounds rather than from the
             // canvas, so what is being carried is the thing that will be placed.
-            Mesh replacement = PosterBody.BuildGhostMesh(replica, 0.03f / scaleZ, PosterBody.RailHeightOf(replica) / scaleY);
+            Mesh replacement = PosterBody.BuildGhostMesh(poster, 0.03f / scaleZ, PosterBody.RailHeightOf(poster) / scaleY);
             if (replacement == null)
             {
                 return;
