@@ -581,15 +581,15 @@ internal static class PosterControls
         var w = r.width;
         var inset = w * 0.22f;
         var arm = w * 0.24f;
-        var att = w * 0.085f;
-        Box(r.x + inset, r.y + inset, arm, att, color);
-        Box(r.x + inset, r.y + inset + att, att, arm - att, color);
-        Box(r.x + inset, r.yMax - inset - att, arm, att, color);
-        Box(r.x + inset, r.yMax - inset - arm, att, arm - att, color);
-        Box(r.xMax - inset - arm, r.y + inset, arm, att, color);
-        Box(r.xMax - inset - att, r.y + inset + att, att, arm - att, color);
-        Box(r.xMax - inset - arm, r.yMax - inset - att, arm, att, color);
-        Box(r.xMax - inset - att, r.yMax - inset - arm, att, arm - att, color);
+        var thickness = w * 0.085f;
+        Box(r.x + inset, r.y + inset, arm, thickness, color);
+        Box(r.x + inset, r.y + inset + thickness, thickness, arm - thickness, color);
+        Box(r.x + inset, r.yMax - inset - thickness, arm, thickness, color);
+        Box(r.x + inset, r.yMax - inset - arm, thickness, arm - thickness, color);
+        Box(r.xMax - inset - arm, r.y + inset, arm, thickness, color);
+        Box(r.xMax - inset - thickness, r.y + inset + thickness, thickness, arm - thickness, color);
+        Box(r.xMax - inset - arm, r.yMax - inset - thickness, arm, thickness, color);
+        Box(r.xMax - inset - thickness, r.yMax - inset - arm, thickness, arm - thickness, color);
     }
 
     private static void IconSpeaker(Rect r, float level, Color color)
