@@ -171,8 +171,7 @@ internal static partial class PosterFeature
         // id is negative.
         PosterConfig.UseLayoutRotationIfDefault(nextIndex, entry.OriginalEuler);
         PosterUnlockables.EnsureInitialized(MovablePosterCount);
-        var id = PosterUnlockables.GetId(nextIndex);
-        entry.UnlockableId = id;
+        entry.UnlockableId = PosterUnlockables.GetId(nextIndex);
         PosterBody.Ensure(poster);
         FlushPendingShellBind(nextIndex);
     }
