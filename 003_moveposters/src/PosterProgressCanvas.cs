@@ -720,8 +720,8 @@ namespace moveposters
             {
                 // First name at the top of the poster.
                 int rowBottom = _height - bottom - (i + 1) * rowHeight;
-                bool mine = _rows[i].Kind == StandinKind.Ready;
-                DrawLine(_rows[i].Text, rowBottom, rowHeight, scale, mine ? Accent : TextColor);
+                bool heading = _rows[i].Kind == StandinKind.Ready;
+                DrawLine(_rows[i].Text, rowBottom, rowHeight, scale, heading ? Accent : TextColor);
             }
         }
     }
