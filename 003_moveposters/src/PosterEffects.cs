@@ -142,15 +142,15 @@ namespace moveposters
             // alone".
             if (nativeWidth <= 0 || nativeHeight <= 0 || physicalWidth <= 0 || physicalHeight <= 0) return (0, 0);
 
-            float wanted = physicalWidth * PixelsPerUnit;
+            float wantedW = physicalWidth * PixelsPerUnit;
             float wantedH = physicalHeight * PixelsPerUnit;
 
             // This shrinks both sides by the same amount so that neither goes past the video's own
             // size. For a 1920x1080 video over 4x2.25 units, 4000x2250 is wanted, the ratio is
             // 0.48, and the result is 1920x1080.
-            float ratio = Mathf.Min(1f, nativeWidth / wanted, nativeHeight / wantedH);
+            float ratio = Mathf.Min(1f, nativeWidth / wantedW, nativeHeight / wantedH);
 
-            float width = wanted * ratio;
+            float width = wantedW * ratio;
             float height = wantedH * ratio;
 
             // The shorter side is held to the cap: with a cap of 720, 1920x1080 becomes 1280x720.
