@@ -140,7 +140,7 @@ namespace UnityEngine.Video
                     case "mvhd":
                         bool wide = d[body] == 1;
                         uint scale = U32(d, body + (wide ? 20 : 12));
-                        double duration = wide ? (double)((ulong)U32(d, body + 24) << 32 | U32(d, body + 28)) : U32(d, body + 16);
+                        double duration = wide ? ((ulong)U32(d, body + 24) << 32 | U32(d, body + 28)) : U32(d, body + 16);
                         if (scale > 0) length = duration / scale;
                         break;
                     case "trak":
