@@ -103,20 +103,20 @@ namespace LethalConfigSync.ConfigSync
                     {
                         continue;
                     }
-                    foreach (object? item2 in items)
+                    foreach (object? configItem in items)
                     {
-                        if (item2 == null)
+                        if (configItem == null)
                         {
                             continue;
                         }
                         // Matched by reference, so the entry must be the very ConfigEntryBase
                         // instance LethalConfig holds.
-                        if (!ReferenceEquals(_entryProperty!.GetValue(item2), target))
+                        if (!ReferenceEquals(_entryProperty!.GetValue(configItem), target))
                         {
                             continue;
                         }
 
-                        object? options = _optionsProperty.GetValue(item2);
+                        object? options = _optionsProperty.GetValue(configItem);
                         PropertyInfo? prop = options == null ? null : AccessTools.Property(options.GetType(), "CanModifyCallback");
                         Delegate? callback = prop == null ? null : BuildCanModify(prop.PropertyType, reason, isLocked);
                         // Every item bound to the target is replaced, and true is returned if at
