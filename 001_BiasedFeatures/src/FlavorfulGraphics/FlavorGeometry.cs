@@ -36,7 +36,7 @@ namespace BiasedFeatures.FlavorfulGraphics
             int rings = Mathf.Clamp(Mathf.CeilToInt(length / 0.08f), 4, 110);
             const int Sides = 8;
             float bulgeSeed = (float)random.NextDouble() * 50.0f;
-            float freckleSeed = (float)random.NextDouble() * 50.0f;
+            float breakSeed = (float)random.NextDouble() * 50.0f;
             float seed = (float)random.NextDouble() * 50.0f;
             int firstVertex = _vertices.Count;
             float taper = Mathf.Min(0.6f, length * 0.5f);
@@ -54,8 +54,8 @@ namespace BiasedFeatures.FlavorfulGraphics
                 float bulge = 0.55f + 0.95f * Mathf.PerlinNoise(along * length * 1.3f + bulgeSeed, 0.31f);
                 // Noise below 0.12 gives the floor and noise above 0.28 gives full size. The floor
                 // is SmoothStep's 0.05, so a break thins to 5% of the radius.
-                float toast = Mathf.SmoothStep(0.05f, 1.0f, Mathf.Clamp01((Mathf.PerlinNoise(along * length * 2.2f + freckleSeed, 0.77f) - 0.12f) / 0.16f));
-                float ringRadius = radius * girth * bulge * toast;
+                float unbroken = Mathf.SmoothStep(0.05f, 1.0f, Mathf.Clamp01((Mathf.PerlinNoise(along * length * 2.2f + breakSeed, 0.77f) - 0.12f) / 0.16f));
+                float ringRadius = radius * girth * bulge * unbroken;
                 Vector3 wallPoint = centre + (n1 + n2) * ringRadius;
                 for (int i = 0; i <= Sides; i++)
                 {

@@ -389,10 +389,10 @@ namespace BiasedFeatures.FlavorfulGraphics
                 if (!frontier && lips[column] <= 0.2f) continue;
                 // Ceiling shards leave Headroom below them and wall shards 0.4 m. A shard shorter
                 // than 15 cm is skipped.
-                float store = Mathf.Min(Range(random, 0.3f, 1.3f), Clearance(at, floor) - (frontier ? Headroom : 0.4f));
-                if (store < 0.15f) continue;
+                float length = Mathf.Min(Range(random, 0.3f, 1.3f), Clearance(at, floor) - (frontier ? Headroom : 0.4f));
+                if (length < 0.15f) continue;
                 Vector3 leaning = (floor + wallOut * Range(random, 0f, DecalThinning) + axis * Range(random, -0.1f, 0.1f)).normalized;
-                small.AddShard(at, leaning, store, Range(random, 0.012f, 0.028f), random);
+                small.AddShard(at, leaning, length, Range(random, 0.012f, 0.028f), random);
             }
         }
 
