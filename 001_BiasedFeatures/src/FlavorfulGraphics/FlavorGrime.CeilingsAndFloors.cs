@@ -21,8 +21,8 @@ internal sealed partial class FlavorGrime
         // 14m above them.
         var level = bounds.min.y + 1.2f;
         // Ceilings are sampled on a 3m grid, each point jittered within its cell.
-        for (float cx = bounds.min.x + CoverageCell; cx < bounds.max.x; cx += 3f)
-            for (float cz = bounds.min.z + CoverageCell; cz < bounds.max.z; cz += 3f)
+        for (float cx = bounds.min.x + 1.5f; cx < bounds.max.x; cx += 3f)
+            for (float cz = bounds.min.z + 1.5f; cz < bounds.max.z; cz += 3f)
             {
                 if (SliceUp()) yield return null;
                 if (random.NextDouble() < 0.33) continue; // a third of the grid stays untouched
@@ -59,7 +59,7 @@ internal sealed partial class FlavorGrime
                 {
                     if (!FlavorFeatures.Has(FlavorFeature.RoofOpenings)) continue;
                     // An opening through the ceiling, with cracks radiating from it.
-                    var diameter = Range(random, CoverageCell, 2.8f);
+                    var diameter = Range(random, 1.5f, 2.8f);
                     if (Opening(hit.point, down, diameter * 0.5f, supplies, random))
                     {
                         Radiate(hit.point, down, diameter, supplies, random);
@@ -146,7 +146,7 @@ internal sealed partial class FlavorGrime
                             // Slabs hang mostly downward, turned between about 21 and 41 degrees
                             // toward side.
                             var face = (down * 0.8f + side * Range(random, 0.3f, 0.7f)).normalized;
-                            var size = new Vector3(Range(random, 0.22f, 0.32f), Buried, Range(random, 0.22f, 0.32f));
+                            var size = new Vector3(Range(random, 0.22f, 0.32f), 0.01f, Range(random, 0.22f, 0.32f));
                             var rotation = Quaternion.LookRotation(face, Vector3.Cross(face, falling));
                             // The slab sits out from the root along face by its own size.z, which
                             // is 0.22-0.32m.
@@ -272,7 +272,7 @@ internal sealed partial class FlavorGrime
                     Mathf.Min(z - area.min.z, area.max.z - z));
                 // Thinning gradient: plants grow thicker at the edges — the
                 // middle of a wide open puddle stays more open
-                var density = DecalThinning + 0.65f * Mathf.PerlinNoise(x * 0.18f + 5.7f, z * 0.18f + 9.3f)
+                var density = 0.35f + 0.65f * Mathf.PerlinNoise(x * 0.18f + 5.7f, z * 0.18f + 9.3f)
                     + Mathf.Clamp01(1f - margin / 2f) * 0.3f;
                 if (random.NextDouble() > density) continue;
                 var point = new Vector3(x, top, z);
@@ -475,7 +475,7 @@ internal sealed partial class FlavorGrime
 
             var sideways = Mathf.Abs(sample.axis.x) >= Mathf.Abs(sample.axis.z);
             // Pieces snap to a 0.4m grid and may shift one slot sideways of the run
-            var lateral = random.NextDouble() < MidCeilingShare ? random.Next(-1, 2) : 0;
+            var lateral = random.NextDouble() < 0.35 ? random.Next(-1, 2) : 0;
             var cx = Mathf.Round(sample.point.x / 0.4f) * 0.4f + (sideways ? 0f : lateral * 0.4f);
             var cz = Mathf.Round(sample.point.z / 0.4f) * 0.4f + (sideways ? lateral * 0.4f : 0f);
             // The orientation is the key's third component, so a wide and a tall piece may share

@@ -128,7 +128,7 @@ namespace BiasedFeatures.FlavorfulGraphics
             Vector3 up;
             FlavorGrime.Frame(normal, out right, out up);
             float halfWidth = FlavorGrime.Range(random, 0.25f, 0.45f);
-            float halfHeight = FlavorGrime.Range(random, 0.2f, DecalThinning);
+            float halfHeight = FlavorGrime.Range(random, 0.2f, 0.35f);
             if (!this.Flush(ref centre, right, up, halfWidth, halfHeight, normal, 0.12f))
                 return false;
             float step = moss ? 0.025f : 0.02f;
@@ -205,7 +205,7 @@ namespace BiasedFeatures.FlavorfulGraphics
                         break;
                     points.Add(hit);
                     radii.Add(radius);
-                    if (index > 2 && queue.Count < 6 && random.NextDouble() < FlavorGrime.DripShare)
+                    if (index > 2 && queue.Count < 6 && random.NextDouble() < 0.1)
                         queue.Enqueue(new ValueTuple<Vector3, float, float, int>(to, angle + (random.NextDouble() < 0.5 ? -1f : 1f) * FlavorGrime.Range(random, 0.5f, 1.1f), width * 0.65f, (steps - index) / 2 + 3));
                 }
                 if (points.Count >= 3)
@@ -338,7 +338,7 @@ namespace BiasedFeatures.FlavorfulGraphics
                         float halfWidth = Mathf.Max(0.003f, width * swell);
                         float distance = Mathf.Abs(x - wander) / halfWidth;
                         float profile = distance < 1f ? Mathf.Pow(1f - distance * distance, 0.7f) : 0.0f;
-                        float patchy = Mathf.Lerp(DecalThinning, 1f, FlavorGrime.Soft(0.2f, 0.5f, Mathf.PerlinNoise(s * 8f + seed, x * 8f)));
+                        float patchy = Mathf.Lerp(0.35f, 1f, FlavorGrime.Soft(0.2f, 0.5f, Mathf.PerlinNoise(s * 8f + seed, x * 8f)));
                         float height = weight * swell * profile * patchy;
                         if (twin)
                         {
@@ -377,7 +377,7 @@ namespace BiasedFeatures.FlavorfulGraphics
                     if (supplies.Growth != null && FlavorGrime.Grows(hanging, false))
                     {
                         float room;
-                        if (Physics.Raycast(hanging.point - Vector3.up * 0.05f, Vector3.down, out RaycastHit below, CellSize, SurfaceMask, QueryTriggerInteraction.Ignore))
+                        if (Physics.Raycast(hanging.point - Vector3.up * 0.05f, Vector3.down, out RaycastHit below, 12f, SurfaceMask, QueryTriggerInteraction.Ignore))
                             room = below.distance - 0.05f;
                         else
                             room = 4f;
@@ -405,7 +405,7 @@ namespace BiasedFeatures.FlavorfulGraphics
                                     {
                                         float t = point / 9f;
                                         path[point] = from + new Vector3(sway.x * t * t, -length * t, sway.y * t * t) + new Vector3((Mathf.PerlinNoise(point * 0.8f + index * 5f, 0.3f) - 0.5f) * 0.03f, 0.0f, 0.0f);
-                                        radii[point] = Mathf.Lerp(thickness, thickness * DecalThinning, Mathf.Min(1f, t * 1.3f)) * (point == 9 ? 2.2f : 1f);
+                                        radii[point] = Mathf.Lerp(thickness, thickness * 0.35f, Mathf.Min(1f, t * 1.3f)) * (point == 9 ? 2.2f : 1f);
                                     }
                                     flavorGeometry.AddTube(path, radii, 5);
                                 }
@@ -523,7 +523,7 @@ namespace BiasedFeatures.FlavorfulGraphics
         private bool Crater(Vector3 centre, Vector3 normal, FlavorGrime.Supplies supplies, Random random)
         {
             float size = FlavorGrime.Range(random, 0.45f, 0.85f);
-            if (!this.Hollow(centre, normal, size, size * FlavorGrime.Range(random, 0.85f, 1.15f), true, MidCeilingReach, supplies, random, 1f, null))
+            if (!this.Hollow(centre, normal, size, size * FlavorGrime.Range(random, 0.85f, 1.15f), true, 1.6f, supplies, random, 1f, null))
                 return false;
             Vector3 right;
             Vector3 up;
@@ -542,7 +542,7 @@ namespace BiasedFeatures.FlavorfulGraphics
         private bool Collapse(Vector3 centre, Vector3 normal, FlavorGrime.Supplies supplies, Random random)
         {
             float width = FlavorGrime.Range(random, 0.45f, 0.9f);
-            float height = width * FlavorGrime.Range(random, 1.1f, MidCeilingReach);
+            float height = width * FlavorGrime.Range(random, 1.1f, 1.6f);
             if (!this.Hollow(centre, normal, width, height, true, 1.4f, supplies, random, 1f, null) || this._pile == null || supplies.Rocks == null)
                 return false;
             if (Physics.Raycast(centre + normal * 0.25f, Vector3.down, out RaycastHit landing, 6f, SurfaceMask, QueryTriggerInteraction.Ignore) && landing.normal.y > 0.8f)

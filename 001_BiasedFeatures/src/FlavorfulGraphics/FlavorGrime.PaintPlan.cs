@@ -148,8 +148,8 @@ internal sealed partial class FlavorGrime
             float cu = Vector3.Dot(d.Center, axisU) - u0, cv = Vector3.Dot(d.Center, axisV) - v0;
             float rx = Vector3.Dot(d.Right, axisU), ry = Vector3.Dot(d.Right, axisV);
             float ux = Vector3.Dot(d.Up, axisU), uy = Vector3.Dot(d.Up, axisV);
-            // This keeps the u and v divisors at least Buried for very thin decals.
-            float hu = Mathf.Max(Buried, d.Size.x), hv = Mathf.Max(Buried, d.Size.y);
+            // This keeps the u and v divisors at least 0.01 for very thin decals.
+            float hu = Mathf.Max(0.01f, d.Size.x), hv = Mathf.Max(0.01f, d.Size.y);
             float eu = 0.5f * (Mathf.Abs(rx) * hu + Mathf.Abs(ux) * hv);
             float ev = 0.5f * (Mathf.Abs(ry) * hu + Mathf.Abs(uy) * hv);
             // At 96 texels per metre, the 1152-texel cell spans 12 m. Bounds are clamped to the

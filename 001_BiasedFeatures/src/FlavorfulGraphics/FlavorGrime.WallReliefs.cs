@@ -69,7 +69,7 @@ internal sealed partial class FlavorGrime
             var placedHere = roll switch
             {
                 < 0.04 => Has(FlavorFeature.WallHollows) && Hollow(hit.point, normal, Range(random, 0.15f, 0.38f), Range(random, 0.12f, 0.32f), true, 1f, supplies, random),
-                < 0.12 => Has(FlavorFeature.WallBlisters) && Blister(hit.point, normal, Range(random, 0.45f, 0.95f), Range(random, DecalThinning, 0.8f), supplies, random),
+                < 0.12 => Has(FlavorFeature.WallBlisters) && Blister(hit.point, normal, Range(random, 0.45f, 0.95f), Range(random, 0.35f, 0.8f), supplies, random),
                 < 0.24 => Has(FlavorFeature.WallFissures) && Fissure(hit.point, normal, supplies, random),
                 < 0.33 => Has(FlavorFeature.WallHairlines) && Hairline(hit.point, normal, supplies, random),
                 < 0.38 => Has(FlavorFeature.WallWarps) && Warp(hit.point, normal, Range(random, 0.7f, 1.4f), Range(random, 0.5f, 1.1f), supplies, random),
@@ -145,7 +145,7 @@ internal sealed partial class FlavorGrime
         // The outline is drawn first, so the patch is sized by its widest point rather than its
         // radius.
         var outline = new Outline(random);
-        var span = outline.Max * CoverageCell + 0.1f;
+        var span = outline.Max * 1.5f + 0.1f;
         var halfU = rx * span;
         var halfV = ry * span;
         // Flush may move centre, so everything after it, the stored hole centre included, uses the
@@ -301,7 +301,7 @@ internal sealed partial class FlavorGrime
                     coreHeights[row * (floorU + 1) + column] = (Mathf.Max(0.004f, stone)
                         * Soft(0f, 0.035f, second - nearest)
                         + 0.004f * Mathf.PerlinNoise(u * 22f + seed, v * 22f)) * wallBlend - Buried;
-                    floorHeights[row * (floorU + 1) + column] = (0.014f + Buried * Mathf.PerlinNoise(u * 9f + seed, v * 9f)) * wallBlend - Buried;
+                    floorHeights[row * (floorU + 1) + column] = (0.014f + 0.01f * Mathf.PerlinNoise(u * 9f + seed, v * 9f)) * wallBlend - Buried;
                 }
                 else
                 {
@@ -381,7 +381,7 @@ internal sealed partial class FlavorGrime
                 // Example: 3 stages and stage 1.5 give (1 + 0.5) / 3 = 0.5.
                 var plateau = (Mathf.Floor(stage) + Soft(0.2f, 0.8f, stage - Mathf.Floor(stage))) / stages;
                 var crack = Mathf.Abs(Mathf.PerlinNoise(u * 3f + seed + 50f, v * 3f + seed) - 0.5f);
-                var cracked = 1f - Soft(Buried, 0.035f, crack);
+                var cracked = 1f - Soft(0.01f, 0.035f, crack);
                 // The plateaux are mixed in at 45%. Cracks lower the mound by up to half at its
                 // peak and not at all at the rim, where dome is 0.
                 heights[row * (resU + 1) + column] = lift
@@ -427,7 +427,7 @@ internal sealed partial class FlavorGrime
         var along = random.NextDouble() < 0.7
             ? axisV * Mathf.Cos(yaw) + axisU * Mathf.Sin(yaw)
             : Quaternion.AngleAxis(Range(random, -15f, 15f), normal) * axisU;
-        var length = Range(random, CoverageCell, 3.4f);
+        var length = Range(random, 1.5f, 3.4f);
         // If the main split can't be placed, no offshoots are tried.
         if (!Crack(centre, normal, along, length, Range(random, 0.006f, 0.012f), 0.18f,
                    Range(random, 0.02f, 0.032f), 0.011f, supplies, random)) return false;
@@ -436,14 +436,14 @@ internal sealed partial class FlavorGrime
         var branches = random.Next(1, 3);
         for (var branch = 0; branch < branches; branch++)
         {
-            var from = centre + along * (Range(random, -0.35f, DecalThinning) * length);
+            var from = centre + along * (Range(random, -0.35f, 0.35f) * length);
             var split = Quaternion.AngleAxis((random.NextDouble() < 0.5 ? -1f : 1f) * Range(random, 25f, 55f),
                                              normal) * along;
             var reach = Range(random, 0.4f, 1f);
             // The offshoot is centred half its reach out, so it starts at from. Its result is
             // ignored, so the hairline counts as placed either way.
             Crack(from + split * (reach * 0.5f), normal, split, reach, Range(random, 0.004f, 0.009f),
-                  0.14f, Range(random, 0.015f, 0.025f), Buried, supplies, random);
+                  0.14f, Range(random, 0.015f, 0.025f), 0.01f, supplies, random);
         }
         return true;
     }
@@ -473,13 +473,13 @@ internal sealed partial class FlavorGrime
                 // u runs from 0 to length, not centred, which the origin below allows for.
                 var u = column * stepU;
                 var v = -width * 0.5f + row * stepV;
-                // The crack closes at both ends and is fully open DecalThinning in.
+                // The crack closes at both ends and is fully open 0.35 m in.
                 var taper = Mathf.SmoothStep(0f, 1f,
-                    Mathf.Min(u, length - u) / DecalThinning);
+                    Mathf.Min(u, length - u) / 0.35f);
                 // The centre line wanders by up to half of min(0.16, 0.45 × width). Example: width
                 // 0.36 gives ±0.08.
                 var crookedness =
-                    (Mathf.PerlinNoise(u * CoverageCell + seed, 0.5f) - 0.5f) *
+                    (Mathf.PerlinNoise(u * 1.5f + seed, 0.5f) - 0.5f) *
                     Mathf.Min(0.16f, width * 0.45f);
                 var distance = Mathf.Abs(v - crookedness);
                 var halfGap = gap * 0.5f * taper * (0.75f + 0.5f * Mathf.PerlinNoise(u * 5f + seed, 2f));
@@ -489,7 +489,7 @@ internal sealed partial class FlavorGrime
                 // The lip ridges peak just outside the gap, and the gap itself stays at zero
                 // height.
                 heights[index] = Ridge(distance, halfGap + lipWidth * 0.85f, lipWidth)
-                                     * depth * Mathf.Lerp(DecalThinning, 1f, rubble) - Buried;
+                                     * depth * Mathf.Lerp(0.35f, 1f, rubble) - Buried;
                 // The floor strip is 0.014 high where the crack is open, and absent near the shut
                 // ends.
                 floor[index] = (distance < halfGap + lipWidth * 0.45f && taper > 0.05f

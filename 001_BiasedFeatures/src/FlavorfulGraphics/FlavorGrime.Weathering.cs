@@ -96,7 +96,7 @@ namespace BiasedFeatures.FlavorfulGraphics
                 // most pieces cluster near the previous one, the rest scatter
                 // along the run
                 anchor = random.NextDouble() < 0.6
-                    ? Mathf.Clamp(anchor + Range(random, -0.35f, DecalThinning), 0f, length)
+                    ? Mathf.Clamp(anchor + Range(random, -0.35f, 0.35f), 0f, length)
                     : Range(random, 0f, length);
                 Vector3 at = start + axis * anchor;
                 Quaternion orient = FlavorGeometry.Facing(up) * Quaternion.Euler(0f, Range(random, 0f, 360f), 0f);
@@ -194,7 +194,7 @@ namespace BiasedFeatures.FlavorfulGraphics
             for (int i = 0; i < count; i++)
             {
                 Vector3 at;
-                if (!Ground(start + axis * Range(random, 0f, length) + wallOut * Range(random, 0.03f, DecalThinning), down, out at)) continue;
+                if (!Ground(start + axis * Range(random, 0f, length) + wallOut * Range(random, 0.03f, 0.35f), down, out at)) continue;
                 // Moving against down sinks the anchor Buried into the surface it hangs from.
                 at -= down * Buried;
                 double kind = random.NextDouble();
@@ -245,7 +245,7 @@ namespace BiasedFeatures.FlavorfulGraphics
             // half, sometimes up to three, rarely up to five and a half, and
             // never longer than the seam allows.
             double draw = random.NextDouble();
-            float widen = draw < 0.4 ? Range(random, 0.8f, MidCeilingReach) : draw < 0.8 ? Range(random, MidCeilingReach, 3.0f) : Range(random, 3.0f, 5.5f);
+            float widen = draw < 0.4 ? Range(random, 0.8f, 1.6f) : draw < 0.8 ? Range(random, 1.6f, 3.0f) : Range(random, 3.0f, 5.5f);
             // The cap leaves 0.15 m at each end of the seam. A break narrower than 0.7 m is
             // skipped.
             widen = Mathf.Min(widen, negative + positive - 0.3f);
@@ -264,9 +264,9 @@ namespace BiasedFeatures.FlavorfulGraphics
                 case 0: outLimit = Range(random, 0.9f, 2.4f); upLimit = Range(random, 0.25f, 0.9f); break;
                 case 1: outLimit = Range(random, 0.25f, 0.8f); upLimit = Range(random, 0.9f, 2.2f); break;
                 // This shape also widens the break by 30%, under the same cap.
-                case 2: outLimit = Range(random, DecalThinning, 0.8f); upLimit = Range(random, DecalThinning, 0.8f); widen = Mathf.Min(widen * 1.3f, negative + positive - 0.3f); break;
-                case 3: outLimit = Range(random, 0.5f, MidCeilingReach); upLimit = Range(random, 0.5f, MidCeilingReach); break;
-                default: outLimit = Range(random, 1f, 2f); upLimit = Range(random, 0.8f, MidCeilingReach); break;
+                case 2: outLimit = Range(random, 0.35f, 0.8f); upLimit = Range(random, 0.35f, 0.8f); widen = Mathf.Min(widen * 1.3f, negative + positive - 0.3f); break;
+                case 3: outLimit = Range(random, 0.5f, 1.6f); upLimit = Range(random, 0.5f, 1.6f); break;
+                default: outLimit = Range(random, 1f, 2f); upLimit = Range(random, 0.8f, 1.6f); break;
             }
             outLimit = Mathf.Min(outLimit, 2.5f);
             upLimit = Mathf.Min(upLimit, 2.2f);
@@ -352,17 +352,17 @@ namespace BiasedFeatures.FlavorfulGraphics
                 // most steps leave a slab on the ceiling's lip, the wall's lip
                 // or both
                 double rim = random.NextDouble();
-                // In a fifth of steps no slab is placed. In the rest, rim above MidCeilingShare
+                // In a fifth of steps no slab is placed. In the rest, rim above 0.35
                 // puts slabs on both lips, and rim from 0.2 to 0.27 puts one on the wall lip only.
                 if (rim >= 0.2)
                 {
-                    if (reaches[column] > 0.15f && rim > MidCeilingShare)
+                    if (reaches[column] > 0.15f && rim > 0.35)
                     {
                         float crack = reaches[column] * Range(random, 0.7f, 1.05f);
                         Vector3 at = joint + axis * fromStart + wallOut * (crack * 0.5f) + floor * 0.03f + breakOut;
                         loose.AddSlab(at, Quaternion.LookRotation(wallOut, floor), new Vector3(depth, Range(random, 0.006f, 0.011f), crack * 0.5f), 0.1f, random);
                     }
-                    if (lips[column] > 0.15f && (rim > MidCeilingShare || rim < 0.27))
+                    if (lips[column] > 0.15f && (rim > 0.35 || rim < 0.27))
                     {
                         float crack = lips[column] * Range(random, 0.6f, 1.05f);
                         Vector3 at = joint + axis * fromStart + floor * (crack * 0.5f) + wallOut * 0.03f + breakUp;
@@ -373,9 +373,9 @@ namespace BiasedFeatures.FlavorfulGraphics
             }
             // and shards hanging from the lips, where there is headroom below
             FlavorGeometry small = _pile.For(supplies.Growth[2]);
-            // Next excludes its upper bound, so this gives 1 to 2 + round(widen × CoverageCell)
+            // Next excludes its upper bound, so this gives 1 to 2 + round(widen × 1.5)
             // shards.
-            int pieces = random.Next(1, 3 + Mathf.RoundToInt(widen * CoverageCell));
+            int pieces = random.Next(1, 3 + Mathf.RoundToInt(widen * 1.5f));
             for (int p = 0; p < pieces; p++)
             {
                 int column = random.Next(0, columns + 1);
@@ -391,7 +391,7 @@ namespace BiasedFeatures.FlavorfulGraphics
                 // than 15 cm is skipped.
                 float length = Mathf.Min(Range(random, 0.3f, 1.3f), Clearance(at, floor) - (frontier ? Headroom : 0.4f));
                 if (length < 0.15f) continue;
-                Vector3 leaning = (floor + wallOut * Range(random, 0f, DecalThinning) + axis * Range(random, -0.1f, 0.1f)).normalized;
+                Vector3 leaning = (floor + wallOut * Range(random, 0f, 0.35f) + axis * Range(random, -0.1f, 0.1f)).normalized;
                 small.AddShard(at, leaning, length, Range(random, 0.012f, 0.028f), random);
             }
         }

@@ -721,7 +721,7 @@ namespace BiasedFeatures.FlavorfulGraphics
 
             // Corner breaks are capped at DamagePerTile / 3, but at least 1. With 7, for example,
             // the cap is 2.
-            if (Has(FlavorFeature.CornerBreaks) && _cornerBreaksThisTile < Mathf.Max(1, plan.DamagePerTile / 3) && random.NextDouble() < MidCeilingShare)
+            if (Has(FlavorFeature.CornerBreaks) && _cornerBreaksThisTile < Mathf.Max(1, plan.DamagePerTile / 3) && random.NextDouble() < 0.35)
             {
                 _stage = "Corner break";
                 CornerBreak(floor, tangent, normal, back, forward, Supply(headroom.collider), random);
@@ -1075,7 +1075,7 @@ namespace BiasedFeatures.FlavorfulGraphics
             }
 
             // The amount of clutter follows the length of the run.
-            var clutter = Mathf.RoundToInt(random.Next(plan.ClutterPerJoint / 2, plan.ClutterPerJoint + 1) * Mathf.Clamp(length / 3f, 0.5f, MidCeilingReach));
+            var clutter = Mathf.RoundToInt(random.Next(plan.ClutterPerJoint / 2, plan.ClutterPerJoint + 1) * Mathf.Clamp(length / 3f, 0.5f, 1.6f));
             if (clutter <= 0)
             {
                 return;
