@@ -38,7 +38,7 @@ internal sealed partial class FlavorGrime
         float distance = plan.DecalDistance;
         foreach (PlaneGroup group in groups.Values)
         {
-            if (group.Records.Count < 6)
+            if (group.Records.Count < MinBakeGroup)
             {
                 foreach (DecalRecord record in group.Records)
                     CreateProjector(tile, made, record.Material, record.Center, record.Rotation, record.Size,
@@ -132,7 +132,7 @@ internal sealed partial class FlavorGrime
     private static void PaintCell(BakeResult result, List<DecalRecord> records,
                                   Vector3 axisU, Vector3 axisV, float u0, float v0)
     {
-        Color32[] albedo = new Color32[1152 * 1152], normal = new Color32[1152 * 1152];
+        Color32[] albedo = new Color32[CellPixels * CellPixels], normal = new Color32[CellPixels * CellPixels];
         for (int i = 0; i < albedo.Length; i++)
         {
             // Alpha 0 marks unpainted texels, and (128,128,255) is a flat tangent-space normal.
@@ -154,11 +154,11 @@ internal sealed partial class FlavorGrime
             float ev = 0.5f * (Mathf.Abs(ry) * hu + Mathf.Abs(uy) * hv);
             // At 96 texels per metre, the 1152-texel cell spans 12 m. Bounds are clamped to the
             // cell; parts outside it are left to neighbouring cells.
-            int x0 = Mathf.Max(0, Mathf.FloorToInt((cu - eu) * 96f)), x1 = Mathf.Min(1151, Mathf.CeilToInt((cu + eu) * 96f));
-            int y0 = Mathf.Max(0, Mathf.FloorToInt((cv - ev) * 96f)), y1 = Mathf.Min(1151, Mathf.CeilToInt((cv + ev) * 96f));
+            int x0 = Mathf.Max(0, Mathf.FloorToInt((cu - eu) * CellPixelsPerMetre)), x1 = Mathf.Min(CellPixels - 1, Mathf.CeilToInt((cu + eu) * CellPixelsPerMetre));
+            int y0 = Mathf.Max(0, Mathf.FloorToInt((cv - ev) * CellPixelsPerMetre)), y1 = Mathf.Min(CellPixels - 1, Mathf.CeilToInt((cv + ev) * CellPixelsPerMetre));
             // The smallest mip that still gives at least 96 texels per metre.
             int level = 0; float density = s.Widths[0] / hu;
-            while (level + 1 < s.Levels && density / (1 << (level + 1)) >= 96f) level++;
+            while (level + 1 < s.Levels && density / (1 << (level + 1)) >= CellPixelsPerMetre) level++;
             // Example: a 1024-texel source on a 2 m decal gives 512 texels per metre at level 0,
             // then 256, then 128. Level 3 would give 64, under 96, so level 2 is used. The level
             // never exceeds s.Levels - 1.
@@ -166,10 +166,10 @@ internal sealed partial class FlavorGrime
             Color32[] sa = s.Albedo[level], sn = s.Normal[level];
             for (int y = y0; y <= y1; y++)
             {
-                float pv = (y + 0.5f) / 96f - cv;
+                float pv = (y + 0.5f) / CellPixelsPerMetre - cv;
                 for (int x = x0; x <= x1; x++)
                 {
-                    float pu = (x + 0.5f) / 96f - cu;
+                    float pu = (x + 0.5f) / CellPixelsPerMetre - cu;
                     float u = (pu * rx + pv * ry) / hu + 0.5f, v = (pu * ux + pv * uy) / hv + 0.5f;
                     if (u < 0f || u >= 1f || v < 0f || v >= 1f) continue;
                     // This is a nearest-texel lookup. u and v are below 1 here, so the index stays
@@ -178,7 +178,7 @@ internal sealed partial class FlavorGrime
                     float a = t.a * d.Opacity / 255f;
                     if (a < .004f) continue;
                     any = true;
-                    int i = y * 1152 + x; Color32 base_ = albedo[i];
+                    int i = y * CellPixels + x; Color32 base_ = albedo[i];
                     // This is standard "over" compositing with the new decal on top. Over an
                     // unpainted texel (alpha 0), outAlpha equals a and the colour is the decal's
                     // own, so the base RGB never shows through. Two 50% layers give 0.5 + 0.5 ×
@@ -213,9 +213,9 @@ internal sealed partial class FlavorGrime
         }
         if (!any) return;
         // Five mips here must match the five levels CopyCell loads and copies.
-        result.AlbedoData = FlavorBc3.Encode(albedo, CellPixels, 5);
+        result.AlbedoData = FlavorBc3.Encode(albedo, CellPixels, CellMips);
         result.HasNormal = anyNormal;
-        if (anyNormal) result.NormalData = FlavorBc3.Encode(normal, CellPixels, 5);
+        if (anyNormal) result.NormalData = FlavorBc3.Encode(normal, CellPixels, CellMips);
     }
 
     // A wall hit in a random horizontal direction within 7 m.
@@ -363,7 +363,7 @@ internal sealed partial class FlavorGrime
         if (TouchesDoor(center, rotation, size, depth + outset)) return;
         float square = size.x * size.y;
         // This covers decals up to 4 m², for example 2 × 2 m.
-        if (square <= 4f)
+        if (square <= BigDecalArea)
         {
             // A position hash thins small coverage decals, and any cell that has taken its share of
             // paint stops admitting more.
@@ -434,7 +434,7 @@ internal sealed partial class FlavorGrime
         // With depth .3 and outset .09, the box starts 0.09 m in front of the face and reaches
         // 0.21 m behind it.
         projector.pivot = new UnityEngine.Vector3(0, 0, depth / 2f);
-        float drawDistance = size.x * size.y <= 4f ? Mathf.Min(distance, SmallDecalDistance) : distance;
+        float drawDistance = size.x * size.y <= BigDecalArea ? Mathf.Min(distance, SmallDecalDistance) : distance;
         projector.drawDistance = drawDistance;
         projector.fadeScale = .85f;
         projector.fadeFactor = Mathf.Clamp01(opacity);
@@ -494,7 +494,7 @@ internal sealed partial class FlavorGrime
     {
         // Five mips match the copied cells. Apply below makes the page non-readable, so it is only
         // filled by GPU copies.
-        var texture = new Texture2D(PageSize, PageSize, TextureFormat.DXT5, 5, linear)
+        var texture = new Texture2D(PageSize, PageSize, TextureFormat.DXT5, CellMips, linear)
         { name = linear ? "BiasedFeatures.FlavorPageNormal" : "BiasedFeatures.FlavorPage", wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Trilinear, anisoLevel = 4, hideFlags = HideFlags.HideAndDontSave };
         // Blank until a bake copies encoded mips into its cells.
         texture.Apply(false, true);
@@ -505,15 +505,15 @@ internal sealed partial class FlavorGrime
     {
         // This must match the data from FlavorBc3.Encode: 1152 × 1152 DXT5 with five mips, or the
         // raw data does not fit.
-        var cell = new Texture2D(1152, 1152, TextureFormat.DXT5, 5, linear) { hideFlags = HideFlags.HideAndDontSave };
+        var cell = new Texture2D(CellPixels, CellPixels, TextureFormat.DXT5, CellMips, linear) { hideFlags = HideFlags.HideAndDontSave };
         cell.LoadRawTextureData(data); cell.Apply(false, true);
         // Every mip size (1152, 576, 288, 144, 72) and every column or row offset is a multiple of
         // 4, the DXT5 block size, as compressed CopyTexture regions require. Slot 4 is column 1,
         // row 1: offset 1152,1152 at level 0 and 576,576 at level 1.
-        int column = slot % 3, row = slot / 3; Texture2D destination = linear ? page.Normal : page.Albedo;
-        for (int level = 0; level < 5; level++) // cell mips are square, so the copies pack into the page mips
-            Graphics.CopyTexture(cell, 0, level, 0, 0, 1152 >> level, 1152 >> level,
-                                 destination, 0, level, (column * 1152) >> level, (row * 1152) >> level);
+        int column = slot % SlotsPerRow, row = slot / SlotsPerRow; Texture2D destination = linear ? page.Normal : page.Albedo;
+        for (int level = 0; level < CellMips; level++) // cell mips are square, so the copies pack into the page mips
+            Graphics.CopyTexture(cell, 0, level, 0, 0, CellPixels >> level, CellPixels >> level,
+                                 destination, 0, level, (column * CellPixels) >> level, (row * CellPixels) >> level);
         UnityEngine.Object.Destroy(cell);
     }
 

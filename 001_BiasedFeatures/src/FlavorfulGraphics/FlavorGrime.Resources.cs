@@ -134,12 +134,12 @@ internal sealed partial class FlavorGrime
         DecalProjector created = parts[retired].GetComponent<DecalProjector>();
         // Cells form a 3 x 3 grid, matching the nine slots of AtlasPage. For example, cell 5 is
         // column 2, row 1.
-        int column = cell % 3;
-        int row = cell / 3;
+        int column = cell % SlotsPerRow;
+        int row = cell / SlotsPerRow;
         // 0.28076172 is 1150/4096 of the page. The bias starts one pixel inside the cell's corner.
         created.uvScale = new Vector2(0.28076172f, 0.28076172f);
-        created.uvBias = new Vector2((column * CellPixels + 1f) / 4096f,
-            (row * CellPixels + 1f) / 4096f);
+        created.uvBias = new Vector2((column * CellPixels + 1f) / PageSize,
+            (row * CellPixels + 1f) / PageSize);
 
         // Moving the object from the plain set to the baked map keeps it in exactly one of the
         // two.
@@ -589,7 +589,7 @@ internal sealed partial class FlavorGrime
         public Texture2D Normal;
         public Material Material;
         public bool WithNormal;
-        public readonly bool[] Used = new bool[9];
+        public readonly bool[] Used = new bool[SlotsPerRow * SlotsPerRow];
 
         /// <summary>Claims the first free cell, or returns -1 when the page is full.</summary>
         public int Take()
