@@ -603,7 +603,7 @@ namespace BiasedFeatures.FlavorfulGraphics {
         private static bool Eligible(Material material) {
             // Queues from 3000 up are the transparent range. IsWater uses the same boundary the
             // other way round.
-            if (material == null || material.renderQueue >= 3000) {
+            if (material == null || material.renderQueue >= RenderQueueTransparent) {
                 return false;
             }
             if (!material.HasProperty(BaseColor) || !material.HasProperty(Smoothness)) {
@@ -664,7 +664,7 @@ namespace BiasedFeatures.FlavorfulGraphics {
 
         // Transparent, wide and flat liquid surfaces, recognised by material and shader names.
         public static bool IsWater(Renderer renderer, Material material) {
-            if (material == null || !(renderer is MeshRenderer) || material.renderQueue < 3000) {
+            if (material == null || !(renderer is MeshRenderer) || material.renderQueue < RenderQueueTransparent) {
                 return false;
             }
             Vector3 size = renderer.bounds.size;
