@@ -68,7 +68,7 @@ namespace BiasedFeatures.FlashlightTweaks
             bool lit = helmetLight != null && helmetLight.enabled;
             bool want = (strength > 0f || FlashlightInstability.Enabled || BeamAim.Enabled) && lit;
 
-            if (_lastHelmetLightEnabled != (bool?)lit)
+            if (_lastHelmetLightEnabled != lit)
             {
                 _lastHelmetLightEnabled = lit;
                 BiasedFeatures.Logger.LogDebug($"Helmet light enabled={lit}, delay strength={strength}, light={(helmetLight == null ? "none" : helmetLight.name)}");

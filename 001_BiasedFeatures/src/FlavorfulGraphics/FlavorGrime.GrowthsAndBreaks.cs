@@ -199,7 +199,7 @@ namespace BiasedFeatures.FlavorfulGraphics
                 {
                     angle += FlavorGrime.Range(random, -0.4f, 0.4f);
                     to += (right * Mathf.Cos(angle) + up * Mathf.Sin(angle)) * 0.09f;
-                    float radius = width * Mathf.Lerp(1f, 0.25f, (float) index / (float) steps) * (0.8f + 0.5f * Mathf.PerlinNoise(index * 0.9f + branches * 7f, 0.5f));
+                    float radius = width * Mathf.Lerp(1f, 0.25f, (float) index / steps) * (0.8f + 0.5f * Mathf.PerlinNoise(index * 0.9f + branches * 7f, 0.5f));
                     Vector3 hit;
                     if (!this.OnWall(to, normal, radius * 0.55f, out hit))
                         break;
@@ -428,7 +428,7 @@ namespace BiasedFeatures.FlavorfulGraphics
                 int pieces = Mathf.Max(1, Mathf.CeilToInt(distance / 0.028f));
                 for (int piece = (segment == 0 ? 0 : 1); piece <= pieces; ++piece)
                 {
-                    points.Add(Vector3.Lerp(path[segment], path[segment + 1], (float) piece / (float) pieces));
+                    points.Add(Vector3.Lerp(path[segment], path[segment + 1], (float) piece / pieces));
                     radii.Add(radius * ((counter++ & 1) == 0 ? 1f : 0.82f));
                 }
             }

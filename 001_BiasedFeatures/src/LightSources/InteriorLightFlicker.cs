@@ -722,7 +722,7 @@ namespace BiasedFeatures.LightSources
                 {
                     found = position;
                     // Where they stand having come through: behind the door, somewhere close, and not at the point itself.
-                    _arrival = point.entrancePoint != null ? point.entrancePoint.position : (Vector3?)null;
+                    _arrival = point.entrancePoint != null ? point.entrancePoint.position : null;
                 }
             }
             return found;
