@@ -37,12 +37,12 @@ namespace BiasedFeatures.FlashlightTweaks
             }
 
             var transform = camera.transform;
-            var toWorld = Quaternion.Inverse(transform.rotation);
-            var localFromCamera = toWorld * (vanillaPosition - transform.position);
+            var toLocal = Quaternion.Inverse(transform.rotation);
+            var localFromCamera = toLocal * (vanillaPosition - transform.position);
             float sideOffset = localFromCamera.x;
-            var localForward = toWorld * (vanillaRotation * Vector3.forward);
+            var localForward = toLocal * (vanillaRotation * Vector3.forward);
             // The beam's yaw in camera space, in degrees, positive to the right.
-            float bias = Mathf.Atan2(localForward.x, localForward.z) * Mathf.Rad2Deg;
+            float yaw = Mathf.Atan2(localForward.x, localForward.z) * Mathf.Rad2Deg;
 
             // Logged only the first time in a session.
             if (!_logged)
@@ -50,20 +50,20 @@ namespace BiasedFeatures.FlashlightTweaks
                 _logged = true;
                 BiasedFeatures.Logger.LogDebug(
                     $"Put-away beam: source {localFromCamera.x:F3} m right, {localFromCamera.y:F3} m up, {localFromCamera.z:F3} m ahead of the camera, " +
-                    $"aimed {bias:F2} deg right " +
+                    $"aimed {yaw:F2} deg right " +
                     $"(the game's own beam is at setting {VanillaPosition}; 0.5 = centred and straight ahead).");
             }
 
             // +1 at the game's own setting, so that reproduces the game's own pose and leaves the
             // facing alone.
             float span = VanillaPosition - 0.5f;
-            // span is 0.15. A setting of 0.5 gives turn 0 and dilution -1, which undoes the whole
+            // span is 0.15. A setting of 0.5 gives scale 0 and scaleChange -1, which undoes the whole
             // offset and angle. A setting of 0.8 gives 2, which doubles them. A setting of 0 gives
             // -3.33, which is clamped to -2.
-            float turn = Mathf.Abs(span) < 0.001f ? 1f : Mathf.Clamp((_position - 0.5f) / span, -MaxScale, MaxScale);
-            float dilution = turn - 1f;
-            slide = transform.right * (sideOffset * dilution);
-            return Quaternion.AngleAxis(bias * dilution, transform.up);
+            float scale = Mathf.Abs(span) < 0.001f ? 1f : Mathf.Clamp((_position - 0.5f) / span, -MaxScale, MaxScale);
+            float scaleChange = scale - 1f;
+            slide = transform.right * (sideOffset * scaleChange);
+            return Quaternion.AngleAxis(yaw * scaleChange, transform.up);
         }
     }
 }
