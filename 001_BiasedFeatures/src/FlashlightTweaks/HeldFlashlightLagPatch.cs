@@ -67,7 +67,7 @@ namespace BiasedFeatures.FlashlightTweaks
                 if (!_active)
                     Activate(player, arms);
                 // Uses the lag strength while active. Otherwise it catches up over a fixed 1/15 s.
-                float timeConstant = active && strength > 0f ? strength * 0.5f : 1f / 15f;
+                float timeConstant = active && strength > 0f ? strength * LagMath.MaxLagSeconds : 1f / LagMath.VanillaArmFollowRate;
                 _smoothed = LagMath.Follow(_smoothed, desired, timeConstant);
                 // Released only once within 0.1° of the target, so the arms do not snap when the
                 // item is put away.

@@ -101,7 +101,7 @@ namespace BiasedFeatures.FlashlightTweaks
             var target = t.rotation;
 
             // Strength zero makes Follow return the target, so only the offsets remain.
-            _smoothed = LagMath.Follow(_smoothed, target, strength * 0.5f);
+            _smoothed = LagMath.Follow(_smoothed, target, strength * LagMath.MaxLagSeconds);
 
             var camera = player.gameplayCamera;
             var offset = Quaternion.identity;
