@@ -245,12 +245,12 @@ namespace BiasedFeatures.FlashlightTweaks
             // A learnt 0.8 at speed 4 would give 2.5, which is capped at 1.75.
             float stepLength = _hasStepLength ? Mathf.Max(_stepLength, MinStepLength) : Mathf.Max(_speed, 0.1f) * DefaultStepInterval;
             float strideRate = Mathf.Min(_speed / (2f * stepLength), MaxStridesPerSecond);
-            float replayed = _phaseCorrection * (1f - Mathf.Exp(-dt / PhaseCorrectionSeconds));
+            float correction = _phaseCorrection * (1f - Mathf.Exp(-dt / PhaseCorrectionSeconds));
             // Spends the owed correction at no more than 0.35 of a stride per second, so the shake
             // never jumps.
-            replayed = Mathf.Clamp(replayed, -MaxPhaseCorrectionRate * dt, MaxPhaseCorrectionRate * dt);
-            _phaseCorrection -= replayed;
-            _stride = Mathf.Repeat(_stride + strideRate * dt + replayed, 1f);
+            correction = Mathf.Clamp(correction, -MaxPhaseCorrectionRate * dt, MaxPhaseCorrectionRate * dt);
+            _phaseCorrection -= correction;
+            _stride = Mathf.Repeat(_stride + strideRate * dt + correction, 1f);
 
             _noiseTime += dt * JitterSpeed;
             _idleTime += dt;

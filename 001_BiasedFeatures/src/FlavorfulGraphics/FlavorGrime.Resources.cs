@@ -262,10 +262,10 @@ internal sealed partial class FlavorGrime
         // The search order is the players' slime decals, then any loaded DecalProjector, then a
         // new HDRP/Decal material. Only the last one is created here, and it is not checked with
         // IsUsable.
-        StartOfRound rounds = StartOfRound.Instance;
-        if (rounds != null && rounds.allPlayerScripts != null)
+        StartOfRound round = StartOfRound.Instance;
+        if (round != null && round.allPlayerScripts != null)
         {
-            foreach (PlayerControllerB controller in rounds.allPlayerScripts)
+            foreach (PlayerControllerB controller in round.allPlayerScripts)
             {
                 if (controller == null || controller.slimeOnFaceDecals == null)
                 {

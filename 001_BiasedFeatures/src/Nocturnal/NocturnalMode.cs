@@ -118,10 +118,10 @@ internal static class NocturnalTimeOfDayPatches
         }
 
         // totalTime was checked above to be positive, so the division below is defined.
-        var dayLength = __instance.currentLevel != null ? __instance.currentLevel.DaySpeedMultiplier : 1f;
+        var daySpeed = __instance.currentLevel != null ? __instance.currentLevel.DaySpeedMultiplier : 1f;
         // Days gained per second. With both multipliers 1 and totalTime 900, 0.1 days of overtime
         // take 90 seconds.
-        var gain = __instance.globalTimeSpeedMultiplier * dayLength / __instance.totalTime;
+        var gain = __instance.globalTimeSpeedMultiplier * daySpeed / __instance.totalTime;
 
         // Capped so the clock never runs past the requested departure.
         NocturnalMode.Overtime = Mathf.Min(NocturnalMode.Overtime + Time.deltaTime * gain, NocturnalMode.MaxOvertime);

@@ -199,13 +199,13 @@ namespace BiasedFeatures.ProximityLighting
                 _ => 1f
             };
 
-            foreach (GameNetcodeStuff.PlayerControllerB scripts in round.allPlayerScripts)
+            foreach (GameNetcodeStuff.PlayerControllerB player in round.allPlayerScripts)
             {
-                if (scripts == null || scripts.nightVision == null)
+                if (player == null || player.nightVision == null)
                 {
                     continue;
                 }
-                Light light = scripts.nightVision;
+                Light light = player.nightVision;
 
                 // Off gives exactly 1. Anything within 0.001 of 1 is also treated as the identity.
                 if (factor >= 0.999f)
@@ -245,11 +245,11 @@ namespace BiasedFeatures.ProximityLighting
 
             // Every layer a scene volume sits on, active or not, counts as taken.
             int occupied = 0;
-            foreach (Volume scenes in UnityEngine.Object.FindObjectsByType<Volume>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            foreach (Volume sceneVolume in UnityEngine.Object.FindObjectsByType<Volume>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
-                if (scenes != null)
+                if (sceneVolume != null)
                 {
-                    occupied |= 1 << scenes.gameObject.layer;
+                    occupied |= 1 << sceneVolume.gameObject.layer;
                 }
             }
 
