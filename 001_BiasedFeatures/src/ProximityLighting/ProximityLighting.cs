@@ -179,11 +179,11 @@ namespace BiasedFeatures.ProximityLighting
         private static Darkness ParseDarkness(string value)
         {
             string normalized = value?.Trim() ?? string.Empty;
-            if (string.Equals(normalized, "Off", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(normalized, BiasedConfig.DarknessOff, StringComparison.OrdinalIgnoreCase))
             {
                 return Darkness.Off;
             }
-            if (string.Equals(normalized, "Partial", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(normalized, BiasedConfig.DarknessPartial, StringComparison.OrdinalIgnoreCase))
             {
                 return Darkness.Partial;
             }
