@@ -251,15 +251,15 @@ namespace BiasedFeatures.Optimizations
 				// shows one line per combination.
 				kinds[kind] = kinds.TryGetValue(kind, out int count) ? count + 1 : 1;
 			}
-			List<float> spotCascades = new List<float>();
+			List<float> fadeDistances = new List<float>();
 			foreach (Light light in lights)
 			{
 				if (light == null || !light.enabled || light.shadows == LightShadows.None || light.type == LightType.Directional) continue;
-				if (light.TryGetComponent(out HDAdditionalLightData data)) spotCascades.Add(data.shadowFadeDistance);
+				if (light.TryGetComponent(out HDAdditionalLightData data)) fadeDistances.Add(data.shadowFadeDistance);
 			}
-			spotCascades.Sort();
-			if (spotCascades.Count > 0)
-				log.LogInfo($"Optimizations setup: {spotCascades.Count} point and spot lights cast shadows, out to a distance of {spotCascades[0]:0.#} m at the shortest, {spotCascades[spotCascades.Count / 2]:0.#} m typically and {spotCascades[^1]:0.#} m at the longest.");
+			fadeDistances.Sort();
+			if (fadeDistances.Count > 0)
+				log.LogInfo($"Optimizations setup: {fadeDistances.Count} point and spot lights cast shadows, out to a distance of {fadeDistances[0]:0.#} m at the shortest, {fadeDistances[fadeDistances.Count / 2]:0.#} m typically and {fadeDistances[^1]:0.#} m at the longest.");
 			StringBuilder breakdown = new StringBuilder();
 			// Each part starts with "; ", so the breakdown follows straight after the count of
 			// lights.

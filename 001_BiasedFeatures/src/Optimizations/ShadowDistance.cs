@@ -74,8 +74,8 @@ namespace BiasedFeatures.Optimizations
 				{
 					float away = (light.transform.position - camera.transform.position).magnitude;
 					// The logged distance is the game's own, not the lowered one.
-					float left = Changed.TryGetValue(data, out float original) ? original : data.shadowFadeDistance;
-					near.Add((away, $"{light.transform.parent?.name ?? "-"}/{light.name} {away:0.#} m away, game distance {left:0.#} m{(protectedLight ? ", spared" : "")}"));
+					float gameDistance = Changed.TryGetValue(data, out float original) ? original : data.shadowFadeDistance;
+					near.Add((away, $"{light.transform.parent?.name ?? "-"}/{light.name} {away:0.#} m away, game distance {gameDistance:0.#} m{(protectedLight ? ", spared" : "")}"));
 				}
 				// Lights near the main entrance get the game's distance back.
 				if (protectedLight)
