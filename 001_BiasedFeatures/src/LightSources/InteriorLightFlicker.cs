@@ -496,7 +496,7 @@ namespace BiasedFeatures.LightSources
             {
                 if (entry.CycleReady)
                 {
-                    FinishBurst(entry);
+                    PlayBurst(entry, entry.CycleEnd);
                     entry.CycleStart = entry.CycleEnd;
                 }
                 NewCycle(entry);
@@ -509,6 +509,14 @@ namespace BiasedFeatures.LightSources
                 entry.Dark = false;
                 return false;
             }
+            PlayBurst(entry, time);
+            return entry.Dark;
+        }
+
+        // Draws the burst's stages up to the given time. At a cycle's end it draws the rest of them,
+        // so the stream enters the next cycle in the same state for everyone.
+        private static void PlayBurst(Entry entry, double time)
+        {
             if (!entry.Flicking)
             {
                 entry.Flicking = true;
@@ -521,24 +529,6 @@ namespace BiasedFeatures.LightSources
             // shorter than 8 ms, so a 5 s burst needs at most about 625 steps, far below the
             // ceiling.
             for (int guard = 0; entry.Until <= time && guard < 4000; guard++)
-            {
-                entry.Dark = !entry.Dark;
-                entry.Until += Stage(entry, entry.Until, entry.Dark);
-            }
-            return entry.Dark;
-        }
-
-        // Draws the rest of this cycle's burst stages, so the stream enters the next cycle in the same state for everyone.
-        private static void FinishBurst(Entry entry)
-        {
-            if (!entry.Flicking)
-            {
-                entry.Flicking = true;
-                entry.Segment = 0;
-                entry.Dark = false;
-                entry.Until = entry.FlickerStart + Stage(entry, entry.FlickerStart, false);
-            }
-            for (int guard = 0; entry.Until <= entry.CycleEnd && guard < 4000; guard++)
             {
                 entry.Dark = !entry.Dark;
                 entry.Until += Stage(entry, entry.Until, entry.Dark);
