@@ -416,7 +416,7 @@ namespace BiasedFeatures.LightSources
                     continue;
                 }
 
-                bool lit = IsDark(entry, time) && power && entry.Switched();
+                bool lit = power && entry.Switched() && IsDark(entry, time);
                 // The fade snaps to full, so Show releases the fixture in the same frame.
                 if (!power || !entry.Switched())
                 {
