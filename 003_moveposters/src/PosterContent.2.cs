@@ -757,23 +757,16 @@ namespace moveposters
             TickDownloads();
 
             // A failed download whose wait is over goes back through reconcile.
-            List<string> retry = null;
-            foreach (var kv in FailedUntil)
+            foreach (var hex in new List<string>(FailedUntil.Keys))
             {
-                if (Time.unscaledTime < kv.Value) continue;
-                if (retry == null) retry = new List<string>();
-                retry.Add(kv.Key);
-            }
-            if (retry != null)
-                foreach (string hex in retry)
+                if (Time.unscaledTime < FailedUntil[hex]) continue;
+                FailedUntil.Remove(hex);
+                foreach (ulong key in new List<ulong>(Targets.Keys))
                 {
-                    FailedUntil.Remove(hex);
-                    foreach (ulong key in new List<ulong>(Targets.Keys))
-                    {
-                        PosterContentEntry e;
-                        if (Manifest.TryGetValue(key, out e) && e.HashHex == hex) Reconcile(key);
-                    }
+                    PosterContentEntry e;
+                    if (Manifest.TryGetValue(key, out e) && e.HashHex == hex) Reconcile(key);
                 }
+            }
 
             List<Target> expired = null;
             foreach (var t in Targets.Values)
